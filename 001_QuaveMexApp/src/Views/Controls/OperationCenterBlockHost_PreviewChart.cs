@@ -1,0 +1,7 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media.Effects;
+using QuaveMex.App.Models;
+using OperationCenter.Models;
+
+namespace QuaveMex.App.Views.Controls;

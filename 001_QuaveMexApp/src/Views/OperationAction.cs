@@ -1,0 +1,12 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+
+namespace QuaveMex.App.Views;
+
+/// <summary>
+/// Eine Schaltfläche der Aktionsleiste im Operations-Fenster: Beschriftung, Stil, Aktion und
+/// ob sie aktiviert ist.
+/// </summary>
+internal sealed record OperationAction(
+    string Text, OpButtonKind Kind, Action? Click, bool Enabled = true);
