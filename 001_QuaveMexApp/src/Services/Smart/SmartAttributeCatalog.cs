@@ -2,6 +2,9 @@ namespace QuaveMex.App.Services.Smart;
 
 /// <summary>
 /// Смысл счётчика, который читается из атрибутов SMART.
+/// Members follow the first nine ids of SmartAttributeIds in the same order, but their underlying
+/// values run 0–8, not the ids. For example, InterfaceCrc is 8 while UdmaCrcErrorCount is 199, so
+/// map between them explicitly.
 /// </summary>
 public enum SmartCounterKind
 {

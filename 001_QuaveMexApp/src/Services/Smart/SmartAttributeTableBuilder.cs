@@ -43,9 +43,9 @@ public static class SmartAttributeTableBuilder
                 // Keys without a label still produce a row, with an empty label; rows follow the
                 // JSON property order.
                 NvmeLabels.TryGetValue(property.Name, out var label);
-                // Only the error-log count gets a note, because a nonzero count alone is not a
-                // fault.
-                var note = property.Name == "num_err_log_entries" ? ErrorLogNote : string.Empty;
+                // The note repeats the label, except for the error-log count, whose note says
+                // that a nonzero count alone is not a fault.
+                var note = property.Name == "num_err_log_entries" ? ErrorLogNote : label ?? string.Empty;
                 rows.Add(new DriveAttributeRow(
                     string.Empty,
                     property.Name,

@@ -82,21 +82,3 @@ public static class SmartAttributeIds
     public const int PercentageUsedEndurance = 233;
     public const int MediaWearoutIndicator = 245;
 }
-
-/// <summary>
-/// Members follow the first nine ids of SmartAttributeIds in the same order, but their underlying
-/// values run 0–8, not the ids. For example, InterfaceCrc is 8 while UdmaCrcErrorCount is 199, so
-/// map between them explicitly.
-/// </summary>
-public enum SmartCounterKind
-{
-    ReallocatedSectors,
-    SpinRetry,
-    EndToEnd,
-    ReportedUncorrectable,
-    CommandTimeout,
-    ReallocationEvents,
-    PendingSectors,
-    OfflineUncorrectable,
-    InterfaceCrc
-}

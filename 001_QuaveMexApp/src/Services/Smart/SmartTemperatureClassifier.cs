@@ -1,8 +1,5 @@
 namespace QuaveMex.App.Services.Smart;
 
-public enum SmartFindingSeverity { Normal, Notice, Warning, Critical, Unknown }
-public enum SmartFindingCategory { Temperature, Childhood, Wear, SsdReserve, Qualitative }
-
 /// <summary>
 /// Code is a short identifier for the finding, kept separate from the human-readable Text.
 /// </summary>

@@ -642,7 +642,7 @@ internal sealed class DriveDetailsWindow : Window
                     Foreground = DriveCardPalette.Muted,
                     TextWrapping = TextWrapping.Wrap
                 });
-                if (!string.IsNullOrEmpty(attribute.Note))
+                if (!string.IsNullOrEmpty(attribute.Note) && attribute.Note != attribute.FriendlyName)
                 {
                     column.Children.Add(new TextBlock
                     {
