@@ -3,8 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using QuaveMex.App.Models;
 using QuaveMex.App.Services;
-using OperationCenter.Models;
-using OperationCenter.Services;
 
 namespace QuaveMex.App.Views;
 

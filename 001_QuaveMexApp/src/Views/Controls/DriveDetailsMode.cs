@@ -2,8 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using QuaveMex.App.Models;
 using QuaveMex.App.Services;
-using OperationCenter.Models;
-using OperationCenter.Services;
 
 namespace QuaveMex.App.Views.Controls;
 

@@ -2,6 +2,5 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Effects;
 using QuaveMex.App.Models;
-using OperationCenter.Models;
 
 namespace QuaveMex.App.Views.Controls;
