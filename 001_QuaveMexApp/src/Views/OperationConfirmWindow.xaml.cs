@@ -17,11 +17,11 @@ public partial class OperationConfirmWindow : Window
         SourceInitialized += (_, _) => MaxHeight = Math.Min(MaxHeight, SystemParameters.WorkArea.Height - 40);
         ConfirmButton.Click += (_, _) => Choose(OperationConfirmChoice.Confirm);
         DeclineButton.Click += (_, _) => Choose(OperationConfirmChoice.Decline);
-        CancelButton.Click += (_, _) => Choose(OperationConfirmChoice.Cancel);
     }
 
     /// <summary>
-    /// The user's answer; a window closed without one keeps Cancel.
+    /// The user's answer. The cancel button (IsCancel, so also Escape) closes the dialog by
+    /// itself, and like any other close it keeps Cancel.
     /// </summary>
     public OperationConfirmChoice Choice { get; private set; }
 
@@ -88,18 +88,25 @@ public partial class OperationConfirmWindow : Window
 
     private void SetHeaderIcon(string assetPath)
     {
+        HeaderIconImage.Source = LoadAsset(assetPath);
+        HeaderIconImage.Visibility = HeaderIconImage.Source is null ? Visibility.Collapsed : Visibility.Visible;
+    }
+
+    /// <summary>
+    /// Reads an image from the Assets folder beside the app, or null when it is not there. OnLoad
+    /// reads the whole file at once, so the file is not held open.
+    /// </summary>
+    internal static BitmapImage? LoadAsset(string assetPath)
+    {
         var path = Path.Combine(AppContext.BaseDirectory, "Assets", assetPath);
         if (!File.Exists(path))
-        {
-            HeaderIconImage.Visibility = Visibility.Collapsed;
-            return;
-        }
+            return null;
 
         var image = new BitmapImage();
         image.BeginInit();
         image.CacheOption = BitmapCacheOption.OnLoad;
         image.UriSource = new Uri(path);
         image.EndInit();
-        HeaderIconImage.Source = image;
+        return image;
     }
 }
