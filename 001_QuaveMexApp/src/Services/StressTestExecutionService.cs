@@ -1684,8 +1684,13 @@ public sealed class StressTestExecutionService : IDisposable
 
         public bool WasForceKilled { get; private set; }
 
+        /// <summary>
+        /// A session without a helper process (too little free memory, or no helper shipped) has
+        /// nothing to wait for: the run goes on with CPU load only and its warnings say so.
+        /// </summary>
         public bool IsReadyForWorkingPhase =>
-            string.Equals(WorkerStatus, RamWorkerStatuses.Ready, StringComparison.OrdinalIgnoreCase)
+            _process is null
+            || string.Equals(WorkerStatus, RamWorkerStatuses.Ready, StringComparison.OrdinalIgnoreCase)
             || string.Equals(WorkerStatus, RamWorkerStatuses.Running, StringComparison.OrdinalIgnoreCase)
             || string.Equals(WorkerStatus, RamWorkerStatuses.Completed, StringComparison.OrdinalIgnoreCase);
 
