@@ -12,7 +12,7 @@ namespace QuaveMex.App.Services;
 /// </summary>
 public static class SmartctlDriveReader
 {
-    public static async Task<SmartctlDriveSnapshot> ReadAsync(AppPaths paths, CancellationToken cancellationToken)
+    public static async Task<SmartctlDriveSnapshot> ReadAsync(AppPaths paths, CancellationToken cancellationToken = default)
     {
         var exe = SmartctlRuntime.FindExecutable(paths);
         if (string.IsNullOrWhiteSpace(exe))
@@ -41,7 +41,7 @@ public static class SmartctlDriveReader
                 DriveDiagnosis diagnosis;
                 if (result.TimedOut || string.IsNullOrWhiteSpace(result.StdOut))
                 {
-                    diagnosis = DriveDiagnosisBuilder.Evaluate(null, null, DriveKind.Unknown, parseFailed: true);
+                    diagnosis = DriveDiagnosisBuilder.Evaluate(null, null, DriveKind.Unknown, processingFailed: true);
                     partial = true;
                 }
                 else
@@ -53,7 +53,7 @@ public static class SmartctlDriveReader
                     }
                     catch (JsonException)
                     {
-                        diagnosis = DriveDiagnosisBuilder.Evaluate(null, null, DriveKind.Unknown, parseFailed: true);
+                        diagnosis = DriveDiagnosisBuilder.Evaluate(null, null, DriveKind.Unknown, processingFailed: true);
                         partial = true;
                     }
                 }

@@ -63,9 +63,9 @@ public static class SmartctlRuntime
     }
 
     /// <summary>
-    /// Prefers JSON devices[].name. Malformed JSON or no usable names falls back to the first
-    /// space-separated token of each line. Duplicates are dropped case-insensitively, and the first
-    /// occurrence keeps its position.
+    /// Prefers JSON devices[].name; a JSON answer without devices lists none. Output that is not
+    /// JSON falls back to the first space-separated token of each line. Duplicates are dropped
+    /// case-insensitively, and the first occurrence keeps its position.
     /// </summary>
     public static List<string> ParseScanDevices(string output)
     {
@@ -74,11 +74,13 @@ public static class SmartctlRuntime
             return devices;
 
         var trimmed = output.Trim();
+        var isJson = false;
         if (trimmed.StartsWith("{", StringComparison.Ordinal))
         {
             try
             {
                 using var document = System.Text.Json.JsonDocument.Parse(trimmed);
+                isJson = true;
                 if (document.RootElement.TryGetProperty("devices", out var arr))
                 {
                     foreach (var item in arr.EnumerateArray())
@@ -98,7 +100,7 @@ public static class SmartctlRuntime
             }
         }
 
-        if (devices.Count > 0)
+        if (devices.Count > 0 || isJson)
             return devices.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 
         foreach (var line in output.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries))

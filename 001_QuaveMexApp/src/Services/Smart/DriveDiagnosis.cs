@@ -39,7 +39,7 @@ public sealed class DriveDiagnosis
 
     /// <summary>Строка заключения на русском языке.</summary>
     public string VerdictText =>
-        IsIncomplete && Verdict == DriveVerdict.Unknown
+        IsIncomplete && Verdict == DriveVerdict.NoData
             ? "Данные неполные"
             : DriveDiagnosisBuilder.VerdictTextOf(Verdict, SmartUnavailable);
 

@@ -39,7 +39,7 @@ public static class DriveDiagnosisBuilder
         var kind = health is { DriveKind: var described } && described != DriveKind.Unknown
             ? described
             : kindHint;
-        var isSsd = kind is DriveKind.Ssd or DriveKind.Nvme;
+        var isSsd = kind is DriveKind.SataSsd or DriveKind.NvmeSsd;
 
         // Everything SMART-based below (levels, resource, wear, incompleteness) is computed only
         // when this is true.
@@ -84,7 +84,7 @@ public static class DriveDiagnosisBuilder
                 smartLevel = Max(smartLevel, PhysicalDriveCardModelBuilder.LevelOf(health.Status));
 
             foreach (var finding in findings.Where(f =>
-                         f.Category == SmartFindingCategory.Media && f.Severity >= SmartSeverity.Notice))
+                         f.Category == SmartFindingCategory.Media && f.Severity >= SmartFindingSeverity.Notice))
             {
                 // NVMe critical-warning findings ("nvme.cw.*") are always Critical whatever their
                 // own severity, so any such bit gives a Critical verdict.

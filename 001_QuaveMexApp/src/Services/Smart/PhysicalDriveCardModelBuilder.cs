@@ -140,7 +140,7 @@ public static class PhysicalDriveCardModelBuilder
         // Shows "Нет данных" when the text is blank, the assessment is missing or the sensor is
         // not initialised, even if some text was supplied.
         var temperatureText = string.IsNullOrWhiteSpace(input.TemperatureText) || temperature is null
-            || temperature.Level == SmartTemperatureLevel.NotInitialized ? "Нет данных" : input.TemperatureText;
+            || temperature.Level == SmartTemperatureLevel.Unknown ? "Нет данных" : input.TemperatureText;
         // Metrics always start with temperature and power-on; the third slot depends on the kind,
         // and an unknown non-SSD kind gets only two.
         var metrics = new List<DriveMetric>
@@ -413,7 +413,7 @@ public static class PhysicalDriveCardModelBuilder
     /// "Критическая".
     /// </summary>
     private static string TemperatureHint(SmartTemperatureAssessment? temperature) =>
-        temperature is null || temperature.Level == SmartTemperatureLevel.NotInitialized
+        temperature is null || temperature.Level == SmartTemperatureLevel.Unknown
             ? string.Empty
             : temperature.Level switch
             {

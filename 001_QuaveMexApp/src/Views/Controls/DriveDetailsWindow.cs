@@ -271,7 +271,7 @@ internal sealed class DriveDetailsWindow : Window
             var colors = DriveCardPalette.Of(metric.Level);
             // Unknown values are muted, good values use the normal text colour, and only
             // warning-type levels take the level colour.
-            var valueBrush = metric.Level switch { DriveLevel.Unknown => DriveCardPalette.Muted, DriveLevel.Good => DriveCardPalette.Text, _ => colors.Text };
+            var valueBrush = metric.Level switch { DriveLevel.NoData => DriveCardPalette.Muted, DriveLevel.Good => DriveCardPalette.Text, _ => colors.Text };
             var stack = new StackPanel();
             stack.Children.Add(new TextBlock
             {

@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using QuaveMex.App.Services.Smart;
+using Path = System.Windows.Shapes.Path;
 using WpfOrientation = System.Windows.Controls.Orientation;
 
 namespace QuaveMex.App.Views.Controls;
