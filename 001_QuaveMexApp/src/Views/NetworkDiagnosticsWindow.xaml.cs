@@ -450,8 +450,7 @@ namespace QuaveMex.App.Views
 
             // An uncertain outcome gets a note, whether it comes from the whole transaction or
             // from any single action.
-            var completionUnknown = transaction.Result is NetworkRepairResultKind.TimedOut
-                or NetworkRepairResultKind.CompletionUnknown;
+            var completionUnknown = transaction.Result is NetworkRepairResultKind.CompletionUnknown;
             if (completionUnknown || transaction.ActionsExecuted.Any(r => r.CompletionUnknown))
             {
                 lines.Add(LocalizationService.Get("NetRep_CompletionUnknownNote"));

@@ -37,7 +37,7 @@ public sealed record NetworkFinding
     /// only — never a trigger: observe-vs-act is <see cref="ApplyablePlanBuilder"/>'s
     /// job and deliberately not something this type decides.
     /// </summary>
-    public RepairRelevance Relevance { get; init; } = RepairRelevance.Unknown;
+    public RepairRelevance Relevance { get; init; } = RepairRelevance.None;
 
     /// <summary>
     /// When <see cref="IsSymptom"/>: the <see cref="Code"/> of the finding this is a
@@ -110,10 +110,10 @@ public static class NetworkFindingCatalog
 public sealed record NetworkFamilyReport
 {
     /// <summary>
-    /// Defaults to Unavailable, so a family the engine never fills in reads as unusable rather than
-    /// healthy.
+    /// Defaults to Unknown, so a family the engine never fills in makes no claim rather than reading
+    /// as healthy.
     /// </summary>
-    public IpFamilyState State { get; init; } = IpFamilyState.Unavailable;
+    public IpFamilyState State { get; init; } = IpFamilyState.Unknown;
 
     /// <summary>The interface this family is actively used on (it owns the family's default route), if any.</summary>
     public NetworkAdapterSnapshot? PrimaryInterface { get; init; }

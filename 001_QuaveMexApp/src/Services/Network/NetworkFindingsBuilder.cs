@@ -491,7 +491,7 @@ public static class NetworkFindingsBuilder
         }
 
         var winHttp = snapshot.Proxy.WinHttp;
-        if (winHttp.Mode is WinHttpProxyMode.Proxy or WinHttpProxyMode.AutoDiscovery)
+        if (winHttp.Mode is WinHttpProxyMode.Proxy or WinHttpProxyMode.Automatic)
         {
             findings.Add(Make("NET_WINHTTP_PROXY_CONFIGURED", NetworkSeverity.Info, NetworkConfidence.High, null,
                 RepairRelevance.None, "winhttp:" + winHttp.Mode, "server:" + (winHttp.Server ?? "n/a")));
@@ -613,9 +613,9 @@ public static class NetworkFindingsBuilder
             return;
         }
 
-        // The "is" pattern binds before &&, so this means (Unreachable or TimedOut) and HTTPS
+        // The "is" pattern binds before &&, so this means (Failed or TimedOut) and HTTPS
         // works.
-        if (web.Outcome is ProbeOutcome.Unreachable or ProbeOutcome.TimedOut && httpsWorks)
+        if (web.Outcome is ProbeOutcome.Failed or ProbeOutcome.TimedOut && httpsWorks)
         {
             findings.Add(Make("NET_NCSI_PROBE_BLOCKED", NetworkSeverity.Warning, NetworkConfidence.Medium, null,
                 RepairRelevance.None, "ncsi-web:" + web.Error, "https:ok"));
@@ -897,11 +897,11 @@ public static class NetworkFindingsBuilder
         var addresses = primary?.IpAddresses.Where(a => a.Family == family).ToList() ?? new List<IpAddressSnapshot>();
 
         IpFamilyState state;
-        // No adapter means AdapterMissing. An adapter with no address of this family means
-        // AddressUnavailable.
+        // No adapter leaves the state Unknown. An adapter with no address of this family means
+        // NoAddress.
         if (primary is null || addresses.Count == 0)
         {
-            state = primary is null ? IpFamilyState.AdapterMissing : IpFamilyState.AddressUnavailable;
+            state = primary is null ? IpFamilyState.Unknown : IpFamilyState.NoAddress;
         }
         else if (addresses.All(a => a.IsLinkLocal))
         {

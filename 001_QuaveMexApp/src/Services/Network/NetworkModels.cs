@@ -58,6 +58,6 @@ public sealed record AdapterClassification
     public bool IsPhysical { get; init; }
     public bool IsVirtual { get; init; }
     public bool IsTunnelOrVpnCandidate { get; init; }
-    public NetworkConfidence Confidence { get; init; } = NetworkConfidence.NotAvailable;
+    public NetworkConfidence Confidence { get; init; } = NetworkConfidence.Low;
     public IReadOnlyList<string> Signals { get; init; } = [];
 }

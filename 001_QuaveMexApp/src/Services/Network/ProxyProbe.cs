@@ -46,7 +46,7 @@ public sealed record ProxySnapshot
         WinInet.ProxyActive
         || !string.IsNullOrWhiteSpace(WinInet.AutoConfigUrl)
         || WinInet.AutoDetect == true
-        || WinHttp.Mode is WinHttpProxyMode.Manual or WinHttpProxyMode.Auto;
+        || WinHttp.Mode is WinHttpProxyMode.Proxy or WinHttpProxyMode.Automatic;
 }
 
 // Операционное состояние сервиса.

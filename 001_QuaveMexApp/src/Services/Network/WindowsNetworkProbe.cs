@@ -117,9 +117,9 @@ public sealed class WindowsNetworkProbe : INetworkProbe
             }
         }
 
-        // The WinHTTP request runs for any mode except None, including auto-detection, while the
-        // endpoint TCP probe above needs an explicit proxy server.
-        if (snapshot.Proxy.WinHttp.Mode != WinHttpProxyMode.None && options.HttpsUrls.Count > 0)
+        // The WinHTTP request runs for any mode that was read (direct and auto-detection included),
+        // while the endpoint TCP probe above needs an explicit proxy server.
+        if (snapshot.Proxy.WinHttp.Mode != WinHttpProxyMode.Unknown && options.HttpsUrls.Count > 0)
         {
             tasks.Add(WinHttpRequestProbe.GetAsync(options.HttpsUrls[0], timeout, cancellationToken));
         }

@@ -13,7 +13,7 @@ public interface INetworkRepairPrimitives
 {
     PrimitiveResult FlushDnsCache();
     PrimitiveResult RenewDhcpLease(NetworkDhcpTarget target);
-    ServiceStateInfo GetService(string name);
+    ServiceStateInfo? GetService(string name);
     PrimitiveResult StartService(string name);
     PrimitiveResult SetDnsToDhcp(NetworkDhcpTarget target);
     PrimitiveResult RestoreDnsServers(NetworkDhcpTarget target, IReadOnlyList<string> servers);

@@ -30,7 +30,7 @@ public enum IdentityCheckResult
 
 public interface ILiveInterfaceReader
 {
-    IReadOnlyList<LiveInterface> Read();
+    IReadOnlyList<AdapterConfigView> Read();
 }
 
 /// <summary>Специализированные операции с адаптером; все адреса передаются типизированно.</summary>

@@ -124,7 +124,7 @@ public sealed partial class NetworkRepairExecutor
         var check = NetworkRepairIdentity.Check(planned, new AdapterConfigView(
             current.InterfaceIndex, current.InterfaceGuid, null, current.MacAddress, current.Description),
             requireDhcpEnabled: false);
-        if (check != IdentityCheckResult.MacMatchesNic)
+        if (check != IdentityCheckResult.Match)
             return (new(NetworkRepairExecutorStatus.IdentityMismatch, "identity:" + check), null, null);
 
         var cls = NetworkAdapterClassifier.Classify(current);
@@ -183,7 +183,7 @@ public sealed partial class NetworkRepairExecutor
             var check = NetworkRepairIdentity.Check(planned, new AdapterConfigView(
                 current.InterfaceIndex, current.InterfaceGuid, null, current.MacAddress, current.Description),
                 requireDhcpEnabled: false);
-            if (check != IdentityCheckResult.MacMatchesNic)
+            if (check != IdentityCheckResult.Match)
                 return new NetworkRepairRollbackResult(true, false, "rollback:identity:" + check);
 
             // The disabled state the enable undid is already present, so nothing is written.

@@ -104,14 +104,14 @@ public sealed partial class NetworkRepairExecutor
         // its own detail.
         if (check == IdentityCheckResult.DhcpNotEnabled)
             return (new(NetworkRepairExecutorStatus.SafetyChanged, "safety:dhcp-no-longer-enabled"), null, null);
-        if (check != IdentityCheckResult.MacMatchesNic)
+        if (check != IdentityCheckResult.Match)
             return (new(NetworkRepairExecutorStatus.IdentityMismatch, "identity:" + check), null, null);
         var cls = NetworkAdapterClassifier.Classify(current);
         // Renew and DNS accept Ethernet or Wi-Fi and any confidence except Low; the adapter enable
         // re-check demands High and Ethernet only.
         if (!cls.IsPhysical || cls.IsVirtual || cls.IsTunnelOrVpnCandidate
             || cls.Confidence == NetworkConfidence.Low
-            || current.Kind is not (AdapterKind.Ethernet or AdapterKind.Wifi))
+            || current.Kind is not (AdapterKind.Ethernet or AdapterKind.Wireless))
             return (NetworkRepairExecutor.SafetyBlock("safety:classification-changed"), null, null);
         if (!current.IsUp || current.AdminStatus == AdapterAdminState.Disabled)
             return (NetworkRepairExecutor.SafetyBlock("safety:interface-not-up"), null, null);

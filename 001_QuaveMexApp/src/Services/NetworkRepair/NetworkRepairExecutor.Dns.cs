@@ -94,7 +94,7 @@ public sealed partial class NetworkRepairExecutor
             var check = NetworkRepairIdentity.Check(planned, new AdapterConfigView(
                 current.InterfaceIndex, current.InterfaceGuid, current.DhcpV4.Enabled, current.MacAddress,
                 current.Description), requireDhcpEnabled: true);
-            if (check != IdentityCheckResult.MacMatchesNic)
+            if (check != IdentityCheckResult.Match)
                 return new NetworkRepairRollbackResult(true, false, "rollback:identity:" + check);
 
             // Manual DNS already present means either the original list is back or someone set

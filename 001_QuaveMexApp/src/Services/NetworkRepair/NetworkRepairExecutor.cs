@@ -84,21 +84,21 @@ public sealed partial class NetworkRepairExecutor : INetworkRepairExecutor
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
-            // OperationStillRunning tells the UI a started call may still finish after this
+            // CompletionUnknown tells the UI a started call may still finish after this
             // outcome.
-            return new(NetworkRepairExecutorStatus.Cancelled, "cancelled", OperationStillRunning: _pending.IsPending(action.TargetKey));
+            return new(NetworkRepairExecutorStatus.Cancelled, "cancelled", CompletionUnknown: _pending.IsPending(action.TargetKey));
         }
         catch (OperationCanceledException)
         {
             return new(NetworkRepairExecutorStatus.TimedOut, "timeout:" + (int)action.Timeout.TotalSeconds + "s",
-                       OperationStillRunning: _pending.IsPending(action.TargetKey));
+                       CompletionUnknown: _pending.IsPending(action.TargetKey));
         }
     }
 
     // Another operation on the same target is still pending; nothing new is started.
     private static NetworkRepairExecutionOutcome Blocked(NetworkRepairAction action)
         => new(NetworkRepairExecutorStatus.PreviousOperationPending,
-               "previous-operation-pending:" + action.TargetKey, OperationStillRunning: true);
+               "previous-operation-pending:" + action.TargetKey, CompletionUnknown: true);
 
     private readonly record struct CallResult(PrimitiveResult? Result, bool StillRunning, bool Blocked,
                                               bool UserCancelled);
@@ -134,13 +134,13 @@ public sealed partial class NetworkRepairExecutor : INetworkRepairExecutor
     }
 
     /// <summary>
-    /// An unfinished call always reports OperationStillRunning, since the write may still land.
+    /// An unfinished call always reports CompletionUnknown, since the write may still land.
     /// </summary>
     private NetworkRepairExecutionOutcome Unfinished(CallResult call, string detail)
         => call.UserCancelled
-            ? new(NetworkRepairExecutorStatus.Cancelled, "cancelled;" + detail, OperationStillRunning: true)
+            ? new(NetworkRepairExecutorStatus.Cancelled, "cancelled;" + detail, CompletionUnknown: true)
             : new(NetworkRepairExecutorStatus.CompletionUnknown, detail + ";completion-unknown",
-                  OperationStillRunning: true);
+                  CompletionUnknown: true);
 
     private async Task<NetworkRepairExecutionOutcome> FlushDnsAsync(NetworkRepairAction action,
                                                                     CancellationToken token, CancellationToken user)
@@ -204,14 +204,14 @@ public sealed partial class NetworkRepairExecutor : INetworkRepairExecutor
 
     /// <summary>
     /// Code -7 means the primitive could not tell whether the write finished, so the outcome keeps
-    /// OperationStillRunning set.
+    /// CompletionUnknown set.
     /// </summary>
     private static NetworkRepairExecutionOutcome FromPrimitive(PrimitiveResult result)
     {
         if (result.Success) return new(NetworkRepairExecutorStatus.Completed, result.Detail);
         // 5 maps to AccessDenied; any code not listed maps to ApiFailed.
         if (result.Code == -7)
-            return new(NetworkRepairExecutorStatus.CompletionUnknown, result.Detail, OperationStillRunning: true);
+            return new(NetworkRepairExecutorStatus.CompletionUnknown, result.Detail, CompletionUnknown: true);
 
         var status = result.Code switch
         {

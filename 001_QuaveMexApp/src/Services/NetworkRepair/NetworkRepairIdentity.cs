@@ -89,6 +89,10 @@ public static class NetworkRepairIdentity
         return IdentityCheckResult.Match;
     }
 
+    /// <summary>The same check against the one adapter a caller already looked up by GUID.</summary>
+    public static IdentityCheckResult Check(NetworkDhcpTarget target, AdapterConfigView candidate, bool requireDhcpEnabled = true) =>
+        Check(target, [candidate], requireDhcpEnabled);
+
     public static string NormalizeGuid(string? value) =>
         (value ?? string.Empty).Trim().Trim('{', '}').ToUpperInvariant();
 

@@ -20,10 +20,10 @@ public sealed record NetworkRepairPlan
     public IReadOnlyList<NetworkRepairNotPlanned> NotPlanned { get; init; } = Array.Empty<NetworkRepairNotPlanned>();
 
     /// <summary>Readiness gate at the time of the plan: how to weigh the repairs.</summary>
-    public NetworkRepairPlanStatus Status { get; init; } = NetworkRepairPlanStatus.Ready;
+    public NetworkRepairPlanStatus Status { get; init; } = NetworkRepairPlanStatus.RepairPlanned;
 
     /// <summary>
-    /// False for an empty plan, even when NotPlanned lists entries or Status is not Ready.
+    /// False for an empty plan, even when NotPlanned lists entries or Status is not RepairPlanned.
     /// </summary>
     public bool HasActions => Actions.Count > 0;
 }

@@ -258,7 +258,7 @@ public sealed class NetworkRepairOrchestrator : INetworkRepairOrchestrator{
 
         // When the target dropped out of the plan for one of these reasons, the run is reported as
         // unsafe; any other reason counts as a plain change in precondition.
-        var unsafeReason=now.NotPlanned.FirstOrDefault(n=>n.Reason is NetworkRepairNotPlannedReason.StaticWrongGateway or NetworkRepairNotPlannedReason.StaticDuplicateAddress or NetworkRepairNotPlannedReason.StaticNoGateway or NetworkRepairNotPlannedReason.StaticBroadcastOrLoopback or NetworkRepairNotPlannedReason.TargetAmbiguous or NetworkRepairNotPlannedReason.ProxyServerAmbiguous or NetworkRepairNotPlannedReason.ThirdPartyNetworkProvider
+        var unsafeReason=now.NotPlanned.FirstOrDefault(n=>n.Reason is NetworkRepairNotPlannedReason.ManualConfiguration or NetworkRepairNotPlannedReason.AmbiguousTarget or NetworkRepairNotPlannedReason.ThirdPartyNetworkProvider
             &&(n.AffectedInterface==action.AffectedInterface||n.AffectedInterface==action.TargetServiceName));
         return unsafeReason!=null
             ? (NetworkRepairResultKind.Unsafe,"unsafe:"+unsafeReason.Reason)
@@ -281,7 +281,7 @@ public sealed class NetworkRepairOrchestrator : INetworkRepairOrchestrator{
         // StillPresent and the rest fall through to the status mapping below.
         if(status is NetworkRepairExecutorStatus.Completed or NetworkRepairExecutorStatus.TimedOut or NetworkRepairExecutorStatus.ApiFailed or NetworkRepairExecutorStatus.CompletionUnknown)
             switch(outcome){
-                case NetworkRepairOutcome.Success: return NetworkRepairResultKind.Success;
+                case NetworkRepairOutcome.Resolved: return NetworkRepairResultKind.Success;
                 case NetworkRepairOutcome.Improved: return NetworkRepairResultKind.Improved;
                 case NetworkRepairOutcome.Worse: return NetworkRepairResultKind.Worse;
                 case NetworkRepairOutcome.PendingReboot: return NetworkRepairResultKind.PendingReboot;

@@ -13,7 +13,7 @@ public static class NetworkRepairOutcomes
         NetworkRepairResultKind.NoChange => result.Verification?.RepairOutcome ?? NetworkRepairOutcome.StillPresent,
         NetworkRepairResultKind.Failed => result.Verification?.RepairOutcome == NetworkRepairOutcome.Inconclusive
             ? NetworkRepairOutcome.Inconclusive
-            : NetworkRepairOutcome.RepairFailed,
+            : NetworkRepairOutcome.Failed,
         NetworkRepairResultKind.Worse => NetworkRepairOutcome.Worse,
         NetworkRepairResultKind.Cancelled => NetworkRepairOutcome.Cancelled,
         NetworkRepairResultKind.PreconditionChanged => NetworkRepairOutcome.PreconditionChanged,

@@ -140,7 +140,7 @@ public sealed class NetworkRepairPlanner : INetworkRepairPlanner
 			{
 				"Dhcp" => DhcpServiceBlocker(report),
 				"Dnscache" when !DnscacheIsRelevant(report) => NetworkRepairNotPlannedReason.ConditionsNotMet,
-				"wlansvc" when !WifiIsNeeded(report) => NetworkRepairNotPlannedReason.ConditionsNotMet,
+				"WlanSvc" when !WifiIsNeeded(report) => NetworkRepairNotPlannedReason.ConditionsNotMet,
 				_ => null
 			};
 			if (blocker is not null)

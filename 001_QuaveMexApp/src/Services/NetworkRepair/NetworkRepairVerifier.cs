@@ -136,6 +136,64 @@ public static class NetworkRepairVerifier
         };
     }
 
+    /// <summary>
+    /// The whole run: the diagnosis before the first change against the one after the last. A
+    /// code counts as new only when no executed action excuses it; Resolved needs every action's
+    /// target finding gone.
+    /// </summary>
+    public static NetworkRepairVerificationResult Compare(
+        NetworkDiagnosticReport before, NetworkDiagnosticReport after, IEnumerable<NetworkRepairAction> executed)
+    {
+        var actions = executed.ToList();
+        var newProblems = actions.Count == 0
+            ? NewProblems(before, after)
+            : actions.Select(a => (IEnumerable<string>)Verify(a, before, after).NewProblemCodes).Aggregate((x, y) => x.Intersect(y)).ToList();
+        bool targetBefore = actions.Any(a => HasTarget(before, a));
+        bool targetAfter = actions.Any(a => HasTarget(after, a));
+        var notes = new List<string>();
+
+        NetworkRepairOutcome outcome;
+        if (after.Health == NetworkHealth.Unknown)
+        {
+            outcome = NetworkRepairOutcome.Inconclusive; notes.Add("re-diagnosis-unknown");
+        }
+        else if (newProblems.Count > 0 || Rank(after.Internet) < Rank(before.Internet))
+        {
+            outcome = NetworkRepairOutcome.Worse;
+            if (newProblems.Count > 0) notes.Add("new-problems");
+            if (Rank(after.Internet) < Rank(before.Internet)) notes.Add("internet-degraded");
+        }
+        else if (actions.Count > 0 && !targetAfter)
+        {
+            outcome = NetworkRepairOutcome.Resolved;
+        }
+        else if (Rank(after.Internet) > Rank(before.Internet) || actions.Any(a => HasTarget(before, a) && !HasTarget(after, a)))
+        {
+            outcome = NetworkRepairOutcome.Improved;
+            if (Rank(after.Internet) > Rank(before.Internet)) notes.Add("internet-improved");
+        }
+        else
+        {
+            outcome = NetworkRepairOutcome.StillPresent;
+            notes.Add("target-finding-remains");
+        }
+
+        return new NetworkRepairVerificationResult
+        {
+            RepairOutcome = outcome,
+            TargetFindingBefore = targetBefore,
+            TargetFindingAfter = targetAfter,
+            FindingCodesBefore = Codes(before),
+            FindingCodesAfter = Codes(after),
+            NewProblemCodes = newProblems,
+            HealthBefore = before.Health,
+            HealthAfter = after.Health,
+            InternetBefore = before.Internet,
+            InternetAfter = after.Internet,
+            Notes = notes,
+        };
+    }
+
     private static Contract Evaluate(NetworkRepairAction action, NetworkDiagnosticReport before,
         NetworkDiagnosticReport after, bool targetAfter, List<string> notes)
     {
@@ -313,14 +371,14 @@ public static class NetworkRepairVerifier
     /// never counts as system DNS.
     /// </summary>
     private static bool SystemDnsSucceeds(NetworkDiagnosticReport report) =>
-        report.Probes.Any(p => p.Kind == ProbeKind.Dns && p.Succeeded);
+        report.Probes.Any(p => p.Kind == ProbeKind.SystemDns && p.Succeeded);
 
     /// <summary>
     /// Informational findings are dropped except NET_OK, which is kept so a healthy result still
     /// shows a code.
     /// </summary>
     private static IReadOnlyList<string> Codes(NetworkDiagnosticReport report) =>
-        report.Findings.Where(f => f.Severity != FindingSeverity.Informational || f.Code == "NET_OK")
+        report.Findings.Where(f => f.Severity != NetworkSeverity.Info || f.Code == "NET_OK")
             .Select(f => f.Code).Distinct().ToArray();
 
     private static bool HasTarget(NetworkDiagnosticReport report, NetworkRepairAction action)

@@ -58,7 +58,7 @@ public sealed class WindowsAdapterPrimitives : INetworkAdapterPrimitives
                 // Any result but Ok aborts before the adapter is touched; Ambiguous maps to -6,
                 // other failures to -5.
                 IdentityCheckResult identity = NetworkRepairIdentity.Check(target, adapters, false);
-                if (identity != IdentityCheckResult.Ok)
+                if (identity != IdentityCheckResult.Match)
                 {
                     return new PrimitiveResult(false, identity == IdentityCheckResult.Ambiguous ? -6 : -5,
                         "identity:" + identity);
