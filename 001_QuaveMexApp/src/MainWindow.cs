@@ -162,7 +162,7 @@ public partial class MainWindow : Window
 
     internal static string OfficeEntityLines(OfficeCleanupResult result) =>
         result.Entities?.Count > 0
-            ? string.Join('\n', result.Entities.Select(x => $"{x.DisplayName} — {OfficeOutcomeText(x.Outcome)}")) + '\n'
+            ? string.Join('\n', result.Entities.Select(x => $"{x.DisplayName} — {GetOfficeOutcomeText(x.Outcome)}")) + '\n'
             : "";
 
     private void SetOfficeUiState(OfficeUiState state)
@@ -236,7 +236,7 @@ public partial class MainWindow : Window
         // Details stay available during a busy Office run even when the other actions are
         // disabled.
         OfficeDetailsButton.IsEnabled = _officeUiState != OfficeUiState.NotChecked && (enabled || OfficeBusy);
-        OfficeDiagnosticButton.IsEnabled = enabled && !_isModuleRunning && !OfficeBusy && _officeAnalysis?.IsComplete == false;
+        OfficeDiagnosticButton.IsEnabled = enabled && !_isModuleRunning && !OfficeBusy && (_officeAnalysis?.IsComplete == false || _officeRecovery is not null);
         // Cancel turns off once a cancellation has been requested, so it cannot be requested
         // twice.
         OfficeCancelButton.IsEnabled = OfficeBusy && _officeCancellation?.IsCancellationRequested != true;

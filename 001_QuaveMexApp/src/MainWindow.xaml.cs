@@ -33,6 +33,7 @@ public partial class MainWindow : Window
     private IOfficeCleanupEngine? _officeEngine;
     private OfficeAnalysis? _officeAnalysis;
     private InstallationReadinessResult? _officeReadiness;
+    private OfficeRecoveryPlan? _officeRecovery;
     private CancellationTokenSource? _officeCancellation;
     private LightModeFlow? _lightOperation;
     private CleanupFlow? _cleanupOperation;
@@ -299,14 +300,17 @@ public partial class MainWindow : Window
         await RunOfficeRemovalAsync(OfficeCleanupPlanner.CompleteRemoval(analysis));
     }
 
-    private async Task RunOfficeRemovalAsync(OfficeCleanupPlan plan)
+    private async Task RunOfficeRemovalAsync(OfficeCleanupPlan? plan, OfficeRecoveryPlan? recovery = null)
     {
         BeginOfficeOperation(OfficeUiState.Removing);
         try
         {
-            // The engine is not null because RemoveOffice_Click checks it before calling this
-            // method.
-            var result = await _officeEngine!.ExecuteAsync(plan, OfficeProgress(), _officeCancellation!.Token);
+            // The engine is not null because RemoveOffice_Click and OfficeDiagnostic_Click check it
+            // before calling this method. A recovery plan runs the recovery the last removal offered.
+            var result = recovery is null
+                ? await _officeEngine!.ExecuteAsync(plan!, OfficeProgress(), _officeCancellation!.Token)
+                : await _officeEngine!.RecoverAsync(recovery, new OfficeRecoveryInteraction(this), OfficeProgress(), _officeCancellation!.Token);
+            _officeRecovery = result.Recovery;
             OfficeStageText.Text = LocalizationService.Get("R12_Office_009");
             // The verification analysis replaces the old analysis, so the Remove and Recovery
             // guards now act on the state after removal.
@@ -320,7 +324,7 @@ public partial class MainWindow : Window
             {
                 OfficeFinishKind.Success => OfficeUiState.Success,
                 OfficeFinishKind.SuccessRestartRequired => OfficeUiState.RestartRequired,
-                OfficeFinishKind.Partial when result.Overall == OfficeOverallOutcome.Failed && result.Entities is { Count: > 0 } => OfficeUiState.Unresolved,
+                OfficeFinishKind.Partial when result.Overall == OfficeOverallOutcome.Failed && result.Entities is { Count: > 0 } => OfficeUiState.Found,
                 OfficeFinishKind.Partial => OfficeUiState.Partial,
                 OfficeFinishKind.Cancelled => OfficeUiState.Cancelled,
                 _ => OfficeUiState.Failed
@@ -346,7 +350,14 @@ public partial class MainWindow : Window
 
     private async void OfficeDiagnostic_Click(object sender, RoutedEventArgs e)
     {
-        // Guided recovery is only offered when the last analysis is incomplete. This mirrors the
+        // A recovery offered by the last removal runs first; it is used once.
+        if (_officeRecovery is { } recovery && !_isModuleRunning && !OfficeBusy && _officeEngine != null)
+        {
+            _officeRecovery = null;
+            await RunOfficeRemovalAsync(null, recovery);
+            return;
+        }
+        // Guided recovery is otherwise only offered when the last analysis is incomplete. This mirrors the
         // IsComplete guard in RemoveOffice_Click, so only one of the two paths is open at a time.
         if (_isModuleRunning || OfficeBusy || _officeEngine == null || _officeAnalysis == null || _officeAnalysis.IsComplete) return;
         var plan = _officeEngine.CreateDiagnosticRecoveryPlan(_officeAnalysis);

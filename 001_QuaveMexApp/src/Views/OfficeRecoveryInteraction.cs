@@ -32,7 +32,7 @@ public sealed class OfficeRecoveryInteraction(Window owner) : IOfficeRecoveryInt
                 ConfirmButtonText = LocalizationService.Get("R12_Office_057"),
                 CancelButtonText = LocalizationService.Get("Ui_Cancel"),
                 Sections = [.. plan.Steps.Select(s => new HelpInfoSection {
-                    Title = s.Product.DisplayName + " • " + (s.Method == OfficeRecoveryMethod.GetHelpScrub ? "Microsoft Get Help" : s.Method == OfficeRecoveryMethod.InstallerGuided ? LocalizationService.Get("R12_Office_058") : LocalizationService.Get("R12_Office_059")),
+                    Title = s.Product.DisplayName + " • " + (s.Method == OfficeRecoveryMethod.GetHelpScrub ? "Microsoft Get Help" : s.Method == OfficeRecoveryMethod.GuidedMsiRecovery ? LocalizationService.Get("R12_Office_058") : LocalizationService.Get("R12_Office_059")),
                     Description = s.Reason
                 })]
             }) == true);
@@ -92,7 +92,7 @@ public sealed class OfficeRecoveryInteraction(Window owner) : IOfficeRecoveryInt
     public Task<bool> GuideAsync(OfficeRecoveryStep step, string instructions, CancellationToken token) {
         token.ThrowIfCancellationRequested();
         bool confirmed = new OperationConfirmWindow { Owner = _owner }.ShowDialog(new OperationConfirmConfig {
-            Title = step.Method == OfficeRecoveryMethod.InstallerGuided
+            Title = step.Method == OfficeRecoveryMethod.GuidedMsiRecovery
                 ? LocalizationService.Get("R12_Office_078")
                 : LocalizationService.Get("R12_Office_079"),
             Subtitle = step.Product.DisplayName,

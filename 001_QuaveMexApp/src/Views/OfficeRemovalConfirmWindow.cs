@@ -15,6 +15,15 @@ namespace QuaveMex.App.Views
         public OfficeRemovalConfirmWindow()
         {
             InitializeComponent();
+            Title = TitleText.Text = LocalizationService.Get("Office_Confirm_Title");
+            SubtitleText.Text = LocalizationService.Get("Office_Confirm_Subtitle");
+            WarningText.Text = LocalizationService.Get("Office_Confirm_Warning");
+            WarningTime.Text = LocalizationService.Get("Office_Confirm_Time");
+            KeepText.Text = LocalizationService.Get("Office_Confirm_Keep");
+            AfterText.Text = LocalizationService.Get("Office_Confirm_After");
+            DetailsExpander.Header = LocalizationService.Get("Office_Confirm_Details");
+            ConfirmButton.Content = LocalizationService.Get("R12_Office_212");
+            CancelButton.Content = LocalizationService.Get("Ui_Cancel");
             // The size is trimmed once the window handle exists, after the XAML sizes are in place
             // but before the window first shows.
             SourceInitialized += (_, _) => FitToScreen();
@@ -33,7 +42,7 @@ namespace QuaveMex.App.Views
             // Preserved must not be null. An empty list hides the whole panel, so no blank heading
             // is shown.
             PreservedPanel.Visibility = model.Preserved.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
-            PreservedText.Text = string.Join("\n", model.Preserved);
+            PreservedText.Text = LocalizationService.Get("Office_Confirm_Preserved") + "\n" + string.Join("\n", model.Preserved);
             SetHeaderIcon();
         }
         /// <summary>

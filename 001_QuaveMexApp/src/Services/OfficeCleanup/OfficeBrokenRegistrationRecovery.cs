@@ -40,7 +40,7 @@ public static class OfficeBrokenRegistrationRecovery {
         foreach (var p in related) {
             int? msiExit = outcomes is not null && outcomes.TryGetValue(p.Id, out var outcome) ? outcome.ExitCode : null;
             var fixable = after.IsComplete && p.InstallationType == OfficeInstallationType.MSI && !OfficeCleanupSafety.IsC2rAuxiliary(p) && p.CanRemove && OfficeCleanupSafety.OfficeMsiCode(p.ProductId);
-            steps.Add(new(fixable ? OfficeRecoveryMethod.GuidedMsiRecovery : OfficeRecoveryMethod.ManualReview, p, fixable ? ExplainMsi(msiExit) : LocalizationService.Get("R12_Office_189")));
+            steps.Add(new(fixable ? OfficeRecoveryMethod.GuidedMsiRecovery : OfficeRecoveryMethod.DiagnosticOnly, p, fixable ? ExplainMsi(msiExit) : LocalizationService.Get("R12_Office_189")));
         }
         // With complete removal, each distinct generation among the related entries gets its own
         // scrub step. Otherwise at most one generation comes from ScrubVersion, and a null there

@@ -82,7 +82,7 @@ public static class OfficeCleanupVerifier
         ? new(OfficeFinishKind.Cancelled, LocalizationService.Get("R12_Office_138"), verification, log, restart)
         : !verification.IsComplete || verification.Installations.Count != 0 || uncertain
             ? new(OfficeFinishKind.Partial, LocalizationService.Get("R12_Office_139"), verification, log, restart)
-            : new(restart ? OfficeFinishKind.SuccessRestartRequired : OfficeFinishKind.Success, restart ? LocalizationService.Get("R12_Office_035") : LocalizationService.Get("R12_Office_034"), verification, log, restart, Verified: true);
+            : new(restart ? OfficeFinishKind.SuccessRestartRequired : OfficeFinishKind.Success, restart ? LocalizationService.Get("R12_Office_035") : LocalizationService.Get("R12_Office_034"), verification, log, restart, OfficeRemoved: true);
 }
 
 public static class OfficeDiagnosticCategories

@@ -449,16 +449,16 @@ public sealed class OfficeCleanupEngine : IOfficeCleanupEngine
         {
             var after = verification.Installations.FirstOrDefault(p => p.Id == before.Id);
             // Checked in order: an incomplete scan gives Unknown; absence gives Removed; a
-            // rejected step gives Failed; a product that was Registered and now has incomplete
-            // files gives FilesRemainRegistered; a product never attempted in an uncertain run
-            // gives Unknown; anything else gives Partial.
+            // rejected step gives Failed; a product that was Registered and is now Broken (files
+            // gone, registration left) gives PartiallyRemoved; a product never attempted in an
+            // uncertain run gives Unknown; anything else gives StillPresent.
             OfficeEntityOutcome outcome =
                 !verification.IsComplete ? OfficeEntityOutcome.Unknown :
                 after is null ? OfficeEntityOutcome.Removed :
                 outcomes.TryGetValue(before.Id, out var step) && !step.Accepted ? OfficeEntityOutcome.Failed :
-                before.Health == OfficeHealth.Registered && after.Health is OfficeHealth.ProductFilesIncomplete or OfficeHealth.CommonFilesIncomplete ? OfficeEntityOutcome.FilesRemainRegistered :
+                before.Health == OfficeHealth.Registered && after.Health is OfficeHealth.Broken ? OfficeEntityOutcome.PartiallyRemoved :
                 !outcomes.ContainsKey(before.Id) && uncertain ? OfficeEntityOutcome.Unknown :
-                OfficeEntityOutcome.Partial;
+                OfficeEntityOutcome.StillPresent;
             return new OfficeEntityResult(before.Id, before.DisplayName, before.Language, outcome);
         }).ToArray();
     }

@@ -1,4 +1,3 @@
-using QuaveMex.App.Infrastructure;
 using QuaveMex.App.Localization;
 using System;
 using System.Collections.Generic;

@@ -5,7 +5,8 @@ using System.Threading.Tasks;
 
 namespace QuaveMex.App.Services.OfficeCleanup;
 
-sealed partial class OfficeToolPreparationException : Exception { public OfficeProcessStage Stage { get; } public string Category { get; } }
+sealed partial class OfficeToolPreparationException : Exception { public OfficeProcessStage Stage { get; } public string Category { get; }
+    public OfficeToolPreparationException(OfficeProcessStage stage, string category, Exception inner) : base(inner.Message, inner) { Stage = stage; Category = category; } }
 
 sealed class OfficeToolDiagnostics
 {
@@ -18,8 +19,8 @@ sealed class OfficeToolDiagnostics
     public string OperationId { get; }
     public async Task<T> RunAsync<T>(OfficeProcessStage stage, Func<Task<T>> action, CancellationToken token)
     {
-        var watch=Stopwatch.StartNew(); logger.Write(new OfficeLogEvent(OperationId,"ToolPreparation",ProcessTool:tool,Stage:stage,Result:"Started"));
-        try { var value=await action(); logger.Write(new OfficeLogEvent(OperationId,"ToolPreparation",ProcessTool:tool,Stage:stage,Result:"Completed",DurationMs:watch.Elapsed.TotalMilliseconds)); return value; }
+        var watch=Stopwatch.StartNew(); logger.Write(new OfficeLogEvent(OperationId,"ToolPreparation",Tool:tool,ProcessStage:stage,Result:"Started"));
+        try { var value=await action(); logger.Write(new OfficeLogEvent(OperationId,"ToolPreparation",Tool:tool,ProcessStage:stage,Result:"Completed",DurationMs:watch.Elapsed.TotalMilliseconds)); return value; }
         catch (OperationCanceledException) when (token.IsCancellationRequested){TryWrite(stage,"Cancelled","Cancelled",watch.Elapsed.TotalMilliseconds);throw;}
         catch (Exception ex)
         {
@@ -34,5 +35,5 @@ sealed class OfficeToolDiagnostics
     /// <summary>
     /// Logging failures are swallowed so the original exception is the one that propagates.
     /// </summary>
-    private void TryWrite(OfficeProcessStage stage,string result,string category,double duration){try{logger.Write(new OfficeLogEvent(OperationId,"ToolPreparation",ProcessTool:tool,Stage:stage,Result:result,Category:category,DurationMs:duration,TimedOut:category=="Timeout",Cancelled:category=="Cancelled"));}catch{}}
+    private void TryWrite(OfficeProcessStage stage,string result,string category,double duration){try{logger.Write(new OfficeLogEvent(OperationId,"ToolPreparation",Tool:tool,ProcessStage:stage,Result:result,ErrorCategory:category,DurationMs:duration,TimedOut:category=="Timeout",Cancelled:category=="Cancelled"));}catch{}}
 }

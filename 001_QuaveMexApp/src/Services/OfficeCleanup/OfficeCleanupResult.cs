@@ -13,14 +13,14 @@ public sealed record OfficeCleanupResult(
     IReadOnlyList<OfficeInstallation>? RemainingOffice = null)
 {
     /// <summary>
-    /// Removed or Reinstalled always rates Success. Otherwise any Failed or Blocked entity makes it
+    /// Success or SuccessRestartRequired always rates Success. Otherwise any Failed or Unknown entity makes it
     /// Partial, and a Partial kind counts only when no entity results exist. Every other case,
     /// including Partial with only successful entities, rates Failed.
     /// </summary>
     public OfficeOverallOutcome Overall =>
-        Kind is OfficeFinishKind.Removed or OfficeFinishKind.Reinstalled
+        Kind is OfficeFinishKind.Success or OfficeFinishKind.SuccessRestartRequired
             ? OfficeOverallOutcome.Success
-            : Entities?.Any(x => x.Outcome is OfficeEntityOutcome.Failed or OfficeEntityOutcome.Blocked) == true
+            : Entities?.Any(x => x.Outcome is OfficeEntityOutcome.Failed or OfficeEntityOutcome.Unknown) == true
                 ? OfficeOverallOutcome.Partial
                 : Kind == OfficeFinishKind.Partial && (Entities is null || Entities.Count <= 0) ? OfficeOverallOutcome.Partial : OfficeOverallOutcome.Failed;
 }

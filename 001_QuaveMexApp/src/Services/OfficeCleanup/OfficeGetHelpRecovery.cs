@@ -30,17 +30,17 @@ public sealed class OfficeGetHelpRecovery : IOfficeRecoveryExecutor
                 stage=OfficeProcessStage.Validate;
                 await provider.ValidateAsync(executable,token);
                 stage=OfficeProcessStage.Remove;
-                log.Write(new(operation,"OfficeScrub",null,null,null,null,null,"GetHelpScrub",Result:"LaunchRequested",ProcessTool:OfficeProcessTool.GetHelp,Stage:stage));
+                log.Write(new(operation,"OfficeScrub",null,null,null,null,null,"GetHelpScrub",Result:"LaunchRequested",Tool:OfficeProcessTool.GetHelp,ProcessStage:stage));
                 var result=await runner.RunAsync(new(
                     executable,new[]{"-S","OfficeScrubScenario","-AcceptEula","-OfficeVersion",version},
                     TimeSpan.FromMinutes(45),true,"Microsoft Get Help OfficeScrub",Path.GetDirectoryName(executable),operation),token,progress);
                 var interpreted=Interpret(result);
-                log.Write(new(operation,"OfficeScrub",Result:interpreted.Accepted?"Accepted":"Rejected",RestartRequired:interpreted.RestartRequired,ProcessTool:OfficeProcessTool.GetHelp,Stage:OfficeProcessStage.Interpret,ExitCode:result.ExitCode,TimedOut:result.TimedOut,ErrorCategory:interpreted.ErrorCategory));
+                log.Write(new(operation,"OfficeScrub",Result:interpreted.Accepted?"Accepted":"Rejected",RestartRequired:interpreted.RestartRequired,Tool:OfficeProcessTool.GetHelp,ProcessStage:OfficeProcessStage.Interpret,ExitCode:result.ExitCode,TimedOut:result.TimedOut,ErrorCategory:interpreted.ErrorCategory));
                 return interpreted;
             }
         }
         catch(OperationCanceledException)when(token.IsCancellationRequested){throw;}
-        catch(Exception ex){var category=ex is OperationCanceledException?"Timeout":OfficeDiagnosticCategories.From(ex);log.Write(new(operation,"OfficeScrubUnavailable",null,null,null,null,null,"GetHelpScrub",ProcessTool:OfficeProcessTool.GetHelp,Stage:ex is OfficeToolPreparationException p?p.Stage:stage,ErrorCategory:category,Result:"Unavailable"));return new(false,false,QuaveMex.App.Localization.LocalizationService.Get("R12_Office_144"),false,false,ErrorCategory:category);}
+        catch(Exception ex){var category=ex is OperationCanceledException?"Timeout":OfficeDiagnosticCategories.From(ex);log.Write(new(operation,"OfficeScrubUnavailable",null,null,null,null,null,"GetHelpScrub",Tool:OfficeProcessTool.GetHelp,ProcessStage:ex is OfficeToolPreparationException p?p.Stage:stage,ErrorCategory:category,Result:"Unavailable"));return new(false,false,QuaveMex.App.Localization.LocalizationService.Get("R12_Office_144"),false,false,ErrorCategory:category);}
         finally
         {
             // The workspace is never deleted here. It is kept as evidence, and the log records

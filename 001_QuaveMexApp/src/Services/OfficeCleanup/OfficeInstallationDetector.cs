@@ -95,7 +95,7 @@ public sealed class OfficeInstallationDetector
         }
         // With no detected products, two or more leftover markers yield one Uncertain placeholder.
         // A single marker only adds a warning.
-        if(map.Count==0&&s.Markers.Count>=2)map["Markers"]=new("Markers",QuaveMex.App.Localization.LocalizationService.Get("R12_Office_162"),"",OfficeInstallationType.Unknown,QuaveMex.App.Localization.LocalizationService.Get("R12_Office_114"),"",string.Join("; ",s.Markers),"","","Office",OfficeHealth.Uncertain);
+        if(map.Count==0&&s.Markers.Count>=2)map["Markers"]=new("Markers",QuaveMex.App.Localization.LocalizationService.Get("R12_Office_162"),"",OfficeInstallationType.Unknown,QuaveMex.App.Localization.LocalizationService.Get("R12_Office_114"),"",string.Join("; ",s.Markers),"","","Office",OfficeHealth.Uncertain,false);
         if(s.Markers.Count==1&&map.Count==0)warnings.Add(QuaveMex.App.Localization.LocalizationService.Get("R12_Office_163"));
         // Ordinal sort by Id gives a stable order across runs, independent of dictionary insertion
         // order.

@@ -40,7 +40,7 @@ public sealed class OfficeToolProvider(
                     trace.OperationId,
                     "ODT",
                     Version: version,
-                    Decision: "LocalPrepared",
+                    Result: "LocalPrepared",
                     Tool: OfficeProcessTool.OdtSetup));
                 return new OfficeTool(setup, version, true);
             }
@@ -55,7 +55,7 @@ public sealed class OfficeToolProvider(
                 logger.Write(new OfficeLogEvent(
                     trace.OperationId,
                     "OdtRejected",
-                    Decision: "LocalFallback",
+                    Result: "LocalFallback",
                     Tool: OfficeProcessTool.OdtSetup));
                 // The rejected copy is removed so the download path can extract a new setup.exe in
                 // the same place.
@@ -109,7 +109,7 @@ public sealed class OfficeToolProvider(
             trace.OperationId,
             "ODT",
             Version: FileVersionInfo.GetVersionInfo(setup).FileVersion,
-            Decision: "Prepared",
+            Result: "Prepared",
             Tool: OfficeProcessTool.OdtSetup));
         // The final false marks a downloaded tool, as opposed to the true used for a local copy.
         return new OfficeTool(
