@@ -10,7 +10,7 @@ namespace QuaveMex.Tests;
 
 public sealed class LocalizationTests
 {
-    private const string Families = "R12|Ms|Lm|Cl|Qd|Op15|Msg|Ui|Confirm|NetDx|NetRep|NetDeep|Ex|St|Drv|DrvSec|Main|Language";
+    private const string Families = "R12|Ms|Lm|Cl|Qd|Op15|Msg|Ui|Confirm|NetDx|NetRep|Pi|ProOffer|Help|StressWin|Office|NetDeep|Ex|St|Drv|DrvSec|Main|Language";
     private static readonly CultureInfo Russian = CultureInfo.GetCultureInfo("ru-RU");
     private static readonly CultureInfo English = CultureInfo.GetCultureInfo("en-US");
 
