@@ -77,6 +77,15 @@ public partial class MainWindow : Window
 
     internal void RestoreViewState(MainWindowViewState state)
     {
+        // The page that was shown before is shown again; "diagnostics" is already the first page.
+        switch (state.Page)
+        {
+            case "help": ShowPage(HelpPage, NavHelp); break;
+            case "programs": ShowPage(ProgramsPage, NavPrograms); break;
+            case "light": ShowPage(LightPage, NavLight); break;
+            case "repair": ShowPage(RepairPage, NavRepair); break;
+        }
+
         WindowStartupLocation = WindowStartupLocation.Manual;
         Left = state.Left;
         Top = state.Top;
@@ -106,6 +115,10 @@ public partial class MainWindow : Window
             WindowStartupLocation = WindowStartupLocation.Manual;
             Left = state.Left;
             Top = state.Top;
+            if (state.State == WindowState.Maximized)
+            {
+                WindowState = WindowState.Maximized;
+            }
         }
     }
 

@@ -30,9 +30,7 @@ using QuaveMex.App.Localization;
 
 using QuaveMex.App.Services;
 
-using QuaveMex.App.Services.Animation;
 
-using QuaveMex.App.Services.ProductUpdates;
 
 using QuaveMex.App.Services.Smart;
 

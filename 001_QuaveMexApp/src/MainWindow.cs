@@ -9,8 +9,6 @@ using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using QuaveMex.App.Branding;
-using QuaveMex.App.Core;
 using QuaveMex.App.Localization;
 using QuaveMex.App.Models;
 using QuaveMex.App.Services;
@@ -85,6 +83,11 @@ public partial class MainWindow : Window
             // The installer-launch handler is attached only when the app was started by the
             // installer.
             ContentRendered += OnContentRenderedFromInstaller;
+        }
+
+        if (StartupLaunchArgs.OpenPcHealthDisks)
+        {
+            ContentRendered += OnContentRenderedOpenPcHealthDisks;
         }
     }
 
