@@ -131,7 +131,9 @@ public sealed class LocalizationTests
         }
 
         var src = Path.Combine(dir?.FullName ?? throw new DirectoryNotFoundException("QuaveMex.App.csproj"), "src");
-        return Directory.EnumerateFiles(src, "*.cs", SearchOption.AllDirectories)
+        // The XAML gives its texts by key too (loc:Loc.Key="...").
+        return Directory.EnumerateFiles(src, "*.*", SearchOption.AllDirectories)
+            .Where(path => path.EndsWith(".cs", StringComparison.Ordinal) || path.EndsWith(".xaml", StringComparison.Ordinal))
             .Where(path => !path.Replace('\\', '/').Contains("/QuaveMex/Tests/", StringComparison.Ordinal));
     }
 }
