@@ -323,7 +323,7 @@ public partial class MainWindow : Window
             WindowClosed = BringMainWindowBack,
         };
         // The flow is kept in a field so that IsOpen can be checked on the next request.
-        _lightOperation = new LightModeFlow(this, _runner, spec, host, preset: "light-windows");
+        _lightOperation = new LightModeFlow(this, _runner, spec, host, moduleId: "light-windows");
         _lightOperation.Show();
     }
 
@@ -371,7 +371,7 @@ public partial class MainWindow : Window
             WindowClosed = BringMainWindowBack,
             OfferPro = spec.Mode == "safe" ? () => EditionService.ShowProRequiredDialog(this) : null,
         };
-        _cleanupOperation = new CleanupFlow(this, _runner, spec, host, preset: "clean-system");
+        _cleanupOperation = new CleanupFlow(this, _runner, spec, host, moduleId: "clean-system");
         _cleanupOperation.Show();
     }
 
@@ -407,7 +407,7 @@ public partial class MainWindow : Window
                 : MeasureSnapshotHelper.GetReportTxtPath(_catalog),
             FilesFolder = () => MeasureSnapshotHelper.GetMeasureLogsDir(_catalog),
         };
-        _measureOperation = new MeasureFlow(this, _runner, spec, host, preset: "measure");
+        _measureOperation = new MeasureFlow(this, _runner, spec, host, moduleId: "measure");
         _measureOperation.Show();
     }
 

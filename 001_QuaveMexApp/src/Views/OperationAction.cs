@@ -9,4 +9,9 @@ namespace QuaveMex.App.Views;
 /// ob sie aktiviert ist.
 /// </summary>
 internal sealed record OperationAction(
-    string Text, OpButtonKind Kind, Action? Click, bool Enabled = true);
+    string Text, OpButtonKind Kind, Action? Click = null)
+{
+    public OperationAction(string Text, OpButtonKind Kind, Action? Click, bool enabled) : this(Text, Kind, Click) => Enabled = enabled;
+
+    public bool Enabled { get; init; } = true;
+}

@@ -62,18 +62,20 @@ internal static class OperationParts
         double size = 13.5,
         Brush? foreground = null,
         FontWeight? weight = default,
-        Thickness? margin = default)
+        Thickness? margin = default,
+        double? fontSize = null, FontWeight? fontWeight = null, Thickness? marginOverride = null)
     {
         // Null optional arguments become the shared Text brush, Normal weight and zero margin, so
-        // passing null is the same as omitting them.
+        // passing null is the same as omitting them. fontSize, fontWeight and marginOverride are
+        // the names some flows pass size, weight and margin under.
         return new TextBlock
         {
             Text = text,
-            FontSize = size,
+            FontSize = fontSize ?? size,
             Foreground = foreground ?? Text,
-            FontWeight = weight ?? FontWeights.Normal,
+            FontWeight = fontWeight ?? weight ?? FontWeights.Normal,
             TextWrapping = TextWrapping.Wrap,
-            Margin = margin ?? new Thickness(0),
+            Margin = marginOverride ?? margin ?? new Thickness(0),
         };
     }
 
@@ -122,8 +124,13 @@ internal static class OperationParts
         IEnumerable<UIElement> content,
         OpTone? stripe = default,
         OpTone surface = OpTone.Neutral,
-        bool tinted = false)
+        bool tinted = false,
+        bool warningBorder = false, bool muted = false, bool silentChip = false, OpTone? Accent = null)
     {
+        // warningBorder, muted and silentChip are the names some flows pass tinted under, and
+        // Accent the stripe.
+        tinted |= warningBorder || muted || silentChip;
+        stripe ??= Accent;
         // The extra 6 units of left margin with a stripe clear the 5-wide stripe plus a small gap;
         // without a stripe the insets are symmetric at 18.
         var inner = new StackPanel
@@ -325,11 +332,11 @@ internal static class OperationParts
         string chipText,
         string detail,
         bool last,
-        string? glyphOverride = null)
+        string? leadingGlyph = null)
     {
         // Warn, Bad and any other tone get "!"; an override replaces the glyph but the colour
         // still follows the tone.
-        var glyph = glyphOverride ?? tone switch
+        var glyph = leadingGlyph ?? tone switch
         {
             OpTone.Ok => "✓",
             OpTone.Neutral or OpTone.Info => "–",
@@ -395,8 +402,8 @@ internal static class OperationParts
         string note,
         IReadOnlyList<UIElement> rows,
         string preview,
-        OpTone stripe,
-        int expandUpTo)
+        OpTone stripe = OpTone.Neutral,
+        int expandUpTo = 5)
     {
         // Example: with expandUpTo 3, three rows open expanded and four open collapsed; a negative
         // value always starts collapsed.

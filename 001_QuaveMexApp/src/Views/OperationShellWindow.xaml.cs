@@ -150,8 +150,13 @@ internal partial class OperationShellWindow : Window
     /// <summary>Setzt den Inhalt des Fensters. Mit <paramref name="scrollToTop"/> wird nach oben
     /// gescrollt und die Höhe an den Inhalt angepasst; mit <paramref name="keepScroll"/> bleibt die
     /// bisherige Scrollposition erhalten.</summary>
-    public void SetBody(UIElement body, bool scrollToTop = false, bool keepScroll = false)
+    public void SetBody(UIElement body, bool scrollToTop = false, bool keepScroll = false,
+        bool autoScroll = false, bool fillHeight = false, bool scroll = false, bool preserveScroll = false)
     {
+        // autoScroll, fillHeight and scroll are the names some flows pass scrollToTop under, and
+        // preserveScroll keepScroll.
+        scrollToTop |= autoScroll || fillHeight || scroll;
+        keepScroll |= preserveScroll;
         // The offset is read before the content changes, because the new body may reset the scroll
         // range.
         var previousOffset = BodyScroll.VerticalOffset;
@@ -171,6 +176,8 @@ internal partial class OperationShellWindow : Window
                 System.Windows.Threading.DispatcherPriority.Loaded);
         }
     }
+
+    public void SetActions(params OperationAction[] actions) => SetActions((IReadOnlyList<OperationAction>)actions);
 
     /// <summary>Ersetzt die Aktionsleiste: Buttons rechtsbündig (LorvoLio-Stil), Aktion per Closure.</summary>
     public void SetActions(IReadOnlyList<OperationAction> actions)

@@ -647,6 +647,6 @@ internal sealed class QuickDiagnosticsFlow
     }
 
     private static FrameworkElement Row(OpTone tone, string name, string value, bool last = false) =>
-        OperationParts.ItemRow(tone, name, value, string.Empty, chipText: null, last: last,
+        OperationParts.ItemRow(tone, name, value, string.Empty, detail: null, last: last,
             leadingGlyph: tone == OpTone.Ok ? "✓" : null);
 }
