@@ -106,17 +106,17 @@ internal sealed class LightOperationState
         {
             // Restore counts its confirmed `ok` results and ignores unconfirmed ones; the other modes count
             // confirmed changes and treat unconfirmed results as not done. With nothing left undone, restricted
-            // settings take precedence, then any committed change reads Done, otherwise Up to date.
+            // settings take precedence (Limited), then any committed change reads Success, otherwise NothingChanged.
             bool isRestore = expectedMode == "restore";
             int committed = isRestore ? outcome.T("ok") : outcome.ConfirmedChanges;
             int notDone = outcome.Problems + (isRestore ? 0 : outcome.Unconfirmed);
-            // Restore never yields Restricted. In the other modes any restricted setting outranks
+            // Restore never yields Limited. In the other modes any restricted setting outranks
             // committed changes once nothing is left undone.
             bool savedTruthfulNothing = !isRestore && outcome.RestrictedCount > 0;
-            // Nothing undone: Restricted wins over Done, and Done over UpToDate. Something undone
-            // reads Reviewed only when at least one change committed, otherwise Unknown.
-            kind = notDone == 0 ? savedTruthfulNothing ? LightOutcomeKind.Restricted : committed > 0 ? LightOutcomeKind.Done : LightOutcomeKind.UpToDate
-                : committed > 0 ? LightOutcomeKind.Reviewed : LightOutcomeKind.Unknown;
+            // Nothing undone: Limited wins over Success, and Success over NothingChanged. Something undone
+            // reads Partial only when at least one change committed, otherwise Unknown.
+            kind = notDone == 0 ? savedTruthfulNothing ? LightOutcomeKind.Limited : committed > 0 ? LightOutcomeKind.Success : LightOutcomeKind.NothingChanged
+                : committed > 0 ? LightOutcomeKind.Partial : LightOutcomeKind.Unknown;
         }
         return outcome with { Kind = kind };
     }
