@@ -1,5 +1,6 @@
 using QuaveMex.App.Localization;
 using QuaveMex.App.Models;
+using QuaveMex.App.Views;
 
 namespace QuaveMex.App.Services;
 
@@ -14,6 +15,8 @@ internal static class ModuleOperationStages
     private static readonly Dictionary<(string ModuleId, string ActionId), Func<StagedOperationProfile>> Profiles = new()
     {
         [("diagnostics", "services")] = DiagnosticsServices,
+        [("light-windows", "basic")] = () => Light(LightModeSpecs.Basic()),
+        [("light-windows", "restore")] = () => Light(LightModeSpecs.Restore()),
     };
 
     public static bool SupportsStagedMode(string moduleId) =>
@@ -40,6 +43,20 @@ internal static class ModuleOperationStages
             Step("services", L("Ui_Stage_Svc_Check_Pending"), L("Ui_Stage_Svc_Check_Active"), L("Ui_Stage_Svc_Check_Done")),
             Step("summary", L("Ui_Stage_Svc_Report_Pending"), L("Ui_Stage_Svc_Report_Active"), L("Ui_Stage_Svc_Report_Done")),
             Step("done", L("Ui_Done"), L("Ui_Stage_Svc_Finishing"), L("Ui_Done")),
+        ]
+    };
+
+    /// <summary>The stages of the light page's operation window (LightModeSpecs), for a run shown in
+    /// RunModuleAsync.</summary>
+    private static StagedOperationProfile Light(LightModeSpec spec) => new()
+    {
+        StagesHeader = L("Op15_Run_Stages"),
+        InitialStageTitle = L("Ui_Preparation"),
+        InitialStageDescription = L(spec.IsRestore ? "Lm_Restore_RunNote" : "Lm_Run_Note"),
+        Steps =
+        [
+            .. spec.Stages.Select(s => Step(s.Id, L(s.TitleKey), L(s.WhatKey), L(s.TitleKey))),
+            Step("done", L("Ui_Done"), L("Ui_Done"), L("Ui_Done")),
         ]
     };
 
