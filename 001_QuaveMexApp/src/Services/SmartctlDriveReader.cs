@@ -72,7 +72,7 @@ public static class SmartctlDriveReader
     /// A timeout and a start or I/O failure both return empty output with TimedOut true.
     /// Cancellation by the caller still propagates.
     /// </summary>
-    private static async Task<(string StdOut, bool TimedOut)> RunAsync(string file, string arguments, TimeSpan timeout, CancellationToken cancellationToken)
+    internal static async Task<(string StdOut, bool TimedOut)> RunAsync(string file, string arguments, TimeSpan timeout, CancellationToken cancellationToken)
     {
         try
         {

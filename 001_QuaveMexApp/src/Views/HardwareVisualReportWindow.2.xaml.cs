@@ -11,8 +11,10 @@ using System.Windows.Media;
 using QuaveMex.App.Localization;
 using QuaveMex.App.Models;
 using QuaveMex.App.Services;
+using QuaveMex.App.Services.Hardware;
 using QuaveMex.App.Services.Smart;
 using Button = System.Windows.Controls.Button;
+using static QuaveMex.App.Services.Hardware.HardwareHealthRules;
 
 namespace QuaveMex.App.Views;
 
@@ -407,9 +409,8 @@ public partial class HardwareVisualReportWindow : Window
         }
 
         AddReportSection(sb, "Физические накопители");
-        // includeInFile is false here, presumably so the report does not add extra output; the
-        // flag's effect is defined in BuildDiskCards.
-        foreach (var disk in BuildDiskCards(includeInFile: false))
+        // The cards are built without the refresh statistics log, which the loaders already wrote.
+        foreach (var disk in BuildDiskCards(logRefreshStats: false))
         {
             sb.AppendLine("Накопитель: " + disk.Name);
             sb.AppendLine("  Температура: " + disk.TemperatureText);
@@ -569,4 +570,7 @@ public partial class HardwareVisualReportWindow : Window
             UseShellExecute = true
         });
     }
+
+    /// <summary>Texts of the window are written in Russian and shown in the UI language.</summary>
+    private static string L(string text) => LocalizationService.LocalizeStructured(text);
 }

@@ -10,8 +10,12 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using QuaveMex.App.Localization;
+using QuaveMex.App.Services;
 using QuaveMex.App.Services.Hardware;
 using QuaveMex.App.Services.Smart;
+using static QuaveMex.App.Services.DisplayTextSanitizer;
+using static QuaveMex.App.Services.Hardware.HardwareCollectors;
+using static QuaveMex.App.Services.Hardware.HardwareHealthRules;
 
 namespace QuaveMex.App.Views;
 
@@ -111,6 +115,34 @@ $physical = @(Get-CimInstance Win32_DiskDrive)
                 SpindleSpeed = disk.SpindleSpeed
             })
             .ToList(), false);
+    }
+
+    /// <summary>
+    /// The fast Windows inventory; the Windows version lands in the window's status, whose
+    /// activation text («проверяем») is left as it is.
+    /// </summary>
+    private Task<InventorySnapshot> ReadInventoryAsync(CancellationToken cancellationToken)
+        => HardwareCollectors.ReadInventoryAsync(_windowsStatus, cancellationToken);
+
+    /// <summary>
+    /// SMART data of every drive; with allowCache a complete report another window read within
+    /// the cache lifetime is reused instead of running smartctl again.
+    /// </summary>
+    private async Task<SmartctlReport> ReadSmartctlReportAsync(CancellationToken cancellationToken, bool allowCache)
+    {
+        var cached = s_smartctlCache;
+        if (allowCache && cached != null && DateTime.Now - cached.ReadAt < SmartctlCacheLifetime)
+        {
+            LogTimingNote("Smartctl_Cache_Used: disks=" + cached.Report.Disks.Count);
+            return cached.Report;
+        }
+
+        var report = await SmartctlReportReader.ReadAsync(_paths, cancellationToken);
+        // Only a complete answer is kept, so a missing tool or a partial read is tried again next time.
+        s_smartctlCache = report.Disks.Count > 0 && !report.HasPartialAvailability
+            ? new SmartctlCacheEntry { Report = report, ReadAt = DateTime.Now }
+            : null;
+        return report;
     }
 
     /// <summary>
@@ -426,16 +458,16 @@ $physical = @(Get-CimInstance Win32_DiskDrive)
             var summary = GetDrivesSummary();
             var verdict = summary.Verdict;
             var spaceSeverity = GetWorstFreeSpaceState().Severity;
-            // Free-space severity can only raise the SMART verdict. At 5 or above, Ok or Notice
-            // becomes Problem. At 4 or above, Unknown or Ok becomes Notice. Critical and Problem
+            // Free-space severity can only raise the SMART verdict. A critical one turns Ok or
+            // Notice into Problem; a warning turns NoData or Ok into Notice. Critical and Problem
             // are never lowered.
-            if (spaceSeverity >= 5 && (summary.Verdict == DriveVerdict.Notice || summary.Verdict == DriveVerdict.Ok))
+            if (spaceSeverity >= DiagnosticSeverity.Critical && (summary.Verdict == DriveVerdict.Notice || summary.Verdict == DriveVerdict.Ok))
             {
                 // The condition tests the original summary.Verdict, which is still unchanged at
                 // this point.
                 verdict = DriveVerdict.Problem;
             }
-            else if (spaceSeverity >= 4 && (verdict == DriveVerdict.Unknown || verdict == DriveVerdict.Ok))
+            else if (spaceSeverity >= DiagnosticSeverity.Warning && (verdict == DriveVerdict.NoData || verdict == DriveVerdict.Ok))
             {
                 verdict = DriveVerdict.Notice;
             }

@@ -10,7 +10,9 @@ using QuaveMex.App.Localization;
 using QuaveMex.App.Models;
 using QuaveMex.App.Services;
 using QuaveMex.App.Services.Smart;
-using QuaveMex.App.ViewModels;
+using QuaveMex.App.Services.Hardware;
+using static QuaveMex.App.Services.Hardware.HardwareCollectors;
+using static QuaveMex.App.Services.Hardware.HardwareHealthRules;
 using QuaveMex.App.Views.Controls;
 using WmiAssocEntry = System.Collections.Generic.KeyValuePair<string, System.Management.ManagementBaseObject>;
 
@@ -28,6 +30,15 @@ public partial class HardwareVisualReportWindow : Window
     /// 25 GiB, i.e. 25 × 1024³ = 26,843,545,600 bytes.
     /// </summary>
     private const double SystemDiskWarningBytes = 25d * 1024 * 1024 * 1024;
+    /// <summary>
+    /// The first Windows disk query gets the quick limit; an empty answer is retried with the full one.
+    /// </summary>
+    private static readonly TimeSpan PhysicalDisksQuickTimeout = TimeSpan.FromSeconds(8);
+    private static readonly TimeSpan PhysicalDisksFullTimeout = TimeSpan.FromSeconds(25);
+    /// <summary>
+    /// A SMART report read this long ago is reused by the next window instead of running smartctl again.
+    /// </summary>
+    private static readonly TimeSpan SmartctlCacheLifetime = TimeSpan.FromSeconds(60);
 
     private readonly string _reportPath;
     private readonly string _initialSection;
@@ -71,6 +82,7 @@ public partial class HardwareVisualReportWindow : Window
     public HardwareVisualReportWindow(string title, string reportPath, string initialSection = "summary")
     {
         InitializeComponent();
+        ApplyStaticTexts();
         _reportPath = reportPath;
         _initialSection = initialSection;
         _liveSensors = new LiveSensorsService(_paths);
@@ -104,6 +116,38 @@ public partial class HardwareVisualReportWindow : Window
         ShowRemarksButton.Click += (_, _) => AttentionSectionBorder.BringIntoView();
         Loaded += HardwareVisualReportWindow_Loaded;
         Closing += HardwareVisualReportWindow_Closing;
+    }
+
+    private void ApplyStaticTexts()
+    {
+        ShowRemarksButton.Content = L("Показать замечания");
+        SummarySectionTitleText.Text = L("Сводка");
+        AttentionSectionTitleText.Text = L("Что требует внимания");
+        PhysicalDisksTitleText.Text = L("Физические накопители");
+        PhysicalDisksSubtitleText.Text = L("Температуры, SMART и базовое состояние накопителей.");
+        RefreshPhysicalDisksButton.Content = L("Обновить");
+        LogicalDisksTitleText.Text = L("Разделы и свободное место");
+        LogicalDisksSubtitleText.Text = L("Свободное место на разделах Windows.");
+        OpenReportButton.Content = L("Открыть отчёт");
+        OpenReportsFolderButton.Content = L("Папка отчётов");
+        CloseButton.Content = L("Закрыть");
+    }
+
+    /// <summary>
+    /// Reads an image from the Assets folder beside the app ("pack://siteoforigin:,,,/Assets/..." or a
+    /// bare file name there); a missing one gives no image and is logged once.
+    /// </summary>
+    private System.Windows.Media.ImageSource? LoadImage(string path)
+    {
+        const string siteOfOrigin = "pack://siteoforigin:,,,/Assets/";
+        var relative = path.StartsWith(siteOfOrigin, StringComparison.OrdinalIgnoreCase) ? path[siteOfOrigin.Length..] : path;
+        var image = OperationConfirmWindow.LoadAsset(relative);
+        if (image is null && _diskIconFallbackLogged.Add(relative))
+        {
+            LogTimingNote("Image_Missing: Assets/" + relative);
+        }
+
+        return image;
     }
 
     /// <summary>

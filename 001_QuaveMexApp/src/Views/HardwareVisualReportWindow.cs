@@ -5,9 +5,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Ink;
 using QuaveMex.App.Models;
-using QuaveMex.App.Resources;
 using QuaveMex.App.Services;
+using QuaveMex.App.Services.Hardware;
 using QuaveMex.App.Services.Smart;
+using static QuaveMex.App.Services.Hardware.HardwareHealthRules;
 
 namespace QuaveMex.App.Views;
 
@@ -128,7 +129,7 @@ public partial class HardwareVisualReportWindow : Window
 
         var sensor = FindSensorDisk(inventoryDisk);
         var smart = FindSmartDisk(inventoryDisk);
-        var userHealthContext = BuildDiskUserHealthContext(inventoryDisk, sensor, smart, usedInCurrentUi: true);
+        var userHealthContext = BuildDiskUserHealthContext(inventoryDisk, sensor, smart, isMatchedToWindows: true);
         if (!DiskUserHealthAnalysisHelper.IsInternalUserRelevantDisk(userHealthContext))
         {
             RegisterExcludedUserDisk(userHealthContext);
@@ -202,7 +203,7 @@ public partial class HardwareVisualReportWindow : Window
             return false;
         }
 
-        var userHealthContext = BuildDiskUserHealthContext(null, null, smartDisk, usedInCurrentUi: false);
+        var userHealthContext = BuildDiskUserHealthContext(null, null, smartDisk, isMatchedToWindows: false);
         if (!DiskUserHealthAnalysisHelper.IsInternalUserRelevantDisk(userHealthContext))
         {
             RegisterExcludedUserDisk(userHealthContext);
@@ -576,4 +577,67 @@ public partial class HardwareVisualReportWindow : Window
             $"recommendations={health?.Recommendations?.Count ?? 0}; problems={health?.Problems?.Count ?? 0}; " +
             $"smartctl=\"{ShortenForLog(smartDisk?.Device, 60)}\"");
     }
+
+    /// <summary>
+    /// The SMART kind wins, then USB, then what Windows reports about media and bus, then the name;
+    /// a drive nothing describes is shown as a plain drive.
+    /// </summary>
+    private static DiskTypeDetection DetectDiskType(PhysicalDiskSnapshot inventoryDisk, string title, SmartDiskUiInfo? smartDisk)
+    {
+        var smartKind = smartDisk?.DriveKind is { } kind && kind != DriveKind.Unknown ? kind : smartDisk?.SmartHealth?.DriveKind ?? DriveKind.Unknown;
+        var hints = DriveInventoryHints.From(inventoryDisk.MediaType, inventoryDisk.BusType, inventoryDisk.InterfaceType, inventoryDisk.SpindleSpeed);
+        if (smartKind == DriveKind.UsbExternal || IsUsbPhysicalDisk(inventoryDisk, smartDisk) || hints.IsUsbBus())
+            return new DiskTypeDetection("USB / External", PcStateHddIcon, "usb");
+        if (smartKind == DriveKind.NvmeSsd)
+            return new DiskTypeDetection("NVMe SSD", PcStateNvmeIcon, "smartctl");
+        if (smartKind == DriveKind.SataSsd)
+            return new DiskTypeDetection("SATA SSD", PcStateSsdIcon, "smartctl");
+        if (smartKind == DriveKind.Hdd)
+            return new DiskTypeDetection("HDD", PcStateHddIcon, "smartctl");
+        if (hints.IsNvmeBus() || title.Contains("NVMe", StringComparison.OrdinalIgnoreCase))
+            return new DiskTypeDetection("NVMe SSD", PcStateNvmeIcon, "windows");
+        if (hints.IsSsdMedia() || title.Contains("SSD", StringComparison.OrdinalIgnoreCase))
+            return new DiskTypeDetection("SATA SSD", PcStateSsdIcon, "windows");
+        if (hints.IsHddMedia())
+            return new DiskTypeDetection("HDD", PcStateHddIcon, "windows");
+        return new DiskTypeDetection("Накопитель", PcStateHddIcon, "unknown");
+    }
+
+    /// <summary>One SMART entry: model with serial, or with the device path when there is no serial.</summary>
+    private static string BuildSmartDiskKey(SmartDiskUiInfo smartDisk)
+    {
+        var serial = NormalizeKey(smartDisk.Serial);
+        return NormalizeKey(smartDisk.Model) + "|" + (serial.Length > 0 ? serial : NormalizeKey(smartDisk.Device));
+    }
+
+    private void LogDiskTypeDetectionOnce(PhysicalDiskSnapshot inventoryDisk, DiskTypeDetection detection)
+    {
+        if (_diskTypeDetectionLogged.Add(NormalizeKey(inventoryDisk.Model + "|" + inventoryDisk.Serial) + "|" + detection.DisplayType))
+        {
+            LogTimingNote($"DiskType_Detected: model=\"{ShortenForLog(inventoryDisk.Model, 80)}\"; type={detection.DisplayType}; source={detection.Reason}");
+        }
+    }
+
+    private void LogExternalDiskMismatchOnce(SmartDiskUiInfo smartDisk, string reason)
+    {
+        if (_externalDiskLogKeys.Add(BuildSmartDiskKey(smartDisk)))
+        {
+            LogTimingNote($"PhysicalDisks_Smartctl_Unmatched: device=\"{ShortenForLog(smartDisk.Device, 60)}\"; model=\"{ShortenForLog(smartDisk.Model, 80)}\"; reason={reason}");
+        }
+    }
+
+    private static string BuildDiskCopyDetails(DiskUiInfo disk)
+        => string.Join(Environment.NewLine, new[]
+            {
+                "Накопитель: " + disk.Name,
+                disk.TypeText,
+                "Температура: " + disk.TemperatureText,
+                "Состояние: " + disk.OverallStatus,
+                disk.SmartText,
+                disk.ResourceText,
+                disk.HoursText,
+                disk.WrittenText
+            }
+            .Concat(disk.DetailLines)
+            .Where(x => !string.IsNullOrWhiteSpace(x)));
 }

@@ -5,7 +5,9 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using QuaveMex.App.Services.Smart;
-using QuaveMex.App.ViewModels;
+using QuaveMex.App.Localization;
+using QuaveMex.App.Services.Hardware;
+using static QuaveMex.App.Services.Hardware.HardwareHealthRules;
 using QuaveMex.App.Views.Controls;
 using System.Windows;
 using System.Windows.Controls;
@@ -90,11 +92,11 @@ public partial class HardwareVisualReportWindow : Window
 
             foreach (var drive in drives)
             {
-                foreach (var issue in drive.Issues.Where(x => x.Level >= DriveIssueLevel.Warning))
+                foreach (var issue in drive.Issues.Where(x => x.Level >= DriveLevel.Warning))
                 {
                     // Each issue adds its title and its action as separate remarks. Only the title
                     // can be critical.
-                    AddRemark($"Накопитель {drive.Name}: {issue.Title}", issue.Level >= DriveIssueLevel.Critical);
+                    AddRemark($"Накопитель {drive.Name}: {issue.Title}", issue.Level >= DriveLevel.Critical);
                     // Actions shared by several drives appear once, because AddRemark drops exact
                     // duplicates.
                     AddRemark(issue.Action);
@@ -592,4 +594,109 @@ public partial class HardwareVisualReportWindow : Window
             }
         };
     }
+
+    private static SolidColorBrush BrushFrom(string hex) => new((Color)ColorConverter.ConvertFromString(hex));
+
+    /// <summary>The worst of the CPU, the GPU and the hottest of the user's drives.</summary>
+    private int GetThermalSeverity()
+        => Math.Max(GetDiskTemperatureSeverity(), Math.Max(
+            CpuTemperatureSeverity(ParseTemperature(_snapshot.CpuTemperature.Value)),
+            GpuTemperatureSeverity(ParseTemperature(_snapshot.GpuTemperature.Value))));
+
+    /// <summary>Hardware is the CPU and GPU temperature and RAM use, at 80 % or more a warning as in the remarks.</summary>
+    private int GetHardwareSeverity()
+    {
+        var ram = !_snapshot.RamUsage.IsAvailable ? DiagnosticSeverity.Unknown
+            : ParsePercent(_snapshot.RamUsage.Value) >= 80d ? DiagnosticSeverity.Warning
+            : DiagnosticSeverity.Normal;
+        return Math.Max(ram, Math.Max(
+            CpuTemperatureSeverity(ParseTemperature(_snapshot.CpuTemperature.Value)),
+            GpuTemperatureSeverity(ParseTemperature(_snapshot.GpuTemperature.Value))));
+    }
+
+    /// <summary>The drives' common verdict; free space is judged on its own.</summary>
+    private int GetDiskSeverity() => GetDrivesSummary().Verdict switch
+    {
+        DriveVerdict.Critical or DriveVerdict.Problem => DiagnosticSeverity.Critical,
+        DriveVerdict.Notice => DiagnosticSeverity.Warning,
+        DriveVerdict.Ok => DiagnosticSeverity.Normal,
+        _ => DiagnosticSeverity.Unknown
+    };
+
+    private int GetDiskTemperatureSeverity()
+    {
+        var levels = GetUserDriveDiagnoses().Select(x => x.TemperatureLevel).Where(x => x != DriveLevel.NoData).ToList();
+        if (levels.Count == 0)
+            return DiagnosticSeverity.Unknown;
+
+        var worst = levels.Max();
+        return worst >= DriveLevel.Serious ? DiagnosticSeverity.Critical
+            : worst >= DriveLevel.Warning ? DiagnosticSeverity.Warning
+            : DiagnosticSeverity.Normal;
+    }
+
+    private double GetMaxDiskTemperature()
+        => EnumerateUserRelevantSmartDisks().Select(x => ParseTemperature(x.Temperature)).DefaultIfEmpty(0d).Max();
+
+    private FreeSpaceState GetWorstFreeSpaceState()
+        => GetUserRelevantLogicalDisks().Select(GetFreeSpaceState).MaxBy(x => x.Severity)
+           ?? GetFreeSpaceState(new LogicalDiskSnapshot());
+
+    private string BuildFreeSpaceSummaryLabel() => GetWorstFreeSpaceState().Severity switch
+    {
+        DiagnosticSeverity.Critical => "критично мало",
+        DiagnosticSeverity.Warning => "мало места",
+        DiagnosticSeverity.Normal => "достаточно",
+        _ => NoData
+    };
+
+    /// <summary>Right-click menu of a card: copy its name or its details (in the UI language).</summary>
+    private static void AttachCopyMenu(FrameworkElement element, Func<string> title, Func<string> details)
+    {
+        var copyTitle = new MenuItem { Header = L("Копировать название") };
+        copyTitle.Click += (_, _) => CopyText(title());
+        var copyDetails = new MenuItem { Header = L("Копировать подробности") };
+        copyDetails.Click += (_, _) => CopyText(details());
+        element.ContextMenu = new ContextMenu { Items = { copyTitle, copyDetails } };
+    }
+
+    private static void CopyText(string text)
+    {
+        try
+        {
+            Clipboard.SetText(LocalizationService.LocalizeStructuredLines(text));
+        }
+        catch (System.Runtime.InteropServices.ExternalException)
+        {
+            // another program holds the clipboard
+        }
+    }
+
+    private string BuildCpuCopyDetails() => string.Join(Environment.NewLine,
+        "CPU: " + NormalizeText(_snapshot.CpuName),
+        "Ядра / потоки: " + _inventory.CpuTopology,
+        "Загрузка: " + SafeMetric(_snapshot.CpuLoad),
+        "Температура: " + SafeMetric(_snapshot.CpuTemperature),
+        "Текущая частота: " + SafeMetric(_snapshot.CpuClock),
+        "Базовая частота: " + _inventory.CpuBaseClockText,
+        "Мощность CPU Package: " + SafeMetric(_snapshot.CpuPackagePower));
+
+    private string BuildRamCopyDetails() => string.Join(Environment.NewLine,
+        new[]
+        {
+            "RAM: " + BuildRamHeader(),
+            "Всего: " + FormatGb(_snapshot.RamTotalGb),
+            "Занято: " + FormatGb(_snapshot.RamUsedGb),
+            "Свободно: " + FormatGb(_snapshot.RamAvailableGb),
+            "Загрузка RAM: " + SafeMetric(_snapshot.RamUsage),
+            "Частота RAM: " + SafeMetric(_snapshot.RamFrequency)
+        }.Concat(_inventory.RamModules.Select(x => "Модуль: " + x)));
+
+    private string BuildGpuCopyDetails() => string.Join(Environment.NewLine,
+        "GPU: " + NormalizeText(_snapshot.GpuName),
+        "Температура: " + SafeMetric(_snapshot.GpuTemperature),
+        "Загрузка: " + SafeMetric(_snapshot.GpuLoad),
+        "VRAM: " + SafeMetric(_snapshot.GpuMemory),
+        "Мощность GPU: " + SafeMetric(_snapshot.GpuPower),
+        "Драйвер: " + _inventory.GpuDriver);
 }

@@ -63,4 +63,8 @@ public sealed class SmartctlReport
 /// <summary>Сохранённый между окнами отчёт smartctl.</summary>
 public sealed class SmartctlCacheEntry
 {
+    public SmartctlReport Report { get; init; } = new();
+
+    /// <summary>Когда отчёт прочитан; по нему решается, не устарел ли он.</summary>
+    public DateTime ReadAt { get; init; }
 }
