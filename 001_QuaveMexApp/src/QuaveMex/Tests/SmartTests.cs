@@ -17,7 +17,7 @@ public sealed class SmartTests
          "temperature":{"current":41},"power_on_time":{"hours":9000}}
         """;
 
-    private const string HddJson = """
+    internal const string HddJson = """
         {"device":{"name":"/dev/sda","type":"sat","protocol":"ATA"},"model_name":"ST2000DM008-2FR102","serial_number":"ZFL0ABCD",
          "rotation_rate":7200,"smart_support":{"available":true,"enabled":true},"smart_status":{"passed":true},
          "ata_smart_attributes":{"table":[
