@@ -371,7 +371,7 @@ public partial class MainWindow : Window
             WindowClosed = BringMainWindowBack,
             OfferPro = spec.Mode == "safe" ? () => EditionService.ShowProRequiredDialog(this) : null,
         };
-        _cleanupOperation = new CleanupFlow(this, _runner, spec, host, preset: "clean-system");
+        _cleanupOperation = new CleanupFlow(this, _runner, spec, host, moduleId: "clean-system");
         _cleanupOperation.Show();
     }
 

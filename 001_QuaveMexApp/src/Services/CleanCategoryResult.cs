@@ -18,5 +18,5 @@ internal sealed record CleanCategoryResult(
     /// <summary>
     /// Only these states carry meaningful size and count fields.
     /// </summary>
-    public bool HasNumbers => State is CleanState.Cleaned or CleanState.AlreadyClean or CleanState.Failed;
+    public bool HasNumbers => State is CleanState.Cleaned or CleanState.Empty or CleanState.Failed;
 }

@@ -269,15 +269,15 @@ internal sealed class CleanupOperationState
             var fullyCleaned = results.Count(c => c.State == CleanState.Cleaned);
             var cleaned = fullyCleaned + results.Count(c => c.State == CleanState.Partial);
             // Priority: attention first, then limited, then fully cleaned. A mix of Cleaned and
-            // Failed gives PartiallyFailed; only Empty or Nothing gives NothingToClean.
+            // Failed gives Partial; only Empty or Nothing gives NothingToClean.
             kind = attention > 0
                 ? cleaned > 0
-                    ? CleanOutcomeKind.PartiallyFailed
+                    ? CleanOutcomeKind.Partial
                     : CleanOutcomeKind.Failed
                 : limited > 0
-                    ? CleanOutcomeKind.Partial
+                    ? CleanOutcomeKind.Limited
                     : fullyCleaned > 0
-                        ? CleanOutcomeKind.Cleaned
+                        ? CleanOutcomeKind.Success
                         : CleanOutcomeKind.NothingToClean;
         }
         return new CleanOutcome(
