@@ -323,7 +323,7 @@ public partial class MainWindow : Window
             WindowClosed = BringMainWindowBack,
         };
         // The flow is kept in a field so that IsOpen can be checked on the next request.
-        _lightOperation = new LightModeFlow(this, _runner, spec, host, preset: "light-windows");
+        _lightOperation = new LightModeFlow(this, _runner, spec, host, moduleId: "light-windows");
         _lightOperation.Show();
     }
 
@@ -407,7 +407,7 @@ public partial class MainWindow : Window
                 : MeasureSnapshotHelper.GetReportTxtPath(_catalog),
             FilesFolder = () => MeasureSnapshotHelper.GetMeasureLogsDir(_catalog),
         };
-        _measureOperation = new MeasureFlow(this, _runner, spec, host, preset: "measure");
+        _measureOperation = new MeasureFlow(this, _runner, spec, host, moduleId: "measure");
         _measureOperation.Show();
     }
 
