@@ -65,9 +65,9 @@ internal static class MeasureFiles
             // conditions it was taken under.
             bool recorded = root.TryGetProperty("Unavailable", out _) || root.TryGetProperty("BootTime", out _);
             return new MeasureSnapshot(
-                SnapshotType: Text(root, "SnapshotType"),
-                TakenAt: ParseTime(Text(root, "DateTime")),
-                BootTime: ParseTime(Text(root, "BootTime")),
+                Type: Text(root, "SnapshotType"),
+                Taken: ParseTime(Text(root, "DateTime")),
+                Boot: ParseTime(Text(root, "BootTime")),
                 UptimeMinutes: Number(root, "UptimeMinutes") is double up ? (int)up : null,
                 IsAdmin: root.TryGetProperty("IsAdmin", out var admin) && admin.ValueKind == JsonValueKind.True,
                 WindowsCaption: Text(root, "WindowsCaption"),

@@ -211,6 +211,12 @@ internal sealed class MeasureFlow
         }
 
         var shell = EnsureShell();
+        // Comparing without a restart since the "before" measurement is asked for first.
+        if (_spec.IsCompare && SameBootAsBefore() && new CompareRebootWarningWindow { Owner = shell }.ShowDialog() != true)
+        {
+            return;
+        }
+
         if (!_host.TryBeginRun(L(_spec.FooterRunningKey)))
         {
             _host.ShowMessage(shell, L("Op15_Busy"));
@@ -268,6 +274,11 @@ internal sealed class MeasureFlow
             _host.RunFinished(_spec, outcome);
         }
     }
+
+    /// <summary>True when the boot time the "before" snapshot recorded is the current one (within two minutes).</summary>
+    private bool SameBootAsBefore() =>
+        MeasureFiles.ReadSnapshot(_host.Files().Before)?.Boot is { } boot &&
+        Math.Abs((boot - new QuaveMex.App.Services.Network.WindowsBootClock().GetBootTimeUtc().ToLocalTime()).TotalMinutes) < 2;
 
     private void UpdateElapsed()
     {
