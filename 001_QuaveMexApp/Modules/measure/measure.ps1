@@ -173,6 +173,7 @@ function TakeSnapshot([string]$SnapshotType) {
         $approved = 'Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved'
         $sources = @(
             @{ Key = 'HKCU:\Software\Microsoft\Windows\CurrentVersion\Run'; Approved = "HKCU:\$approved\Run" },
+            @{ Key = 'HKCU:\Software\Wow6432Node\Microsoft\Windows\CurrentVersion\Run'; Approved = "HKCU:\$approved\Run32" },
             @{ Key = 'HKLM:\SOFTWARE\Microsoft\Windows\CurrentVersion\Run'; Approved = "HKLM:\$approved\Run" },
             @{ Key = 'HKLM:\SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Run'; Approved = "HKLM:\$approved\Run32" },
             @{ Folder = [Environment]::GetFolderPath('Startup'); Approved = "HKCU:\$approved\StartupFolder" },
