@@ -5,11 +5,9 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using QuaveMex.App.Data;
-using QuaveMex.App.Diagnostics;
 using QuaveMex.App.Localization;
 using QuaveMex.App.Models;
 using QuaveMex.App.Services;
-using QuaveMex.App.Utils;
 using QuaveMex.App.Views;
 
 namespace QuaveMex.App

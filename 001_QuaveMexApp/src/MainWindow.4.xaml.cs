@@ -30,10 +30,6 @@ using QuaveMex.App.Localization;
 
 using QuaveMex.App.Services;
 
-using QuaveMex.App.Services.Animation;
-
-using QuaveMex.App.Services.ProductUpdates;
-
 using QuaveMex.App.Services.Smart;
 
 using QuaveMex.App.Views;

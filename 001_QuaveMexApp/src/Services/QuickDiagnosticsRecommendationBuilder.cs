@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using QuaveMex.App.Localization;
 using QuaveMex.App.Models;
 using QuaveMex.App.Services.Smart;
 
@@ -79,8 +80,8 @@ public static class QuickDiagnosticsRecommendationBuilder
         }
         // Equals is called directly on both display texts, so they must be non-null; the init
         // defaults are empty strings.
-        var hasStorageConcern = input.StorageDisplayText.Equals("есть замечания", StringComparison.OrdinalIgnoreCase)
-                                || input.SmartDisplayText.Equals("есть замечания", StringComparison.OrdinalIgnoreCase)
+        var hasStorageConcern = IsNotesFound(input.StorageDisplayText)
+                                || IsNotesFound(input.SmartDisplayText)
                                 || input.PcCriticalRemarksCount > 0
                                 || HasStorageRecommendationLines(input.HardwareRecommendations);
         // Any one signal is enough; with none, this method yields nothing.
@@ -393,7 +394,7 @@ public static class QuickDiagnosticsRecommendationBuilder
 
     private static bool HasSmartOrDiskHealthIssue(string report, QuickDiagnosticsRecommendationInput input)
     {
-        if (input.SmartDisplayText.Equals("есть замечания", StringComparison.OrdinalIgnoreCase))
+        if (IsNotesFound(input.SmartDisplayText))
         {
             return true;
         }
@@ -416,6 +417,13 @@ public static class QuickDiagnosticsRecommendationBuilder
                          || line.Contains("critical", StringComparison.OrdinalIgnoreCase)
                          || line.Contains("poor", StringComparison.OrdinalIgnoreCase));
     }
+
+    /// <summary>
+    /// The PC summary writes its display texts in the UI language, so "notes found" is the same
+    /// resource text, not the Russian words.
+    /// </summary>
+    private static bool IsNotesFound(string text) =>
+        text.Equals(LocalizationService.Get("Msg_Notes_Found"), StringComparison.OrdinalIgnoreCase);
 
     private static bool HasDiskErrorSignals(string report, QuickDiagnosticsRecommendationInput input)
     {

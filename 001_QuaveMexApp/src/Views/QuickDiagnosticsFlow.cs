@@ -370,7 +370,7 @@ internal sealed class QuickDiagnosticsFlow
                         && _stop is not { IsCancellationRequested: true };
         shell.SetActions(
         [
-            new OperationAction(L(""), OpButtonKind.Secondary, () => _stop?.Cancel(), canCancel),
+            new OperationAction(L("StressWin_Stop"), OpButtonKind.Secondary, () => _stop?.Cancel(), canCancel),
             new OperationAction(L("Op15_Btn_Close"), OpButtonKind.Primary, null, false)
         ]);
     }
