@@ -29,6 +29,9 @@ public partial class MainWindow : Window
         // would lose its owner.
         if (_isModuleRunning || OfficeBusy || OwnedWindows.Count > 0)
         {
+            // The selector goes back to the language still in effect, as on a failed reload, so
+            // the same language can be picked again once the window is free.
+            LanguageSelector.SetCurrentCulture(LocalizationService.CurrentCultureName);
             LocalizedMessageBox.Show(
                 this,
                 LocalizationService.Get("Language_SwitchBusy_Message"),
@@ -115,6 +118,9 @@ public partial class MainWindow : Window
             WindowStartupLocation = WindowStartupLocation.Manual;
             Left = state.Left;
             Top = state.Top;
+            // The normal size goes back too; Loaded has by now set the design size.
+            Width = state.Width;
+            Height = state.Height;
             if (state.State == WindowState.Maximized)
             {
                 WindowState = WindowState.Maximized;
