@@ -29,6 +29,8 @@ public partial class MainWindow : Window
         // would lose its owner.
         if (_isModuleRunning || OfficeBusy || OwnedWindows.Count > 0)
         {
+            // The selector goes back to the language in effect, so the refused one can be picked again.
+            LanguageSelector.SetCurrentCulture(LocalizationService.CurrentCultureName);
             LocalizedMessageBox.Show(
                 this,
                 LocalizationService.Get("Language_SwitchBusy_Message"),

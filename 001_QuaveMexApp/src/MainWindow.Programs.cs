@@ -57,13 +57,11 @@ public partial class MainWindow
         {
             Owner = this
         };
-        // Not disposed: the window may still be closed after the run has ended.
+        // Not disposed: the window may still be closed after the run has ended. The window refuses
+        // to close until the run has ended, so the cancel is asked for when closing is tried.
         var cancellation = new CancellationTokenSource();
-        progressWindow.Closed += (_, _) =>
-        {
-            cancellation.Cancel();
-            BringMainWindowBack();
-        };
+        progressWindow.Closing += (_, _) => cancellation.Cancel();
+        progressWindow.Closed += (_, _) => BringMainWindowBack();
         progressWindow.SetLogPath(_installManager.LogPath);
         progressWindow.Show();
 
