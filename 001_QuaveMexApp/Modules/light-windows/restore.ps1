@@ -46,6 +46,19 @@ function NotRestored([string]$Kind, [string]$Name, [string]$Location, [string]$R
     $Stage.warn++; $totals.warn++
 }
 
+# Writes the saved value back and reads it again: '' when it holds, else why it did not.
+function RestoreValue($Entry) {
+    try {
+        WriteValue $Entry.hive $Entry.path $Entry.name $Entry
+        if (-not (SameValue (ReadValue $Entry.hive $Entry.path $Entry.name) $Entry)) { return 'not-kept' }
+        return ''
+    }
+    catch {
+        Say $_.Exception.Message
+        if (IsAccessDenied $_) { return 'access-denied' } else { return 'other' }
+    }
+}
+
 # ---------------------------------------------------------------- guard
 
 StageBegin 'guard' (Text 'Проверка перед восстановлением' 'Check before restoring')
@@ -91,15 +104,7 @@ StageBegin 'registry' (Text 'Параметры Windows' 'Windows settings')
 $stage = @{ ok = 0; info = 0; warn = 0; err = 0 }
 foreach ($entry in $registry) {
     if (SameValue (ReadValue $entry.hive $entry.path $entry.name) $entry) { Same $stage; continue }
-    $reason = ''
-    try {
-        WriteValue $entry.hive $entry.path $entry.name $entry
-        if (-not (SameValue (ReadValue $entry.hive $entry.path $entry.name) $entry)) { $reason = 'not-kept' }
-    }
-    catch {
-        $reason = if (IsAccessDenied $_) { 'access-denied' } else { 'other' }
-        Say $_.Exception.Message
-    }
+    $reason = RestoreValue $entry
     if ($reason) { NotRestored 'setting' $entry.id 'registry' $reason $stage } else { Restored $entry.id $stage }
 }
 StageEnd 'registry' $stage
@@ -155,15 +160,7 @@ StageBegin 'startup' (Text 'Автозагрузка' 'Startup')
 $stage = @{ so = 0; sf = 0; ok = 0; info = 0; warn = 0; err = 0 }
 foreach ($entry in $startup) {
     if (SameValue (ReadValue $entry.hive $entry.path $entry.name) $entry) { Same $stage; continue }
-    $reason = ''
-    try {
-        WriteValue $entry.hive $entry.path $entry.name $entry
-        if (-not (SameValue (ReadValue $entry.hive $entry.path $entry.name) $entry)) { $reason = 'not-kept' }
-    }
-    catch {
-        $reason = if (IsAccessDenied $_) { 'access-denied' } else { 'other' }
-        Say $_.Exception.Message
-    }
+    $reason = RestoreValue $entry
     if ($reason) { NotRestored $entry.item $entry.name $entry.location $reason $stage; $stage.sf++ } else { Restored $entry.name $stage }
 }
 StageEnd 'startup' $stage
