@@ -1721,10 +1721,12 @@ public sealed class StressTestExecutionService : IDisposable
                 return new RamLoadSession(null, resultPath, stopPath, completePath, jsonOptions, 0, plannedGigabytes, targetGigabytes, warnings, 0, 0, "Проверка выделенной области RAM не выполнялась.");
             }
 
+            // On Windows the helper runs as it is; elsewhere (the tests on Linux) the .NET
+            // Framework exe runs under mono, as LiveSensorsService runs the probe.
             var startInfo = new ProcessStartInfo
             {
-                FileName = workerPath,
-                Arguments = string.Join(" ", [
+                FileName = OperatingSystem.IsWindows() ? workerPath : "mono",
+                Arguments = (OperatingSystem.IsWindows() ? string.Empty : Quote(workerPath) + " ") + string.Join(" ", [
                     "--target-bytes", targetBytes.ToString(CultureInfo.InvariantCulture),
                     "--planned-gb", plannedGigabytes.ToString(CultureInfo.InvariantCulture),
                     "--target-gb", targetGigabytes.ToString(CultureInfo.InvariantCulture),
@@ -1880,9 +1882,9 @@ public sealed class StressTestExecutionService : IDisposable
             // A last read after exit picks up the helper's final result file, including its own
             // release summary, which replaces the generic one below when present.
             RefreshState();
-            ReleaseSummary = ExitedCleanly || WasForceKilled
+            ReleaseSummary = FirstUseful(_latestResult?.ReleaseSummary ?? string.Empty, ExitedCleanly || WasForceKilled
                 ? "Процесс RAM-нагрузки завершён. Память RAM-нагрузки возвращена системе."
-                : "Состояние процесса RAM-нагрузки требует ручной проверки.";
+                : "Состояние процесса RAM-нагрузки требует ручной проверки.");
         }
 
         private void ApplyResult(RamWorkerResult? result)

@@ -123,6 +123,28 @@ public sealed class SensorsTests : IDisposable
     }
 
     [Fact]
+    public async Task QuickRunLoadsRamThroughTheHelperAndReleasesItOnStop()
+    {
+        // 3.5 GB free: 12 % is below the 0.5 GB floor, and 3 GB stay free for the system.
+        var snapshot = Snapshot(60);
+        snapshot.RamAvailableGb = 3.5;
+        using var execution = new StressTestExecutionService();
+        await StartRunningAsync(execution, snapshot);
+
+        var stopped = await execution.StopByUserAsync();
+
+        Assert.Equal("0,5 ГБ", stopped.ResultSummary!.RamLoadAmountText);
+        Assert.Equal("не обнаружены", stopped.ResultSummary.RamCheckText);
+        Assert.DoesNotContain(stopped.ResultSummary.Recommendations, line => line.StartsWith("RAM-нагрузка", StringComparison.Ordinal));
+        var report = File.ReadAllText(stopped.ReportPath);
+        Assert.Contains("Объём RAM-нагрузки: 0,50 ГБ", report);
+        Assert.Contains("Проверено RAM-блоков: 8", report);
+        Assert.Contains("Процесс RAM-нагрузки завершён: да", report);
+        Assert.Contains("Helper был принудительно остановлен: нет", report);
+        Assert.Contains("Статус helper-процесса: Выделенная память (0,50 ГБ) освобождена", report);
+    }
+
+    [Fact]
     public async Task SevenHotReadingsInARowStopTheRun()
     {
         using var execution = new StressTestExecutionService(_paths);
@@ -154,7 +176,7 @@ public sealed class SensorsTests : IDisposable
     {
         var oneMinute = new StressTestModeDefinition { Id = "quick", Title = "Быстрый", Duration = TimeSpan.FromMinutes(1) };
         var update = await execution.StartAsync(oneMinute, snapshot);
-        for (var i = 0; i < 40 && update.State == StressTestRunState.Preparing; i++)
+        for (var i = 0; i < 300 && update.State == StressTestRunState.Preparing; i++)
         {
             await Task.Delay(100);
             update = await execution.ProcessSnapshotAsync(snapshot);
