@@ -99,8 +99,12 @@ public sealed class HardwareDiagnosticsService
         AddSection(sb, "Разделы и свободное место");
         if (logical.Count == 0)
             sb.AppendLine("Разделы: " + NoData);
+        // A partition short of space is marked with the words the diagnostics summary's Drives row
+        // looks for (MainWindow.4); "критично" stays out, as every line holding it counts as one
+        // more critical remark.
         foreach (var disk in logical)
-            sb.AppendLine($"{disk.Letter} — свободно {disk.FreeText} из {disk.TotalText} ({disk.FreePercentText})");
+            sb.AppendLine($"{disk.Letter} — свободно {disk.FreeText} из {disk.TotalText} ({disk.FreePercentText})"
+                          + (GetFreeSpaceState(disk).Severity >= DiagnosticSeverity.Warning ? " — мало места" : string.Empty));
 
         AddSection(sb, "Накопители");
         sb.AppendLine("SMART: " + (smart.IsMissingExecutable ? "недоступен" : smart.HasPartialAvailability ? "частично доступен" : drives.Count > 0 ? "доступен" : NoData));

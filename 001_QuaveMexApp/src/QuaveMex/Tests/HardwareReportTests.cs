@@ -92,10 +92,28 @@ public sealed class HardwareReportTests
             recommendations.Take(6));
         // The failing HDD's issues follow, named as the drive cards name it.
         Assert.Contains(recommendations, x => x.StartsWith("Накопитель ST2000DM008-2FR102", StringComparison.Ordinal) && x.Contains("Нестабильные сектора: 8"));
-        Assert.Contains("C: — свободно 20 ГБ из 200 ГБ (10%)", text);
+        Assert.Contains("C: — свободно 20 ГБ из 200 ГБ (10%) — мало места", text);
         Assert.DoesNotContain("E:", text);
         Assert.Contains("  HealthStatus: Warning", text);
         Assert.Contains("  Температура: 38 °C", text);
+    }
+
+    [Fact]
+    public async Task ADriveShortOfSpaceReachesTheDrivesRow()
+    {
+        // MainWindow.4's storage row, read from the report text, and read when healthy drive data
+        // replaces that reading.
+        static bool FromText(string text) => new[] { "мало места", "критично", "риск" }.Any(x => text.Contains(x, StringComparison.OrdinalIgnoreCase));
+        static bool WithDriveData(string text) => text.Contains("мало места", StringComparison.OrdinalIgnoreCase);
+        foreach (var (freeGib, shortOfSpace) in new[] { (12d, true), (5d, true), (50d, false) })
+        {
+            var inventory = new InventorySnapshot();
+            inventory.LogicalDisks.Add(new LogicalDiskSnapshot { Letter = "D:", TotalBytes = 100 * Gib, FreeBytes = freeGib * Gib, PhysicalSourceKnown = true });
+
+            var text = await WriteReport(new WindowsStatusSnapshot(), inventory, new SensorSnapshot(), new SmartctlReport { IsMissingExecutable = true });
+
+            Assert.Equal((shortOfSpace, shortOfSpace), (FromText(text), WithDriveData(text)));
+        }
     }
 
     [Fact]
