@@ -30,11 +30,6 @@ namespace LorvoLio.StressMemoryWorker
             string resultPath = GetOption(options, "--result");
             string stopPath = GetOption(options, "--stop");
             string completePath = GetOption(options, "--complete");
-            if (string.IsNullOrWhiteSpace(resultPath))
-            {
-                Console.Error.WriteLine("Не задан путь --result.");
-                return 2;
-            }
 
             WorkerResult result = new WorkerResult { Status = "Started" };
             WriteResult(resultPath, result);
@@ -133,7 +128,7 @@ namespace LorvoLio.StressMemoryWorker
 
         private static void Verify(List<byte[]> blocks, List<byte[]> patterns, int maxBlocks, WorkerResult result)
         {
-            int count = Math.Min(Math.Max(0, maxBlocks), blocks.Count);
+            int count = Math.Min(maxBlocks, blocks.Count);
             for (int b = 0; b < count; b++)
             {
                 byte[] block = blocks[b];
@@ -152,21 +147,22 @@ namespace LorvoLio.StressMemoryWorker
                 result.VerifiedBlocks++;
             }
 
+            string checkedText = "Проверено блоков: " + result.VerifiedBlocks.ToString(CultureInfo.InvariantCulture) + " из " + blocks.Count.ToString(CultureInfo.InvariantCulture);
             result.VerificationSummary = result.VerifiedBlocks == 0
                 ? "Проверка выделенной области RAM не выполнялась."
-                : result.VerificationErrors == 0
-                    ? "Проверено блоков: " + result.VerifiedBlocks.ToString(CultureInfo.InvariantCulture) + " из " + blocks.Count.ToString(CultureInfo.InvariantCulture) + ", ошибок чтения/записи не обнаружено."
-                    : "Проверено блоков: " + result.VerifiedBlocks.ToString(CultureInfo.InvariantCulture) + " из " + blocks.Count.ToString(CultureInfo.InvariantCulture) + ", обнаружено несовпадений: " + result.VerificationErrors.ToString(CultureInfo.InvariantCulture) + ".";
+                : checkedText + (result.VerificationErrors == 0
+                    ? ", ошибок чтения/записи не обнаружено."
+                    : ", обнаружено несовпадений: " + result.VerificationErrors.ToString(CultureInfo.InvariantCulture) + ".");
         }
 
         private static string ReadSignal(string stopPath, string completePath)
         {
-            if (!string.IsNullOrWhiteSpace(stopPath) && File.Exists(stopPath))
+            if (File.Exists(stopPath))
             {
                 return "Stopped";
             }
 
-            return !string.IsNullOrWhiteSpace(completePath) && File.Exists(completePath) ? "Completed" : null;
+            return File.Exists(completePath) ? "Completed" : null;
         }
 
         private static void UpdatePeak(WorkerResult result)
