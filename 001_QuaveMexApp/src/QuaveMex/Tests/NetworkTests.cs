@@ -62,15 +62,19 @@ public sealed class NetworkTests : IDisposable
         Assert.Equal(machine.Proxy, Assert.Single(transaction.ActionsExecuted).ProxyRollback.ProxyServer);
     }
 
-    [Fact]
-    public async Task ChangeThatDoesNotHelpIsRolledBack()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task ChangeThatDoesNotHelpIsRolledBack(bool cancelWhileChecked)
     {
-        // The DNS servers DHCP hands out are silent too, so returning to DHCP does not help.
-        var machine = new Machine { ManualDns = ["127.0.0.53"], DhcpDnsAnswers = false };
+        // The DNS servers DHCP hands out are silent too, so returning to DHCP does not help. The
+        // user may cancel while the changed configuration is being checked.
+        using var cancel = new CancellationTokenSource();
+        var machine = new Machine { ManualDns = ["127.0.0.53"], DhcpDnsAnswers = false, CancelOnCheckAfterChange = cancelWhileChecked ? cancel : null };
         var (flow, engine) = Flow(machine);
         var plan = flow.Plan(await engine.DiagnoseAsync()).Plan;
 
-        var transaction = await flow.ExecutePlanAsync(plan, StandardApproval.UserConfirmedAll, null, CancellationToken.None);
+        var transaction = await flow.ExecutePlanAsync(plan, StandardApproval.UserConfirmedAll, null, cancel.Token);
 
         var result = Assert.Single(transaction.ActionsExecuted);
         Assert.Equal(NetworkRepairResultKind.NoChange, result.Result);
@@ -186,6 +190,7 @@ public sealed class NetworkTests : IDisposable
         public bool ProxyEnabled { get; set; }
         public bool? DomainJoined { get; init; } = false;
         public TimeSpan LeaseAge { get; init; } = TimeSpan.FromHours(1);
+        public CancellationTokenSource? CancelOnCheckAfterChange { get; init; }
         private bool DnsAnswers => ManualDns.Length == 0 && DhcpDnsAnswers;
 
         public NetworkAdapterSnapshot Adapter() => Classified(new NetworkAdapterSnapshot
@@ -236,6 +241,12 @@ public sealed class NetworkTests : IDisposable
         public Task<IReadOnlyList<ConnectivityProbeResult>> RunAsync(NetworkSnapshot snapshot, PrimaryInterfaceSelection selection,
             NetworkProbeOptions options, CancellationToken cancellationToken)
         {
+            if (ManualDns.Length == 0)
+            {
+                CancelOnCheckAfterChange?.Cancel();
+                cancellationToken.ThrowIfCancellationRequested();
+            }
+
             ConnectivityProbeResult Probe(ProbeKind kind, string target, bool ok, ProbeError error) => new()
             {
                 Kind = kind, Target = target, Family = AddressFamily.InterNetwork,

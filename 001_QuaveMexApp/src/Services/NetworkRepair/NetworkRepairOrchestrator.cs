@@ -160,7 +160,9 @@ public sealed class NetworkRepairOrchestrator : INetworkRepairOrchestrator{
                     continue;}
 
                 progress?.Report(new NetworkRepairProgress(action.ActionCode,"diagnose-after",action.AffectedInterface??action.TargetServiceName));
-                var after=await _engine.DiagnoseAsync(ct);
+                // The configuration may already be changed, so the check runs to the end and the
+                // action is verified, recorded and rolled back if needed; a cancel stops the next one.
+                var after=await _engine.DiagnoseAsync(CancellationToken.None);
 
                 // Verification sees evidence collected before and after this action.
                 var verification=NetworkRepairVerifier.Verify(action,memory,after);
