@@ -243,9 +243,9 @@ public static class NetworkRepairVerifier
             }
             case "REPAIR_DHCP_RENEW":
             {
-                // The GUID is compared as-is here, unlike the DNS and adapter cases which
-                // normalize it.
-                var adapter = after.Snapshot.Adapters.FirstOrDefault(a => a.InterfaceGuid == action.TargetInterfaceGuid);
+                // The GUID is normalized on both sides, as in the DNS and adapter cases.
+                var adapter = after.Snapshot.Adapters.FirstOrDefault(a =>
+                    NetworkRepairIdentity.NormalizeGuid(a.InterfaceGuid) == NetworkRepairIdentity.NormalizeGuid(action.TargetInterfaceGuid));
                 bool hasAddress = adapter is not null && adapter.IPv4Addresses.Any(a => !a.IsLinkLocal);
                 // The default route must be IPv4 and on the same interface index as the target
                 // adapter; a default route on another adapter does not count.
