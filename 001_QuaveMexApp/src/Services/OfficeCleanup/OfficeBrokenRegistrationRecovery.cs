@@ -48,10 +48,10 @@ public static class OfficeBrokenRegistrationRecovery {
         var scrubVersions = options?.CompleteRemoval == true
             ? related.Select(Generation).Where(v => v is not null).Cast<string>().Distinct(StringComparer.Ordinal).ToArray()
             : [ScrubVersion(after, selected)];
-        // First() picks a related installation of that generation as the step's subject. Every
-        // version here came from related entries or from the selected ones, which match
-        // themselves.
-        foreach (var version in scrubVersions.OfType<string>()) steps.Add(new(OfficeRecoveryMethod.GetHelpScrub, related.First(p => Generation(p) == version), LocalizationService.Get("R12_Office_190") + LocalizationService.Get("R12_Office_191"), version));
+        // A related installation of that generation is the step's subject when one exists. Every
+        // version here came from related entries or from the selected ones, so a selected entry
+        // of that generation is used otherwise.
+        foreach (var version in scrubVersions.OfType<string>()) steps.Add(new(OfficeRecoveryMethod.GetHelpScrub, related.FirstOrDefault(p => Generation(p) == version) ?? selected.First(p => Generation(p) == version), LocalizationService.Get("R12_Office_190") + LocalizationService.Get("R12_Office_191"), version));
         return new(after.Plan.Fingerprint, selected, steps, options);
     }
 
