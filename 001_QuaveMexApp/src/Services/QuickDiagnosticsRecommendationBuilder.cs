@@ -399,10 +399,12 @@ public static class QuickDiagnosticsRecommendationBuilder
             return true;
         }
 
-        // These are plain substring matches over the whole report, case-insensitive.
+        // These are case-insensitive substring matches over the report; the SMART-problem phrase
+        // is checked per line and skipped on lines stating that nothing was found.
         if (report.Contains("SmartStatus: failed", StringComparison.OrdinalIgnoreCase)
             || report.Contains("smartctl сообщил о проблеме", StringComparison.OrdinalIgnoreCase)
-            || report.Contains("SMART-проблем", StringComparison.OrdinalIgnoreCase))
+            || report.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None)
+                .Any(line => line.Contains("SMART-проблем", StringComparison.OrdinalIgnoreCase) && !IsNegatedFinding(line)))
         {
             return true;
         }
@@ -428,11 +430,18 @@ public static class QuickDiagnosticsRecommendationBuilder
     private static bool HasDiskErrorSignals(string report, QuickDiagnosticsRecommendationInput input)
     {
         // Any recommendation line that mentions SMART, smartctl or «накопител» counts as a disk
-        // error, with no negation filter, unlike HasStorageRecommendationLines. In the report, all
+        // error, except lines stating that nothing was found. In the report, all
         // three word stems must appear somewhere, not necessarily on the same line.
         return (input.HardwareRecommendations ?? Array.Empty<string>())
+                   .Where(line => !IsNegatedFinding(line))
                    .Any(line => line.Contains("smartctl", StringComparison.OrdinalIgnoreCase) || line.Contains("SMART", StringComparison.OrdinalIgnoreCase) || line.Contains("накопител", StringComparison.OrdinalIgnoreCase))
                || (report.Contains("ошиб", StringComparison.OrdinalIgnoreCase) && report.Contains("диск", StringComparison.OrdinalIgnoreCase) && report.Contains("критич", StringComparison.OrdinalIgnoreCase));
+    }
+
+    internal static bool IsNegatedFinding(string line)
+    {
+        return line.Contains("не были найдены", StringComparison.OrdinalIgnoreCase)
+               || line.Contains("не найдены текущим", StringComparison.OrdinalIgnoreCase);
     }
 
     private static bool HasLowDiskSpaceIssue(string report, QuickDiagnosticsRecommendationInput input)
@@ -459,8 +468,7 @@ public static class QuickDiagnosticsRecommendationBuilder
         // Lines matching «не были найдены» or «не найдены текущим» are dropped first, so "nothing
         // found" messages that mention SMART are not counted as concerns.
         return recommendations
-            .Where(line => !line.Contains("не были найдены", StringComparison.OrdinalIgnoreCase)
-                           && !line.Contains("не найдены текущим", StringComparison.OrdinalIgnoreCase))
+            .Where(line => !IsNegatedFinding(line))
             .Any(line => line.Contains("мало свободного места", StringComparison.OrdinalIgnoreCase)
                          || line.Contains("smartctl", StringComparison.OrdinalIgnoreCase)
                          || line.Contains("SMART", StringComparison.OrdinalIgnoreCase)
