@@ -77,8 +77,8 @@ internal sealed class StagedModuleProgress : IProgress<string>
             TouchActivity("DISM выполняется");
         }
 
-        // Raw console progress lines are only logged and shown as activity, never parsed as step
-        // text.
+        // Raw console progress lines are logged, shown as activity and drive the percent, never
+        // parsed as step text.
         if (IsRawProgressLine(value))
         {
             var progressText = FormatProgressLine(value);
@@ -92,6 +92,7 @@ internal sealed class StagedModuleProgress : IProgress<string>
                 TouchActivity(progressText);
             }
 
+            UpdateProgressForRawLine(value);
             return;
         }
 
