@@ -255,7 +255,17 @@ public sealed class StressTestExecutionService : IDisposable
                 // already finished.
                 if (_preparationTask is not null && _preparationTask.IsCompleted)
                 {
-                    var prepResult = await _preparationTask;
+                    PreparationResult prepResult;
+                    try
+                    {
+                        prepResult = await _preparationTask;
+                    }
+                    catch (Exception ex)
+                    {
+                        prepResult = PreparationResult.Fail(
+                            "Ошибка подготовки теста: " + ex.Message,
+                            DateTime.Now - _startedAtLocal);
+                    }
                     _preparationTask = null;
                     _preparationDuration = prepResult.PreparationDuration;
 
@@ -424,7 +434,7 @@ public sealed class StressTestExecutionService : IDisposable
             _cpuWorkers.Clear();
         }
 
-        _lastElapsed = _stopwatch.Elapsed;
+        _lastElapsed = _workingPhaseStarted ? _stopwatch.Elapsed : TimeSpan.Zero;
 
         // The helper's figures are copied before disposal as a fallback, then copied again
         // afterwards. Disposal signals the helper, waits for it and re-reads its result file, so
@@ -1758,7 +1768,19 @@ public sealed class StressTestExecutionService : IDisposable
             // later in PrepareRunAsync.
             while (DateTime.UtcNow - startedAt < TimeSpan.FromSeconds(10))
             {
-                cancellationToken.ThrowIfCancellationRequested();
+                if (cancellationToken.IsCancellationRequested)
+                {
+                    try
+                    {
+                        process.Kill(entireProcessTree: true);
+                    }
+                    catch
+                    {
+                    }
+
+                    process.Dispose();
+                    cancellationToken.ThrowIfCancellationRequested();
+                }
 
                 var result = TryReadResult(resultPath, jsonOptions);
                 if (result is not null)
@@ -1792,7 +1814,7 @@ public sealed class StressTestExecutionService : IDisposable
                     break;
                 }
 
-                await Task.Delay(200, cancellationToken);
+                await Task.Delay(200);
             }
 
             // No result arrived in time, so the helper and any children are killed. The process is

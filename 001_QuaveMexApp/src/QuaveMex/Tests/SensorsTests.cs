@@ -142,7 +142,27 @@ public sealed class SensorsTests : IDisposable
         Assert.Contains("Процесс RAM-нагрузки завершён: да", report);
         Assert.Contains("Helper был принудительно остановлен: нет", report);
         Assert.Contains("Статус helper-процесса: Выделенная память (0,50 ГБ) освобождена", report);
+
+        // A second run stopped at once, before the helper's first result: it had no working
+        // phase, and its helper does not stay behind holding memory.
+        await execution.StartAsync(ShortQuick, snapshot);
+        await execution.StopByUserAsync();
+
+        Assert.Equal(TimeSpan.Zero, execution.Elapsed);
+        for (var i = 0; i < 50 && RunningHelpers().Length > 0; i++)
+        {
+            await Task.Delay(100);
+        }
+
+        Assert.Empty(RunningHelpers());
     }
+
+    private static string[] RunningHelpers() => Directory.GetDirectories("/proc")
+        .Select(dir => Path.Combine(dir, "cmdline"))
+        .Where(File.Exists)
+        .Select(path => { try { return File.ReadAllText(path); } catch (IOException) { return string.Empty; } })
+        .Where(line => line.Contains("LorvoLio.StressMemoryWorker.exe", StringComparison.Ordinal))
+        .ToArray();
 
     [Fact]
     public async Task SevenHotReadingsInARowStopTheRun()
