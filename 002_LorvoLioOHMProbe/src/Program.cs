@@ -496,8 +496,9 @@ namespace LorvoLio.OHMProbe
         private static void WriteJson(string jsonPath, OhmProbeResult result)
         {
             // GetDirectoryName returns null for a root path, and "." is used then. For a bare file
-            // name it returns empty.
-            Directory.CreateDirectory(Path.GetDirectoryName(jsonPath) ?? ".");
+            // name it returns empty, and "." is used then as well.
+            string jsonDirectory = Path.GetDirectoryName(jsonPath);
+            Directory.CreateDirectory(string.IsNullOrEmpty(jsonDirectory) ? "." : jsonDirectory);
             DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(OhmProbeResult));
             using (FileStream fs = File.Create(jsonPath))
             {
