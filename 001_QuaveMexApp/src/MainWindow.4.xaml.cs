@@ -595,11 +595,13 @@ public partial class MainWindow
 
 
 
-        // Counts every line holding any of these markers. A line with several markers counts once,
-        // and duplicate lines each count.
+        // Counts every line holding any of these markers, except lines stating that nothing was
+        // found. A line with several markers counts once, and duplicate lines each count.
         var criticalLines = hardwareReportText
 
             .Split(new[] { "\r\n", "\n" }, StringSplitOptions.None)
+
+            .Where(line => !QuickDiagnosticsRecommendationBuilder.IsNegatedFinding(line))
 
             .Where(line => line.Contains("критич", StringComparison.OrdinalIgnoreCase)
 
