@@ -66,9 +66,8 @@ public sealed partial class NetworkRepairExecutor
         try
         {
             var snapshot = await _snapshots.CaptureAsync(new NetworkProbeOptions(), token);
-            // This lookup compares GUIDs as stored, without the normalisation the other lookups
-            // use.
-            var adapter = snapshot.Adapters.FirstOrDefault(a => a.InterfaceGuid == guid);
+            var adapter = snapshot.Adapters.FirstOrDefault(
+                a => NetworkRepairIdentity.NormalizeGuid(a.InterfaceGuid) == NetworkRepairIdentity.NormalizeGuid(guid));
             return adapter != null && adapter.IPv4Addresses.Any(a => !a.IsLinkLocal);
         }
         catch (OperationCanceledException) { throw; }
