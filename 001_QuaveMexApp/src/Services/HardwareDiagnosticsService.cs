@@ -100,7 +100,7 @@ public sealed class HardwareDiagnosticsService
         if (logical.Count == 0)
             sb.AppendLine("Разделы: " + NoData);
         // A partition short of space is marked with the words the diagnostics summary's Drives row
-        // looks for (MainWindow.4); "критично" stays out, as every line holding it counts as one
+        // looks for (MainWindow.DiagnosticsSummary); "критично" stays out, as every line holding it counts as one
         // more critical remark.
         foreach (var disk in logical)
             sb.AppendLine($"{disk.Letter} — свободно {disk.FreeText} из {disk.TotalText} ({disk.FreePercentText})"

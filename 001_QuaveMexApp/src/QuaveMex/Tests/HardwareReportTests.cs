@@ -7,13 +7,13 @@ namespace QuaveMex.Tests;
 
 /// <summary>
 /// The PC health report that HardwareDiagnosticsService writes for the diagnostics flows, read the
-/// way MainWindow.4 reads it, and the rules of the PC health window behind it.
+/// way MainWindow.DiagnosticsSummary reads it, and the rules of the PC health window behind it.
 /// </summary>
 public sealed class HardwareReportTests
 {
     private const double Gib = 1024d * 1024 * 1024;
 
-    /// <summary>MainWindow.4 ExtractCriticalIssuesCount: every line holding one of these, unless the report says none.</summary>
+    /// <summary>MainWindow.DiagnosticsSummary ExtractCriticalIssuesCount: every line holding one of these, unless the report says none.</summary>
     private static readonly string[] CriticalMarkers = ["критич", "smart-проблем", "не активирована", "не выполнена", "требует внимания", "риск"];
 
     private static string[] Lines(string text) => text.Split(["\r\n", "\n"], StringSplitOptions.None);
@@ -22,7 +22,7 @@ public sealed class HardwareReportTests
         ? 0
         : Lines(text).Count(line => CriticalMarkers.Any(m => line.Contains(m, StringComparison.OrdinalIgnoreCase)));
 
-    /// <summary>MainWindow.4 ExtractHardwareRecommendationLines: the lines of the «Рекомендации» section without their bullet.</summary>
+    /// <summary>MainWindow.DiagnosticsSummary ExtractHardwareRecommendationLines: the lines of the «Рекомендации» section without their bullet.</summary>
     private static List<string> Recommendations(string text)
     {
         var inSection = false;
@@ -101,7 +101,7 @@ public sealed class HardwareReportTests
     [Fact]
     public async Task ADriveShortOfSpaceReachesTheDrivesRow()
     {
-        // MainWindow.4's storage row, read from the report text, and read when healthy drive data
+        // MainWindow.DiagnosticsSummary's storage row, read from the report text, and read when healthy drive data
         // replaces that reading.
         static bool FromText(string text) => new[] { "мало места", "критично", "риск" }.Any(x => text.Contains(x, StringComparison.OrdinalIgnoreCase));
         static bool WithDriveData(string text) => text.Contains("мало места", StringComparison.OrdinalIgnoreCase);
