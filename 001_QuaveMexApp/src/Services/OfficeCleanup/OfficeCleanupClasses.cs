@@ -50,14 +50,14 @@ public static class OfficeCleanupSafety
     {
         var target = Executable(r.UninstallString);
         var code = r.Key.Split('\\')[^1];
-        // Despite its name, this is true only when no MSI product shares the key's product code,
+        // True only when no MSI product shares the key's product code,
         // every MSI product has a non-empty install location, and none of those locations overlaps
         // the entry's install location or uninstaller path. An empty MSI list gives true.
-        var referenced = snapshot.Msi.All(m => !m.ProductCode.Equals(code, StringComparison.OrdinalIgnoreCase) && m.InstallLocation.Length > 0 && !PathsOverlap(m.InstallLocation, r.InstallLocation) && !PathsOverlap(m.InstallLocation, target));
+        var notReferencedByMsi = snapshot.Msi.All(m => !m.ProductCode.Equals(code, StringComparison.OrdinalIgnoreCase) && m.InstallLocation.Length > 0 && !PathsOverlap(m.InstallLocation, r.InstallLocation) && !PathsOverlap(m.InstallLocation, target));
         // An orphan may be cleaned only when the inventory is error-free and shows no
         // Click-to-Run, Store, marker or running app, and both the install folder and the
         // Setup.exe uninstaller are approved Office paths that no longer exist.
-        return snapshot.Errors.Count == 0 && snapshot.ClickToRun.Count == 0 && referenced && snapshot.Store.Count == 0 && snapshot.Markers.Count == 0 && snapshot.RunningApps.Count == 0
+        return snapshot.Errors.Count == 0 && snapshot.ClickToRun.Count == 0 && notReferencedByMsi && snapshot.Store.Count == 0 && snapshot.Markers.Count == 0 && snapshot.RunningApps.Count == 0
             && IsExactUninstallKey(r) && IsOfficeName(r.DisplayName, r.Publisher) && environment.IsApprovedOfficePath(r.InstallLocation) && !environment.PathExists(r.InstallLocation)
             && environment.IsApprovedOfficePath(target) && target.EndsWith(@"Office Setup Controller\Setup.exe", StringComparison.OrdinalIgnoreCase) && !environment.PathExists(target);
     }

@@ -198,16 +198,16 @@ public sealed class OfficeCleanupEngine : IOfficeCleanupEngine
                     }
                     // Re-read identity immediately before a privileged
                     // vendor-engine action. Discovery output is not authority.
-                    var current0 = await VerifyAsync(cancellationToken);
+                    var beforeStep = await VerifyAsync(cancellationToken);
                     // An incomplete or busy inventory at this point makes the whole run uncertain
                     // and ends this pass. The final evaluation then reports Partial and does not
                     // guess.
-                    if (!current0.IsComplete || current0.RunningApps.Count > 0)
+                    if (!beforeStep.IsComplete || beforeStep.RunningApps.Count > 0)
                     {
                         uncertain = true; break;
                     }
 
-                    var current = current0.Installations.FirstOrDefault(p => p.Id == step.Product.Id);
+                    var current = beforeStep.Installations.FirstOrDefault(p => p.Id == step.Product.Id);
                     if (current is null)
                         continue; // a sibling step already removed this product
                     if (step.Strategy is OfficeRemovalStrategy.OdtAll or OfficeRemovalStrategy.OdtAllRefresh)
@@ -216,7 +216,7 @@ public sealed class OfficeCleanupEngine : IOfficeCleanupEngine
                         // when its ScopeIds match the current ClickToRun set exactly and each
                         // member is removable and in the allowed ODT product list; otherwise the
                         // removal could reach a product the user did not see in the plan.
-                        var currentC2r = current0.Installations.Where(p => p.InstallationType == OfficeInstallationType.ClickToRun).ToArray();
+                        var currentC2r = beforeStep.Installations.Where(p => p.InstallationType == OfficeInstallationType.ClickToRun).ToArray();
                         if (step.ScopeIds is null ||
                             !step.ScopeIds.ToHashSet(System.StringComparer.Ordinal)
                                 .SetEquals(currentC2r.Select(p => p.Id)) ||
@@ -240,19 +240,17 @@ public sealed class OfficeCleanupEngine : IOfficeCleanupEngine
 
                     // A ClickToRun product that shares its product id with
                     // another language is removed for its own language only.
-                    var runStep = step;
                     // This applies only outside complete removal. If another ClickToRun entry
                     // shares the product id, an unscoped ODT run would also remove the other
                     // language, so the step is limited to this product's language.
                     if (plan.Options?.CompleteRemoval != true &&
                         step.Strategy is OfficeRemovalStrategy.Odt or OfficeRemovalStrategy.OdtRefresh &&
                         current.InstallationType == OfficeInstallationType.ClickToRun && current.Language.Length > 0 &&
-                        current0.Installations.Count(p => p.InstallationType == OfficeInstallationType.ClickToRun &&
+                        beforeStep.Installations.Count(p => p.InstallationType == OfficeInstallationType.ClickToRun &&
                             p.ProductId.Equals(current.ProductId, StringComparison.OrdinalIgnoreCase) && p.Id != current.Id) > 0)
                     {
-                        runStep = step with { LanguageScoped = true };
+                        step = step with { LanguageScoped = true };
                     }
-                    step = runStep;
 
                     var stepOperation = Guid.NewGuid().ToString("N");
                     Log(new OfficeLogEvent(stepOperation, "Strategy", null, step.Product.DisplayName, null, null, null, step.Strategy.ToString(), null, step.LanguageScoped ? "RequestedLanguage:" + step.Product.Language : "Requested"));
@@ -272,16 +270,15 @@ public sealed class OfficeCleanupEngine : IOfficeCleanupEngine
                     // The post-step check uses None so that a cancellation during the step still
                     // yields a real inventory for the decisions below.
                     var after = await VerifyAsync(CancellationToken.None);
-                    // Despite its name, true means the target is still present after the step: for
-                    // "all" strategies, any ClickToRun product in scope; otherwise the exact same
-                    // identity.
-                    var removedOdt = step.Strategy is OfficeRemovalStrategy.OdtAll or OfficeRemovalStrategy.OdtAllRefresh
+                    // For "all" strategies this is any ClickToRun product in scope; otherwise the
+                    // exact same identity.
+                    var targetStillPresent = step.Strategy is OfficeRemovalStrategy.OdtAll or OfficeRemovalStrategy.OdtAllRefresh
                         ? after.Installations.Any(p => p.InstallationType == OfficeInstallationType.ClickToRun && step.ScopeIds is not null && step.ScopeIds.Contains(p.Id))
                         : after.Installations.Any(p => p.Id == step.Product.Id && p.Version == step.Product.Version && p.ProductId == step.Product.ProductId && p.InstallLocation == step.Product.InstallLocation);
                     // The refreshed-ODT retry happens only when the executor allows it, no restart
                     // is pending, the step did not time out, the scan is complete and quiet, and
                     // the target is still there. Any other case could act on an unstable machine.
-                    if (outcome.CanRefreshOdt && !restart && !outcome.TimedOut && after.IsComplete && after.RunningApps.Count == 0 && removedOdt)
+                    if (outcome.CanRefreshOdt && !restart && !outcome.TimedOut && after.IsComplete && after.RunningApps.Count == 0 && targetStillPresent)
                     {
                         cancellationToken.ThrowIfCancellationRequested();
                         Log("Fallback", "Проверенный более новый ODT из Microsoft Download Center");
@@ -421,7 +418,7 @@ public sealed class OfficeCleanupEngine : IOfficeCleanupEngine
             : verification.Installations.Any(p => selected.Any(s => OfficeBrokenRegistrationRecovery.Matches(p, s)) || p.InstallationType == OfficeInstallationType.Unknown);
         // A clean inventory, meaning complete with no remainder and no uncertainty. A pending
         // restart does not clear it.
-        bool rest = verification.IsComplete && !remaining && !uncertain;
+        bool officeRemoved = verification.IsComplete && !remaining && !uncertain;
         // Precedence: Cancelled, then Partial (incomplete, remaining or uncertain), then
         // SuccessRestartRequired, then Success. A cancelled run reports Cancelled even when
         // residue remains.
@@ -436,7 +433,7 @@ public sealed class OfficeCleanupEngine : IOfficeCleanupEngine
             OfficeFinishKind.Cancelled => LocalizationService.Get("R12_Office_125"),
             _ => LocalizationService.Get("R12_Office_126")
         };
-        return new OfficeCleanupResult(kind, message, verification, LogPath, restart, null, readiness, rest);
+        return new OfficeCleanupResult(kind, message, verification, LogPath, restart, null, readiness, officeRemoved);
     }
 
     private static System.Collections.Generic.IReadOnlyList<OfficeEntityResult> BuildEntityResults(

@@ -8,8 +8,8 @@ public sealed class OfficeGetHelpRecovery : IOfficeRecoveryExecutor
     public static readonly IReadOnlySet<string> Versions = new HashSet<string>([
         "2007","2010","2013","2016","2019","2021","2024","M365"
     ], StringComparer.Ordinal);
-    private IOfficeProcessRunner runner; private IOfficeGetHelpProvider provider; private IOfficeCleanupLogger log; private Func<string> workspace;
-    public OfficeGetHelpRecovery(IOfficeProcessRunner runner, IOfficeGetHelpProvider provider, IOfficeCleanupLogger logger, Func<string>?createWorkspace = null){this.runner=runner;this.provider=provider;log=logger;workspace=createWorkspace??OfficeWorkspace.Create;}
+    private IOfficeProcessRunner runner; private IOfficeGetHelpProvider provider; private IOfficeCleanupLogger log; private Func<string> createWorkspace;
+    public OfficeGetHelpRecovery(IOfficeProcessRunner runner, IOfficeGetHelpProvider provider, IOfficeCleanupLogger logger, Func<string>?createWorkspace = null){this.runner=runner;this.provider=provider;log=logger;this.createWorkspace=createWorkspace??OfficeWorkspace.Create;}
     public async Task<OfficeStepResult> ScrubAsync(string version, IProgress<OfficeCleanupProgress>? progress, CancellationToken token)
     {
         // Versions outside the fixed set are rejected before a workspace is created or anything is
@@ -19,7 +19,7 @@ public sealed class OfficeGetHelpRecovery : IOfficeRecoveryExecutor
         var operation=Guid.NewGuid().ToString("N");
         var stage=OfficeProcessStage.Prepare;
         try{
-            work=workspace();
+            work=createWorkspace();
             progress?.Report(new("RecoveryTool",QuaveMex.App.Localization.LocalizationService.Get("R12_Office_143")));
             var executable=await provider.PrepareAsync(work,token);
             // The read handle with FileShare.Read stays open through validation and the run, so

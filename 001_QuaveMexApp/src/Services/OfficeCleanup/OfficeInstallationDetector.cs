@@ -8,8 +8,8 @@ public sealed class OfficeInstallationDetector
     public OfficeInstallationDetector(IOfficeEnvironment environment) => this.environment = environment;
     public async Task<OfficeAnalysis> AnalyzeAsync(CancellationToken token)
     {
-        var s=await environment.CaptureAsync(token);var map=new Dictionary<string,OfficeInstallation>(StringComparer.OrdinalIgnoreCase);var warnings=s.Errors.ToList();
-        foreach(var c2r in s.ClickToRun)
+        var snapshot=await environment.CaptureAsync(token);var map=new Dictionary<string,OfficeInstallation>(StringComparer.OrdinalIgnoreCase);var warnings=snapshot.Errors.ToList();
+        foreach(var c2r in snapshot.ClickToRun)
         {
             var products=c2r.Products.Split([',',';'],StringSplitOptions.RemoveEmptyEntries|StringSplitOptions.TrimEntries);if(products.Length==0)products=["UnknownClickToRun"];
             foreach(var id in products)
@@ -28,18 +28,18 @@ public sealed class OfficeInstallationDetector
                 // Uninstall rows named "<productId> - <culture>" are grouped by culture,
                 // case-insensitively, so each language of a Click-to-Run product becomes its own
                 // entry keyed "C2R:<id>:<culture>".
-                var pairs=s.Uninstall.Where(r=>OfficeCleanupSafety.IsOfficeName(r.DisplayName,r.Publisher)).Select(r=>(Row:r,Culture:C2rCulture(r,id))).Where(x=>x.Culture.Length>0).GroupBy(x=>x.Culture,StringComparer.OrdinalIgnoreCase).ToArray();
+                var pairs=snapshot.Uninstall.Where(r=>OfficeCleanupSafety.IsOfficeName(r.DisplayName,r.Publisher)).Select(r=>(Row:r,Culture:C2rCulture(r,id))).Where(x=>x.Culture.Length>0).GroupBy(x=>x.Culture,StringComparer.OrdinalIgnoreCase).ToArray();
                 if(pairs.Length!=0)
                 {
                     // A registered product whose uninstall target is missing from an approved
                     // Office path is downgraded to Broken. An existing Click-to-Run diagnostic
                     // takes precedence over "UninstallTargetMissing".
-                    foreach(var pair in pairs){var row=pair.First().Row;var culture=pair.Key.ToLowerInvariant();var scopedKey=key+":"+culture;var orphan=UninstallTargetMissing(row);map[scopedKey]=new(scopedKey,row.DisplayName.Contains(culture,StringComparison.OrdinalIgnoreCase)?row.DisplayName:row.DisplayName+" — "+culture,c2r.Version,OfficeInstallationType.ClickToRun,c2r.Architecture,id,c2r.Source+"; "+string.Join("; ",pair.Select(x=>x.Row.Hive+"/"+x.Row.View+"/"+x.Row.Key)),c2r.InstallLocation,row.UninstallString,OfficeCleanupSafety.Kind(id),health is OfficeHealth.Registered&&orphan?OfficeHealth.Broken:health,OfficeCleanupSafety.OdtProducts.Contains(id),row,null,orphan&&c2r.Diagnostic.Length==0?"UninstallTargetMissing":c2r.Diagnostic,OfficeCleanupSafety.IsSupportComponentProductId(id),culture);}
+                    foreach(var pair in pairs){var row=pair.First().Row;var culture=pair.Key.ToLowerInvariant();var scopedKey=key+":"+culture;var targetMissing=UninstallTargetMissing(row);map[scopedKey]=new(scopedKey,row.DisplayName.Contains(culture,StringComparison.OrdinalIgnoreCase)?row.DisplayName:row.DisplayName+" — "+culture,c2r.Version,OfficeInstallationType.ClickToRun,c2r.Architecture,id,c2r.Source+"; "+string.Join("; ",pair.Select(x=>x.Row.Hive+"/"+x.Row.View+"/"+x.Row.Key)),c2r.InstallLocation,row.UninstallString,OfficeCleanupSafety.Kind(id),health is OfficeHealth.Registered&&targetMissing?OfficeHealth.Broken:health,OfficeCleanupSafety.OdtProducts.Contains(id),row,null,targetMissing&&c2r.Diagnostic.Length==0?"UninstallTargetMissing":c2r.Diagnostic,OfficeCleanupSafety.IsSupportComponentProductId(id),culture);}
                 }
                 else map[key]=new(key,"Microsoft Office — "+id,c2r.Version,OfficeInstallationType.ClickToRun,c2r.Architecture,id,c2r.Source,c2r.InstallLocation,"",OfficeCleanupSafety.Kind(id),health,OfficeCleanupSafety.OdtProducts.Contains(id),Diagnostic:c2r.Diagnostic,IsSupportComponent:OfficeCleanupSafety.IsSupportComponentProductId(id));
             }
         }
-        foreach(var m in s.Msi.Where(m=>OfficeCleanupSafety.IsOfficeName(m.Name,m.Publisher)))
+        foreach(var m in snapshot.Msi.Where(m=>OfficeCleanupSafety.IsOfficeName(m.Name,m.Publisher)))
         {
             var key="MSI:"+m.ProductCode+":"+m.Context;
             map[key]=new(
@@ -54,16 +54,16 @@ public sealed class OfficeInstallationDetector
                 "",
                 OfficeCleanupSafety.Kind(m.Name),
                 m.CacheMissing||m.Diagnostic.Length>0?OfficeHealth.Broken:OfficeHealth.Registered,
-                m.CurrentContext && m.Diagnostic.Length == 0 && OfficeCleanupSafety.OfficeMsiCode(m.ProductCode) && s.Msi.Count(other => other.ProductCode.Equals(m.ProductCode, StringComparison.OrdinalIgnoreCase)) == 1,
+                m.CurrentContext && m.Diagnostic.Length == 0 && OfficeCleanupSafety.OfficeMsiCode(m.ProductCode) && snapshot.Msi.Count(other => other.ProductCode.Equals(m.ProductCode, StringComparison.OrdinalIgnoreCase)) == 1,
                 Msi:m,
                 IsSupportComponent:OfficeCleanupSafety.IsSupportComponentName(m.Name));
         }
-        foreach(var app in s.Store)
+        foreach(var app in snapshot.Store)
         {
             var key="APPX:"+app.PackageFullName;
             map[key]=new(key,"Microsoft Office Desktop (Store)",app.Version,OfficeInstallationType.MicrosoftStore,app.Architecture,app.PackageFullName,app.CurrentUser?QuaveMex.App.Localization.LocalizationService.Get("R12_Office_158"):QuaveMex.App.Localization.LocalizationService.Get("R12_Office_159"),"","","Office",OfficeHealth.Registered,app.CurrentUser);
         }
-        foreach(var r in s.Uninstall.Where(r=>OfficeCleanupSafety.IsOfficeName(r.DisplayName,r.Publisher)))
+        foreach(var r in snapshot.Uninstall.Where(r=>OfficeCleanupSafety.IsOfficeName(r.DisplayName,r.Publisher)))
         {
             // Match a registration to an MSI only when its hive belongs to that MSI context. The same x64 GUID can be machine- or
             // user-scoped; attaching a user row to the HKLM child can remove the runtime while the requested cleanup enumerates the wrong hive.
@@ -89,21 +89,21 @@ public sealed class OfficeInstallationDetector
                 }
                 // Rows not tied to MSI or Click-to-Run are keyed by hive/view/key, so the same
                 // GUID in HKLM and HKCU stays two entries.
-                bool orphan=OfficeCleanupSafety.CanCleanOrphan(r,s,environment);var path=OfficeCleanupSafety.Executable(r.UninstallString);bool missing=environment.IsApprovedOfficePath(path)&&!environment.PathExists(path);var key=r.Hive+"/"+r.View+"/"+r.Key;
+                bool orphan=OfficeCleanupSafety.CanCleanOrphan(r,snapshot,environment);var path=OfficeCleanupSafety.Executable(r.UninstallString);bool missing=environment.IsApprovedOfficePath(path)&&!environment.PathExists(path);var key=r.Hive+"/"+r.View+"/"+r.Key;
                 map[key]=new(key,r.DisplayName,r.Version,OfficeInstallationType.Unknown,r.View=="Registry32"?"x86":"x64",keyName,key,r.InstallLocation,r.UninstallString,OfficeCleanupSafety.Kind(r.DisplayName),orphan?OfficeHealth.Orphaned:missing?OfficeHealth.Broken:OfficeHealth.Uncertain,orphan,r,IsSupportComponent:OfficeCleanupSafety.IsSupportComponentName(r.DisplayName));
             }
         }
         // With no detected products, two or more leftover markers yield one Uncertain placeholder.
         // A single marker only adds a warning.
-        if(map.Count==0&&s.Markers.Count>=2)map["Markers"]=new("Markers",QuaveMex.App.Localization.LocalizationService.Get("R12_Office_162"),"",OfficeInstallationType.Unknown,QuaveMex.App.Localization.LocalizationService.Get("R12_Office_114"),"",string.Join("; ",s.Markers),"","","Office",OfficeHealth.Uncertain,false);
-        if(s.Markers.Count==1&&map.Count==0)warnings.Add(QuaveMex.App.Localization.LocalizationService.Get("R12_Office_163"));
+        if(map.Count==0&&snapshot.Markers.Count>=2)map["Markers"]=new("Markers",QuaveMex.App.Localization.LocalizationService.Get("R12_Office_162"),"",OfficeInstallationType.Unknown,QuaveMex.App.Localization.LocalizationService.Get("R12_Office_114"),"",string.Join("; ",snapshot.Markers),"","","Office",OfficeHealth.Uncertain,false);
+        if(snapshot.Markers.Count==1&&map.Count==0)warnings.Add(QuaveMex.App.Localization.LocalizationService.Get("R12_Office_163"));
         // Ordinal sort by Id gives a stable order across runs, independent of dictionary insertion
         // order.
         var installations=map.Values.OrderBy(p=>p.Id,StringComparer.Ordinal).ToArray();
         if(installations.Any(p=>!p.IsSupportComponent&&!p.CanRemove&&(p.InstallationType==OfficeInstallationType.Unknown||(p.InstallationType==OfficeInstallationType.ClickToRun&&!OfficeCleanupSafety.OdtProducts.Contains(p.ProductId)))))warnings.Add(QuaveMex.App.Localization.LocalizationService.Get("R12_Office_164"));
         // The analysis counts as clean only when no warnings were collected, including errors from
         // the environment capture.
-        return new(installations,warnings,s.RunningApps,warnings.Count==0,OfficeCleanupPlanner.Build(installations));
+        return new(installations,warnings,snapshot.RunningApps,warnings.Count==0,OfficeCleanupPlanner.Build(installations));
     }
     internal static string C2rCulture(OfficeRegistryEntry row,string productId)
     {

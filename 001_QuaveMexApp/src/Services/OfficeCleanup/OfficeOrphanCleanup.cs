@@ -31,10 +31,10 @@ namespace QuaveMex.App.Services.OfficeCleanup
             // The lookup uses reference inequality, so a registration captured in an earlier
             // snapshot counts as changed here unless the snapshot returns the same instance.
             // SingleOrDefault throws if two entries match, and that escapes before the try block.
-            bool condition = System.Linq.Enumerable.SingleOrDefault(snapshot.Uninstall, (OfficeRegistryEntry registryEntry) => registryEntry.Hive == registration.Hive && registryEntry.View == registration.View && registryEntry.Key == registration.Key) != registration;
-            bool flag = condition || !OfficeCleanupSafety.CanCleanOrphan(registration, snapshot, environment);
+            bool registrationChanged = System.Linq.Enumerable.SingleOrDefault(snapshot.Uninstall, (OfficeRegistryEntry registryEntry) => registryEntry.Hive == registration.Hive && registryEntry.View == registration.View && registryEntry.Key == registration.Key) != registration;
+            bool orphanProofFailed = registrationChanged || !OfficeCleanupSafety.CanCleanOrphan(registration, snapshot, environment);
 
-            if (flag)
+            if (orphanProofFailed)
             {
                 return new OfficeStepResult(false, false, "Orphan proof no longer holds", false, false);
             }
@@ -48,8 +48,7 @@ namespace QuaveMex.App.Services.OfficeCleanup
             string manifest;
             try
             {
-                var taskImage = System.Threading.Tasks.Task<OfficeRegistryImage>.Run(() => registry.Read(registration), token);
-                image = await taskImage;
+                image = await System.Threading.Tasks.Task<OfficeRegistryImage>.Run(() => registry.Read(registration), token);
                 // A null image means the key vanished between the snapshot and the read. This is
                 // reported as success because there is nothing left to remove.
                 if (image == null)
@@ -57,8 +56,7 @@ namespace QuaveMex.App.Services.OfficeCleanup
                     return new OfficeStepResult(true, false, "Registration already absent", false, false);
                 }
 
-                var taskManifest = System.Threading.Tasks.Task<string>.Run(() => backups.Save(image), token);
-                manifest = await taskManifest;
+                manifest = await System.Threading.Tasks.Task<string>.Run(() => backups.Save(image), token);
                 
                 bool backupValid = backups.Validate(manifest, image);
                 if (!backupValid)
@@ -79,13 +77,11 @@ namespace QuaveMex.App.Services.OfficeCleanup
                 token.ThrowIfCancellationRequested();
                 
                 // Log before deletion
-                var logEvt = new OfficeLogEvent(System.Guid.NewGuid().ToString("N"), "OrphanBackup", registration.WindowsInstaller ? "MSI" : "Unknown", registration.DisplayName, registration.Version, registration.View == "Registry32" ? "x86" : "x64", null, "OrphanRegistration", null, "Verified");
-                logger.Write(logEvt);
+                logger.Write(new OfficeLogEvent(System.Guid.NewGuid().ToString("N"), "OrphanBackup", registration.WindowsInstaller ? "MSI" : "Unknown", registration.DisplayName, registration.Version, registration.View == "Registry32" ? "x86" : "x64", null, "OrphanRegistration", null, "Verified"));
                 
                 // The manifest is validated again right before deleting, and the delete only
                 // happens if the stored image still matches the key.
-                var deleteTask = System.Threading.Tasks.Task<bool>.Run(() => backups.Validate(manifest, image) && registry.DeleteIfUnchanged(image), token);
-                bool removed = await deleteTask;
+                bool removed = await System.Threading.Tasks.Task<bool>.Run(() => backups.Validate(manifest, image) && registry.DeleteIfUnchanged(image), token);
                 
                 logger.Write("OrphanRemoved", removed ? "True" : "False");
                 

@@ -52,13 +52,11 @@ public static class DriveDiagnosisBuilder
 
         // === SMART ===============================================================
         int? resourcePercent = null;
-        // The pattern variable f is the health percent; the same name is reused as a lambda
-        // parameter below in separate scopes.
-        if (scorable && health!.HealthPercent is { } f)
+        if (scorable && health!.HealthPercent is { } healthPercent)
         {
             // Для SSD процент показывается только при известном показателе ресурса.
             if (!isSsd || health.ResourceKnown)
-                resourcePercent = f;
+                resourcePercent = healthPercent;
         }
 
         var smartLevel = DriveLevel.NoData;

@@ -83,8 +83,7 @@ public static class DriveDisplayFormatter
             var tb = Math.Round(bytes / Terabyte, 1, MidpointRounding.AwayFromZero);
             // A whole result drops the decimal ("2 ТБ"); otherwise one digit is kept, e.g. 1.5e12
             // gives "1,5 ТБ".
-            var ts = tb % 1 == 0 ? tb.ToString("0", culture) : tb.ToString("0.#", culture);
-            return ts + " ТБ";
+            return (tb % 1 == 0 ? tb.ToString("0", culture) : tb.ToString("0.#", culture)) + " ТБ";
         }
 
         var gb = bytes / Gigabyte;

@@ -139,7 +139,7 @@ public static class DriveTypeDetector
             var hasSsdWear = SmartAttributeParser.HasAnyAttribute(table, SsdWearAttributeIds)
                 || SmartAttributeParser.HasAttributeMatchingName(table, SsdWearNameHints);
 
-            var hasSpinupRetry = table.ContainsKey(10);
+            var hasSpinupRetry = table.ContainsKey(SmartAttributeIds.SpinRetryCount);
 
             // When both wear and spin-up attributes appear, the wear attributes win at the next
             // step.

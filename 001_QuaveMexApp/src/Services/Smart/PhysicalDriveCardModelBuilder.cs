@@ -130,8 +130,7 @@ public static class PhysicalDriveCardModelBuilder
         }
         else
         {
-            var rgb = RingColorScale.ColorFor(resource.Value);
-            ringHex = rgb.Hex;
+            ringHex = RingColorScale.ColorFor(resource.Value).Hex;
         }
 
         var temperatureLevel = temperature is null ? DriveLevel.NoData
@@ -164,7 +163,7 @@ public static class PhysicalDriveCardModelBuilder
         {
             // Sector state is passed only for ids 5 and 197 that the drive actually reported, so
             // an absent attribute reads as no data rather than zero.
-            metrics.Add(SurfaceMetric(health, scorable, Reported(5), Reported(197)));
+            metrics.Add(SurfaceMetric(health, scorable, Reported(SmartAttributeIds.ReallocatedSectorCount), Reported(SmartAttributeIds.CurrentPendingSector)));
         }
         var subtitleParts = new List<string>();
         if (!string.IsNullOrWhiteSpace(input.TypeText))
@@ -258,7 +257,7 @@ public static class PhysicalDriveCardModelBuilder
             || input.Attributes.Any(sb =>
                 sb.Id == v.ToString(System.Globalization.CultureInfo.InvariantCulture));
         var rows = new List<DriveDetailRow>();
-        var inv = CultureInfo.CurrentCulture;
+        var culture = CultureInfo.CurrentCulture;
 
         // Without a scorable result only the self-test verdict and temperature thresholds are
         // listed, so counters that are not trustworthy are never shown.
@@ -279,12 +278,12 @@ public static class PhysicalDriveCardModelBuilder
             rows.Add(new DriveDetailRow(diagnosis.ResourcePercent is null
                     ? "Остаток ресурса не определён" : "Остаток ресурса",
                 diagnosis.ResourcePercent is null
-                    ? "Нет данных" : $"{diagnosis.ResourcePercent.Value.ToString(inv)} %",
+                    ? "Нет данных" : $"{diagnosis.ResourcePercent.Value.ToString(culture)} %",
                 diagnosis.WearLevel >= DriveLevel.Notice));
             // Percentage used is listed next to the remaining figure; it is never a warning on its
             // own.
             if (health.WearPercentUsed is { } used)
-                rows.Add(new DriveDetailRow("Износ использован", $"{used.ToString(inv)} %", false));
+                rows.Add(new DriveDetailRow("Износ использован", $"{used.ToString(culture)} %", false));
             if (!string.IsNullOrWhiteSpace(health.WearSource))
                 rows.Add(new DriveDetailRow("Источник определения ресурса", WearSourceText(health.WearSource), false));
         }
@@ -295,9 +294,9 @@ public static class PhysicalDriveCardModelBuilder
             {
                 // Low only when the drive gives a threshold and the spare is strictly below it;
                 // equal to the threshold is not low.
-                var low = health.AvailableSpareThresholdPercent is { } thr && spare < thr;
+                var low = health.AvailableSpareThresholdPercent is { } threshold && spare < threshold;
                 rows.Add(new DriveDetailRow("Доступный резерв",
-                    $"{spare.ToString(inv)} %" + (health.AvailableSpareThresholdPercent is { } th
+                    $"{spare.ToString(culture)} %" + (health.AvailableSpareThresholdPercent is not null
                         ? $" (минимум {health.AvailableSpareThresholdPercent} %)" : string.Empty),
                     low));
             }
@@ -307,38 +306,38 @@ public static class PhysicalDriveCardModelBuilder
                     Count(health.MediaErrors), health.MediaErrors > 0));
             if (health.NvmeCriticalWarning is { } warning)
                 rows.Add(new DriveDetailRow("Предупреждения контроллера",
-                    warning == 0 ? "Нет (0x00)" : $"0x{warning.ToString("X2", inv)}", warning != 0));
+                    warning == 0 ? "Нет (0x00)" : $"0x{warning.ToString("X2", culture)}", warning != 0));
         }
         else
         {
             // Non-NVMe drives, including SATA SSDs, get ATA attribute rows, each only when its id
             // was reported.
-            if (Has(5))
+            if (Has(SmartAttributeIds.ReallocatedSectorCount))
                 rows.Add(new DriveDetailRow("Переназначенные сектора",
                     Count(health.ReallocatedSectors), health.ReallocatedSectors > 0));
-            if (Has(197))
+            if (Has(SmartAttributeIds.CurrentPendingSector))
                 rows.Add(new DriveDetailRow("Нестабильные сектора",
                     Count(health.CurrentPendingSectors), health.CurrentPendingSectors > 0));
-            if (Has(198))
+            if (Has(SmartAttributeIds.OfflineUncorrectable))
                 rows.Add(new DriveDetailRow("Неисправимые сектора",
                     Count(health.OfflineUncorrectable), health.OfflineUncorrectable > 0));
-            if (Has(187))
+            if (Has(SmartAttributeIds.ReportedUncorrectable))
                 rows.Add(new DriveDetailRow("Ошибки, о которых сообщил накопитель",
                     Count(health.ReportedUncorrectable), health.ReportedUncorrectable > 0));
-            if (Has(188))
+            if (Has(SmartAttributeIds.CommandTimeout))
                 rows.Add(new DriveDetailRow("Таймауты команд", Count(health.CommandTimeout), health.CommandTimeout > 0));
             // Spin retries apply only to spinning disks, so this row is skipped for SATA SSDs even
             // if the attribute exists.
-            if (Has(10) && !diagnosis.IsSsd)
+            if (Has(SmartAttributeIds.SpinRetryCount) && !diagnosis.IsSsd)
                 rows.Add(new DriveDetailRow("Повторы раскрутки шпинделя",
                     Count(health.SpinRetryCount), health.SpinRetryCount > 0));
-            if (Has(184))
+            if (Has(SmartAttributeIds.EndToEndError))
                 rows.Add(new DriveDetailRow("Ошибки сквозного контроля данных",
                     Count(health.EndToEndErrors), health.EndToEndErrors > 0));
-            if (Has(196))
+            if (Has(SmartAttributeIds.ReallocatedEventCount))
                 rows.Add(new DriveDetailRow("События переназначения",
                     Count(health.ReallocationEventCount), health.ReallocationEventCount > 0));
-            if (Has(199))
+            if (Has(SmartAttributeIds.UdmaCrcErrorCount))
                 rows.Add(new DriveDetailRow("Ошибки интерфейса (CRC)",
                     Count(health.UdmaCrcErrors), health.UdmaCrcErrors > 0));
         }

@@ -32,33 +32,33 @@ public static class SmartAttributeCatalog
     private static readonly Dictionary<SmartCounterKind, Rule> Rules = new()
     {
         [SmartCounterKind.ReallocatedSectors] = new Rule(
-            Id: 5,
+            Id: SmartAttributeIds.ReallocatedSectorCount,
             Names: new[] { "Reallocated_Sector_Ct", "Reallocated_Block_Count", "Realloc_Flash_Blocks_Ct",
                            "Reallocate_NAND_Blk_Cnt", "Retired_Block_Count" }),
         [SmartCounterKind.SpinRetry] = new Rule(
-            Id: 10,
+            Id: SmartAttributeIds.SpinRetryCount,
             Names: new[] { "Spin_Retry_Count" }),
         [SmartCounterKind.EndToEnd] = new Rule(
-            Id: 184,
+            Id: SmartAttributeIds.EndToEndError,
             Names: new[] { "End-to-End_Error", "End-to-End_Error_Count", "IO_Error_Detect_Code_Ct" }),
         [SmartCounterKind.ReportedUncorrectable] = new Rule(
-            Id: 187,
+            Id: SmartAttributeIds.ReportedUncorrectable,
             Names: new[] { "Reported_Uncorrect", "Reported_Uncorr_Errors", "Reported_UE_Counts",
                            "Uncorrectable_Error_Cnt", "Uncorrectable_ECC_Ct", "Total_Unc_NAND_Reads" }),
         [SmartCounterKind.CommandTimeout] = new Rule(
-            Id: 188,
+            Id: SmartAttributeIds.CommandTimeout,
             Names: new[] { "Command_Timeout", "Command_Timeouts" }),
         [SmartCounterKind.ReallocationEvents] = new Rule(
-            Id: 196,
+            Id: SmartAttributeIds.ReallocatedEventCount,
             Names: new[] { "Reallocated_Event_Count" }),
         [SmartCounterKind.PendingSectors] = new Rule(
-            Id: 197,
+            Id: SmartAttributeIds.CurrentPendingSector,
             Names: new[] { "Current_Pending_Sector", "Pending_Sector_Count" }),
         [SmartCounterKind.OfflineUncorrectable] = new Rule(
-            Id: 198,
+            Id: SmartAttributeIds.OfflineUncorrectable,
             Names: new[] { "Offline_Uncorrectable", "Uncorrectable_Sector_Ct" }),
         [SmartCounterKind.InterfaceCrc] = new Rule(
-            Id: 199,
+            Id: SmartAttributeIds.UdmaCrcErrorCount,
             Names: new[] { "UDMA_CRC_Error_Count", "CRC_Error_Count", "SATA_CRC_Error_Count",
                            "SATA_CRC_Error", "SATA_FIS_CRC_Errors" })
     };

@@ -68,7 +68,7 @@ public static class SsdWearResolver
         // 2) Samsung: нормированное значение атрибута 177 Wear_Leveling_Count — оставшийся ресурс.
         if (fromAttribute is null
             && IsSamsung(family, model)
-            && TryFindByIdAndName(attributes, 177, "Wear_Leveling_Count", out var wear)
+            && TryFindByIdAndName(attributes, SmartAttributeIds.WearLevelingCount, "Wear_Leveling_Count", out var wear)
             && wear.NormalizedValue is >= 0 and <= 100)
         {
             // Vendor fallbacks run only when no generically named attribute matched, and they need
@@ -91,7 +91,7 @@ public static class SsdWearResolver
         if (fromAttribute is not null)
         {
             // Значение из атрибута остаётся; при заметном расхождении с оценкой smartctl добавляется пояснение.
-            if (smartctl is { } agreeing && Math.Abs(agreeing - fromAttribute.PercentUsed!.Value) > 5)
+            if (smartctl is { } smartctlPercent && Math.Abs(smartctlPercent - fromAttribute.PercentUsed!.Value) > 5)
             {
                 // The attribute's percent is kept and only annotated; the threshold is strictly
                 // over 5 points, so a gap of exactly 5 gives no note.
