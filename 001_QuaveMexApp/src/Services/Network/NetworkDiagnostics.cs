@@ -165,13 +165,13 @@ public sealed record NetworkDiagnosticReport
     /// </summary>
     public InternetAvailability Internet { get; init; }
 
-    /// <summary>Set when the engine caught an internal fault. The report is still returned (fixability rule R2).</summary>
+    /// <summary>Set when the engine caught an internal fault. The report is still returned.</summary>
     public string? EngineError { get; init; }
 
-    /// <summary>Primary interface actually used for IPv4 traffic, or <c>null</c>. (v1.3 contract.)</summary>
+    /// <summary>Primary interface actually used for IPv4 traffic, or <c>null</c>.</summary>
     public NetworkAdapterSnapshot? PrimaryIPv4Interface => IPv4.PrimaryInterface;
 
-    /// <summary>Primary interface actually used for IPv6 traffic, or <c>null</c>. (v1.3 contract.)</summary>
+    /// <summary>Primary interface actually used for IPv6 traffic, or <c>null</c>.</summary>
     public NetworkAdapterSnapshot? PrimaryIPv6Interface => IPv6.PrimaryInterface;
 
     /// <summary>
@@ -190,7 +190,7 @@ public sealed record NetworkDiagnosticReport
 }
 
 /// <summary>
-/// Externally visible probe endpoints (v1.3 §17.8.3). All transient internet
+/// Externally visible probe endpoints. All transient internet
 /// dependence lives here so the engine itself stays infrastructure-free.
 /// </summary>
 public sealed record NetworkProbeOptions

@@ -184,12 +184,12 @@ public static class NetworkFindingsBuilder
 
         foreach (var adapter in adapters)
         {
-            var isTunnel = adapter.Classification?.IsVirtual == true || adapter.Classification?.IsTunnelOrVpnCandidate == true;
+            var isVirtualOrTunnel = adapter.Classification?.IsVirtual == true || adapter.Classification?.IsTunnelOrVpnCandidate == true;
             // Another up physical adapter, or working internet, turns a disabled adapter into
             // Info: the machine is still connected some other way.
             var elsewhere = adapters.Any(a => a != adapter && a.IsUp && a.Classification?.IsVirtual != true);
 
-            if ((adapter.AdminStatus == AdapterAdminState.Disabled || adapter.DeviceErrorCode is 22) && !isTunnel)
+            if ((adapter.AdminStatus == AdapterAdminState.Disabled || adapter.DeviceErrorCode is 22) && !isVirtualOrTunnel)
             {
                 var severity = elsewhere || internet == InternetAvailability.Available
                     ? NetworkSeverity.Info
@@ -212,7 +212,7 @@ public static class NetworkFindingsBuilder
             var driverSuspected = DriverProblemCodes.Contains(adapter.DeviceErrorCode!.Value);
             // The conditional is right-associative: tunnels are always Info, and only non-tunnels
             // reach the Warning/Problem choice.
-            var severity2 = isTunnel ? NetworkSeverity.Info : elsewhere || internet == InternetAvailability.Available
+            var severity2 = isVirtualOrTunnel ? NetworkSeverity.Info : elsewhere || internet == InternetAvailability.Available
                 ? NetworkSeverity.Warning
                 : NetworkSeverity.Problem;
 
@@ -234,20 +234,18 @@ public static class NetworkFindingsBuilder
         bool ipv6Works,
         NetworkSnapshot snapshot)
     {
-        var routable = expected.IPv4Addresses.ToList();
-        // "routable" holds every IPv4 address, link-local included. Only nonLink shows a usable
-        // address, so having addresses but no nonLink means APIPA only.
-        var nonLink = routable.Where(a => !a.IsLinkLocal).ToList();
+        var ipv4Addresses = expected.IPv4Addresses.ToList();
+        var routable = ipv4Addresses.Where(a => !a.IsLinkLocal).ToList();
 
-        if (nonLink.Count > 0)
+        if (routable.Count > 0)
         {
             if (expected.DhcpV4.Enabled == false && expected.Classification?.IsTunnelOrVpnCandidate != true)
             {
                 findings.Add(Make("NET_STATIC_IP_CONFIGURED", NetworkSeverity.Info, NetworkConfidence.High, expected.Name,
-                    RepairRelevance.None, "dhcp:disabled", "address-count:" + nonLink.Count));
+                    RepairRelevance.None, "dhcp:disabled", "address-count:" + routable.Count));
             }
         }
-        else if (routable.Count > 0)
+        else if (ipv4Addresses.Count > 0)
         {
             // Working IPv6 softens APIPA to a Warning, because the machine still has a path out.
             findings.Add(Make("NET_IPV4_APIPA", ipv6Works ? NetworkSeverity.Warning : NetworkSeverity.Problem,
@@ -404,9 +402,8 @@ public static class NetworkFindingsBuilder
             return;
         }
 
-        // Despite its name, this flag means nothing works at all, neither HTTPS nor plain TCP by
-        // address. DNS is then a weaker symptom, so its severity drops to Warning.
-        var dhcpBroken = internet == InternetAvailability.Unavailable && !tcpOk;
+        // DNS is then a weaker symptom, so its severity drops to Warning.
+        var nothingReachable = internet == InternetAvailability.Unavailable && !tcpOk;
 
         var serverAnyOk = serverProbes.Any(p => p.Succeeded);
         var serversFailed = serverProbes.Count > 0 && !serverAnyOk;
@@ -433,15 +430,15 @@ public static class NetworkFindingsBuilder
         if (serversFailed)
         {
             findings.Add(Make("NET_DNS_UNAVAILABLE",
-                dhcpBroken ? NetworkSeverity.Warning : NetworkSeverity.Problem,
+                nothingReachable ? NetworkSeverity.Warning : NetworkSeverity.Problem,
                 tcpOk ? NetworkConfidence.High : NetworkConfidence.Medium, primary?.Name,
-                dhcpBroken ? RepairRelevance.None : tcpOk && primary?.Dns.Origin == DnsOrigin.Manual ? RepairRelevance.RepairCandidate : RepairRelevance.NeedsUserAction,
+                nothingReachable ? RepairRelevance.None : tcpOk && primary?.Dns.Origin == DnsOrigin.Manual ? RepairRelevance.RepairCandidate : RepairRelevance.NeedsUserAction,
                 evidence.Concat(serverProbes.Select(p => "dns-server:" + p.Target + ":" + p.Error)).ToArray()));
             return;
         }
 
         findings.Add(Make("NET_DNS_RESOLUTION_FAILED",
-            dhcpBroken ? NetworkSeverity.Warning : NetworkSeverity.Problem,
+            nothingReachable ? NetworkSeverity.Warning : NetworkSeverity.Problem,
             serverAnyOk && tcpOk ? NetworkConfidence.High : tcpOk ? NetworkConfidence.Medium : NetworkConfidence.Low,
             primary?.Name, tcpOk ? RepairRelevance.RepairCandidate : RepairRelevance.None,
             evidence.ToArray()));
@@ -537,17 +534,16 @@ public static class NetworkFindingsBuilder
         // are not reported.
         if (https.Count > 0 && !https.Any(p => p.Succeeded) && !probes.AnyOk(ProbeKind.HttpsViaSystemProxy))
         {
-            // Despite its name, anyTls requires every HTTPS failure to be a TLS error.
-            var anyTls = https.All(p => p.Error == ProbeError.TlsError);
-            var anyRoot = probes.AnyOk(ProbeKind.Tcp) || probes.AnyOk(ProbeKind.SystemDns);
+            var allTls = https.All(p => p.Error == ProbeError.TlsError);
+            var lowerLayerWorks = probes.AnyOk(ProbeKind.Tcp) || probes.AnyOk(ProbeKind.SystemDns);
             var evidence = https.Select(p => "https:" + p.Target + ":" + p.Error + (p.HttpStatus is { } s ? ":" + s : "")).ToArray();
 
-            if (anyTls)
+            if (allTls)
             {
                 findings.Add(Make("NET_TLS_ERROR", NetworkSeverity.Problem, NetworkConfidence.Medium, null,
                     RepairRelevance.NeedsUserAction, evidence));
             }
-            else if (anyRoot && !https.All(p => p.Error is ProbeError.Timeout or ProbeError.HostNotFound))
+            else if (lowerLayerWorks && !https.All(p => p.Error is ProbeError.Timeout or ProbeError.HostNotFound))
             {
                 findings.Add(Make("NET_HTTPS_FAILED", NetworkSeverity.Problem, NetworkConfidence.Medium, null,
                     RepairRelevance.None, evidence));
@@ -1081,10 +1077,10 @@ public static class NetworkFindingsBuilder
                 return InternetAvailability.Available;
             }
 
-            var captive = Of(ProbeKind.NcsiWeb).FirstOrDefault();
+            var ncsiWeb = Of(ProbeKind.NcsiWeb).FirstOrDefault();
             var lowerBase = AnyOk(ProbeKind.SystemDns) || AnyOk(ProbeKind.Tcp);
 
-            if (captive?.Outcome == ProbeOutcome.UnexpectedContent && lowerBase)
+            if (ncsiWeb?.Outcome == ProbeOutcome.UnexpectedContent && lowerBase)
             {
                 return InternetAvailability.Limited;
             }

@@ -84,7 +84,7 @@ public static class NetworkReportFormatter
         {
             // Kind is padded to 18 characters to keep the columns aligned; TrimEnd removes the
             // trailing space left when Detail is empty.
-            text.AppendLine($"{probe.Kind,-18} {NetworkSanitizer.Evidence(probe.Target)} -> {probe.Outcome}{(probe.Error != 0 ? "/" + probe.Error : string.Empty)} {probe.DurationMs} ms {NetworkSanitizer.Evidence(probe.Detail ?? string.Empty)}".TrimEnd());
+            text.AppendLine($"{probe.Kind,-18} {NetworkSanitizer.Evidence(probe.Target)} -> {probe.Outcome}{(probe.Error != ProbeError.None ? "/" + probe.Error : string.Empty)} {probe.DurationMs} ms {NetworkSanitizer.Evidence(probe.Detail ?? string.Empty)}".TrimEnd());
         }
         text.AppendLine();
         text.AppendLine("== Findings ==");

@@ -51,8 +51,8 @@ public sealed class WindowsNetworkProbe : INetworkProbe
 
         // IPv6 TCP targets run only when the primary IPv6 interface has a non-link-local IPv6
         // address, since link-local addresses cannot reach them.
-        if (selection.IPv6.Primary is { IpAddresses.Count: > 0 } v6w &&
-            v6w.IpAddresses.Any(a => !a.IsIpv4 && !a.IsLinkLocal))
+        if (selection.IPv6.Primary is { IpAddresses.Count: > 0 } ipv6Primary &&
+            ipv6Primary.IpAddresses.Any(a => !a.IsIpv4 && !a.IsLinkLocal))
         {
             foreach (var target in options.Ipv6TcpTargets)
             {
@@ -499,8 +499,8 @@ public sealed class WindowsNetworkProbe : INetworkProbe
             }, ct);
             // The wait allows one second beyond the probe timeout, and a SendARP call that never
             // returns is left running on its worker thread.
-            var win = await Task.WhenAny(work, Task.Delay(timeout + TimeSpan.FromSeconds(1), ct));
-            if (win != work)
+            var finished = await Task.WhenAny(work, Task.Delay(timeout + TimeSpan.FromSeconds(1), ct));
+            if (finished != work)
             {
                 return Failure(ProbeKind.GatewayArp, target, ProbeOutcome.TimedOut, ProbeError.Timeout, clock);
             }

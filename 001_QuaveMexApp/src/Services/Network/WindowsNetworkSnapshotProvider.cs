@@ -58,14 +58,14 @@ public sealed class WindowsNetworkSnapshotProvider : INetworkSnapshotProvider
             metrics[(Int(o["InterfaceIndex"]) ?? -1, Int(o["AddressFamily"]) ?? 0)] = Int(o["InterfaceMetric"]) ?? 0);
         var devices = new Dictionary<string, (int? Error, bool? Enabled, string? Pnp, string? Mac)>(StringComparer.OrdinalIgnoreCase);
         Query(Cimv2, "SELECT GUID, ConfigManagerErrorCode, NetEnabled, PNPDeviceID, MACAddress FROM Win32_NetworkAdapter WHERE GUID IS NOT NULL", o =>
-            devices[Guid(o["GUID"] as string)] = (Int(o["ConfigManagerErrorCode"]), o["NetEnabled"] as bool?, o["PNPDeviceID"] as string, o["MACAddress"] as string));
-        var interfaces = NetworkInterface.GetAllNetworkInterfaces().ToDictionary(n => Guid(n.Id), StringComparer.OrdinalIgnoreCase);
+            devices[NormalizeGuid(o["GUID"] as string)] = (Int(o["ConfigManagerErrorCode"]), o["NetEnabled"] as bool?, o["PNPDeviceID"] as string, o["MACAddress"] as string));
+        var interfaces = NetworkInterface.GetAllNetworkInterfaces().ToDictionary(n => NormalizeGuid(n.Id), StringComparer.OrdinalIgnoreCase);
 
         var adapters = new List<NetworkAdapterSnapshot>();
         Query(StandardCimv2, "SELECT * FROM MSFT_NetAdapter", o =>
         {
             if (o["Hidden"] is true) return;
-            var guid = Guid(o["InterfaceGuid"] as string ?? o["DeviceID"] as string);
+            var guid = NormalizeGuid(o["InterfaceGuid"] as string ?? o["DeviceID"] as string);
             var index = Int(o["InterfaceIndex"]) ?? -1;
             devices.TryGetValue(guid, out var device);
             interfaces.TryGetValue(guid, out var live);
@@ -401,7 +401,7 @@ public sealed class WindowsNetworkSnapshotProvider : INetworkSnapshotProvider
         catch (Exception ex) when (ex is COMException or InvalidCastException or TargetInvocationException or MissingMethodException) { return null; }
     }
 
-    private static string Guid(string? value) => (value ?? string.Empty).Trim().Trim('{', '}').ToUpperInvariant();
+    private static string NormalizeGuid(string? value) => (value ?? string.Empty).Trim().Trim('{', '}').ToUpperInvariant();
 
     private static int? Int(object? value) => value is null ? null : Convert.ToInt32(value);
 

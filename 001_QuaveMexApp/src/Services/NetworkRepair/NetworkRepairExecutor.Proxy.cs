@@ -52,7 +52,7 @@ public sealed partial class NetworkRepairExecutor
                                         DateTime.UtcNow)
         };
 
-        var (description, whatChange) = action.ActionCode switch
+        var (description, write) = action.ActionCode switch
         {
             "REPAIR_PROXY_DISABLE_BROKEN_WININET" => ("WinINet proxy off", new Func<PrimitiveResult>(() => _proxy.DisableWinInetProxy(action.PlannedProxyValue))),
             "REPAIR_PAC_DISABLE_BROKEN" => ("WinINet PAC set aside", new Func<PrimitiveResult>(() => _proxy.SetAsideWinInetPac(action.PlannedProxyValue))),
@@ -61,7 +61,7 @@ public sealed partial class NetworkRepairExecutor
 
         // Proxy writes default to a 20 s call bound.
         var callTimeout = _callTimeoutOverride ?? TimeSpan.FromSeconds(20);
-        var call = await CallAsync(action.TargetKey, description, whatChange,
+        var call = await CallAsync(action.TargetKey, description, write,
                                    token, user, callTimeout);
         if (call.Blocked) return Blocked(action) with { ProxyRollback = saved };
         if (call.Result is not { } result)

@@ -203,21 +203,21 @@ public sealed partial class NetworkRepairExecutor : INetworkRepairExecutor
     }
 
     /// <summary>
-    /// Code -7 means the primitive could not tell whether the write finished, so the outcome keeps
-    /// CompletionUnknown set.
+    /// <see cref="PrimitiveResult.ProcessTimedOut"/> means the primitive could not tell whether the
+    /// write finished, so the outcome keeps CompletionUnknown set.
     /// </summary>
     private static NetworkRepairExecutionOutcome FromPrimitive(PrimitiveResult result)
     {
         if (result.Success) return new(NetworkRepairExecutorStatus.Completed, result.Detail);
         // 5 maps to AccessDenied; any code not listed maps to ApiFailed.
-        if (result.Code == -7)
+        if (result.Code == PrimitiveResult.ProcessTimedOut)
             return new(NetworkRepairExecutorStatus.CompletionUnknown, result.Detail, CompletionUnknown: true);
 
         var status = result.Code switch
         {
-            -6 => NetworkRepairExecutorStatus.IdentityAmbiguous,
-            -5 => NetworkRepairExecutorStatus.IdentityMismatch,
-            5 => NetworkRepairExecutorStatus.AccessDenied,
+            PrimitiveResult.IdentityAmbiguous => NetworkRepairExecutorStatus.IdentityAmbiguous,
+            PrimitiveResult.IdentityMismatch => NetworkRepairExecutorStatus.IdentityMismatch,
+            PrimitiveResult.AccessDenied => NetworkRepairExecutorStatus.AccessDenied,
             _ => NetworkRepairExecutorStatus.ApiFailed
         };
         return new(status, result.Detail);

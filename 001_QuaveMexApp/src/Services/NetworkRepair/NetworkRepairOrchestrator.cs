@@ -46,7 +46,7 @@ public sealed class NetworkRepairOrchestrator : INetworkRepairOrchestrator{
         NetworkDiagnosticReport? before=null;
         NetworkDiagnosticReport? memory=null;
         NetworkDiagnosticReport? lastAfter=null;
-        var memoryUsed=false;
+        var stopped=false;
         var late=new List<NetworkRepairLateCompletion>(_pending.TakeLateCompletions());
 
         try{
@@ -57,12 +57,12 @@ public sealed class NetworkRepairOrchestrator : INetworkRepairOrchestrator{
 
             foreach(var action in plan.Actions){
                 // All skip records for an action share this one timestamp as both start and end.
-                var gap=_utcNow();
+                var decidedAt=_utcNow();
                 // Once any action stops, fails or is skipped for a changed or unsafe precondition,
                 // every later action is recorded as skipped without running, so no repair builds
                 // on a state that did not improve.
-                if(memoryUsed){
-                    results.Add(Skipped(action,NetworkRepairResultKind.NoChange,"skipped:previous-action-did-not-succeed",gap,NetworkRepairActionDisposition.SkippedAfterEarlierStop));
+                if(stopped){
+                    results.Add(Skipped(action,NetworkRepairResultKind.NoChange,"skipped:previous-action-did-not-succeed",decidedAt,NetworkRepairActionDisposition.SkippedAfterEarlierStop));
                     continue;
                 }
                 ct.ThrowIfCancellationRequested();
@@ -70,7 +70,7 @@ public sealed class NetworkRepairOrchestrator : INetworkRepairOrchestrator{
                 // A non-approved action is skipped but does not set the stop flag: later approved
                 // actions still run.
                 if(!approval.IsApproved(action)){
-                    results.Add(Skipped(action,NetworkRepairResultKind.RequiresUserAction,"skipped:not-approved",gap,NetworkRepairActionDisposition.SkippedNotApproved));
+                    results.Add(Skipped(action,NetworkRepairResultKind.RequiresUserAction,"skipped:not-approved",decidedAt,NetworkRepairActionDisposition.SkippedNotApproved));
                     continue;
                 }
 
@@ -80,23 +80,23 @@ public sealed class NetworkRepairOrchestrator : INetworkRepairOrchestrator{
                     // A stopped service that is no longer listed is not "already seen good":
                     // the stop still has to be repaired.
                     if(action.ActionCode!="REPAIR_SERVICE_START"||!ServiceStillStopped(memory,action)){
-                        results.Add(Skipped(action,NetworkRepairResultKind.NoChange,"skipped:no-longer-needed",gap,NetworkRepairActionDisposition.SkippedNoLongerNeeded));
+                        results.Add(Skipped(action,NetworkRepairResultKind.NoChange,"skipped:no-longer-needed",decidedAt,NetworkRepairActionDisposition.SkippedNoLongerNeeded));
                         continue;}}
 
                 // For the first action this compares the target's fingerprint against a fresh
                 // plan; for later actions it only confirms the target is still planned.
                 var changed=CheckPreconditions(action,memory,first);
                 if(changed!=null){
-                    results.Add(Skipped(action,changed.Value.Result,changed.Value.Detail,gap,changed.Value.Result==NetworkRepairResultKind.Unsafe?NetworkRepairActionDisposition.SkippedUnsafe:NetworkRepairActionDisposition.SkippedPreconditionChanged));
-                    memoryUsed=true;
+                    results.Add(Skipped(action,changed.Value.Result,changed.Value.Detail,decidedAt,changed.Value.Result==NetworkRepairResultKind.Unsafe?NetworkRepairActionDisposition.SkippedUnsafe:NetworkRepairActionDisposition.SkippedPreconditionChanged));
+                    stopped=true;
                     continue;}
 
                 // An earlier operation on the same target may still be pending. Starting again now
                 // would be a second change against a target in an unknown state.
                 if(_pending.IsPending(action.TargetKey)){
-                    results.Add(Skipped(action,NetworkRepairResultKind.PreviousOperationPending,"skipped:previous-operation-pending",gap,NetworkRepairActionDisposition.SkippedPreviousOperationPending)
+                    results.Add(Skipped(action,NetworkRepairResultKind.PreviousOperationPending,"skipped:previous-operation-pending",decidedAt,NetworkRepairActionDisposition.SkippedPreviousOperationPending)
                         with{ExecutorStatus=NetworkRepairExecutorStatus.PreviousOperationPending,CompletionUnknown=true});
-                    memoryUsed=true;
+                    stopped=true;
                     continue;}
 
                 // DNS: the manual servers are captured so they can be put back by value.
@@ -106,24 +106,24 @@ public sealed class NetworkRepairOrchestrator : INetworkRepairOrchestrator{
                 if(action.ActionCode=="REPAIR_DNS_USE_DHCP"){
                     dnsSnapshot=CaptureDnsState(action,memory);
                     if(dnsSnapshot==null||!TrySaveDnsState(plan,action,dnsSnapshot,out snapshotPath)){
-                        results.Add(Skipped(action,NetworkRepairResultKind.Unsafe,dnsSnapshot==null?"unsafe:dns-state-not-readable":"unsafe:dns-snapshot-not-saved",gap,NetworkRepairActionDisposition.SkippedUnsafe));
-                        memoryUsed=true;
+                        results.Add(Skipped(action,NetworkRepairResultKind.Unsafe,dnsSnapshot==null?"unsafe:dns-state-not-readable":"unsafe:dns-snapshot-not-saved",decidedAt,NetworkRepairActionDisposition.SkippedUnsafe));
+                        stopped=true;
                         continue;}}
 
                 ProxyRollbackState? proxySnapshot=null;
                 if(NetworkRepairActionCodes.IsProxyAction(action.ActionCode)){
                     proxySnapshot=CaptureProxyState(action,memory);
                     if(proxySnapshot==null||!TrySaveProxyState(plan,action,proxySnapshot,out snapshotPath)){
-                        results.Add(Skipped(action,NetworkRepairResultKind.Unsafe,proxySnapshot==null?"unsafe:proxy-state-not-readable":"unsafe:proxy-snapshot-not-saved",gap,NetworkRepairActionDisposition.SkippedUnsafe));
-                        memoryUsed=true;
+                        results.Add(Skipped(action,NetworkRepairResultKind.Unsafe,proxySnapshot==null?"unsafe:proxy-state-not-readable":"unsafe:proxy-snapshot-not-saved",decidedAt,NetworkRepairActionDisposition.SkippedUnsafe));
+                        stopped=true;
                         continue;}}
 
                 AdapterRollbackState? adapterSnapshot=null;
                 if(action.ActionCode=="REPAIR_ADAPTER_ENABLE"||action.ActionCode=="DEEP_ADAPTER_RESTART"){
                     adapterSnapshot=CaptureAdapterState(action,memory);
                     if(adapterSnapshot==null||!TrySaveAdapterState(plan,action,adapterSnapshot,memory,out snapshotPath)){
-                        results.Add(Skipped(action,NetworkRepairResultKind.Unsafe,adapterSnapshot==null?"unsafe:adapter-state-not-readable":"unsafe:adapter-snapshot-not-saved",gap,NetworkRepairActionDisposition.SkippedUnsafe));
-                        memoryUsed=true;
+                        results.Add(Skipped(action,NetworkRepairResultKind.Unsafe,adapterSnapshot==null?"unsafe:adapter-state-not-readable":"unsafe:adapter-snapshot-not-saved",decidedAt,NetworkRepairActionDisposition.SkippedUnsafe));
+                        stopped=true;
                         continue;}}
 
                 progress?.Report(new NetworkRepairProgress(action.ActionCode,"execute",action.AffectedInterface??action.TargetServiceName));
@@ -146,17 +146,17 @@ public sealed class NetworkRepairOrchestrator : INetworkRepairOrchestrator{
                         StartedUtc=executedAt,CompletedUtc=_utcNow(),DnsRollback=dnsState,Rollback=cancelRollback,
                         DnsSnapshotPath=dnsState==null?null:snapshotPath,ProxyRollback=proxyState,ProxySnapshotPath=proxyState==null?null:snapshotPath,
                         AdapterRollback=adapterState,AdapterSnapshotPath=adapterState==null?null:snapshotPath,HostsRollback=hostsSnapshot,HostsSnapshotPath=hostsSnapshot==null?null:snapshotPath});
-                    memoryUsed=true;
+                    stopped=true;
                     continue;}
 
                 // The outcome was not reached. The action is not counted as executed and no
                 // rollback is run while its own fate is still unknown.
                 if(outcome.Status is NetworkRepairExecutorStatus.TimedOut or NetworkRepairExecutorStatus.ApiFailed or NetworkRepairExecutorStatus.CompletionUnknown or NetworkRepairExecutorStatus.NotSupported){
-                    var stop=Resolve(outcome.Status,NetworkRepairOutcome.StillPresent);
-                    results.Add(new NetworkRepairExecutionResult{Action=action,Result=stop,Executed=false,ExecutorStatus=outcome.Status,
-                        Disposition=stop==NetworkRepairResultKind.Unsafe?NetworkRepairActionDisposition.SkippedUnsafe:stop==NetworkRepairResultKind.PreviousOperationPending?NetworkRepairActionDisposition.SkippedPreviousOperationPending:NetworkRepairActionDisposition.SkippedPreconditionChanged,
+                    var resultKind=Resolve(outcome.Status,NetworkRepairOutcome.StillPresent);
+                    results.Add(new NetworkRepairExecutionResult{Action=action,Result=resultKind,Executed=false,ExecutorStatus=outcome.Status,
+                        Disposition=resultKind==NetworkRepairResultKind.Unsafe?NetworkRepairActionDisposition.SkippedUnsafe:resultKind==NetworkRepairResultKind.PreviousOperationPending?NetworkRepairActionDisposition.SkippedPreviousOperationPending:NetworkRepairActionDisposition.SkippedPreconditionChanged,
                         CompletionUnknown=outcome.CompletionUnknown,Detail=outcome.Detail,StartedUtc=executedAt,CompletedUtc=_utcNow()});
-                    memoryUsed=true;
+                    stopped=true;
                     continue;}
 
                 progress?.Report(new NetworkRepairProgress(action.ActionCode,"diagnose-after",action.AffectedInterface??action.TargetServiceName));
@@ -202,7 +202,7 @@ public sealed class NetworkRepairOrchestrator : INetworkRepairOrchestrator{
                 first=false;
                 // Only Success or Improved lets the chain continue; PendingReboot, NoChange and
                 // the rest stop it.
-                if(result is not (NetworkRepairResultKind.Success or NetworkRepairResultKind.Improved)) memoryUsed=true;
+                if(result is not (NetworkRepairResultKind.Success or NetworkRepairResultKind.Improved)) stopped=true;
             }
         }catch(OperationCanceledException) when(ct.IsCancellationRequested){
             // Actions already recorded keep their result; only the ones not reached are marked
@@ -244,8 +244,8 @@ public sealed class NetworkRepairOrchestrator : INetworkRepairOrchestrator{
     private System.Nullable<(NetworkRepairResultKind Result,string Detail)> CheckPreconditions(NetworkRepairAction action,NetworkDiagnosticReport fresh,bool first){
         // The action is matched by TargetKey in a plan built from the fresh report; a missing
         // match means the planner no longer proposes it.
-        var now=_planner.Plan(fresh);
-        var match=now.Actions.FirstOrDefault(a=>a.TargetKey==action.TargetKey);
+        var freshPlan=_planner.Plan(fresh);
+        var match=freshPlan.Actions.FirstOrDefault(a=>a.TargetKey==action.TargetKey);
         if(match!=null){
             // A second action is decided on a picture taken after the first one ran.
             if(!first) return null;
@@ -260,7 +260,7 @@ public sealed class NetworkRepairOrchestrator : INetworkRepairOrchestrator{
 
         // When the target dropped out of the plan for one of these reasons, the run is reported as
         // unsafe; any other reason counts as a plain change in precondition.
-        var unsafeReason=now.NotPlanned.FirstOrDefault(n=>n.Reason is NetworkRepairNotPlannedReason.ManualConfiguration or NetworkRepairNotPlannedReason.AmbiguousTarget or NetworkRepairNotPlannedReason.ThirdPartyNetworkProvider
+        var unsafeReason=freshPlan.NotPlanned.FirstOrDefault(n=>n.Reason is NetworkRepairNotPlannedReason.ManualConfiguration or NetworkRepairNotPlannedReason.AmbiguousTarget or NetworkRepairNotPlannedReason.ThirdPartyNetworkProvider
             &&(n.AffectedInterface==action.AffectedInterface||n.AffectedInterface==action.TargetServiceName));
         return unsafeReason!=null
             ? (NetworkRepairResultKind.Unsafe,"unsafe:"+unsafeReason.Reason)

@@ -367,9 +367,9 @@ public sealed class NetworkRepairPlanner : INetworkRepairPlanner
 			notPlanned.Add(new NetworkRepairNotPlanned(finding.Code, finding.AffectedInterface, NetworkRepairNotPlannedReason.UserActionRequired));
 			return;
 		}
-		if (ProxyEnvironmentBlocker(report) is { } degraded)
+		if (ProxyEnvironmentBlocker(report) is { } blocker)
 		{
-			notPlanned.Add(new NetworkRepairNotPlanned(finding.Code, finding.AffectedInterface, degraded));
+			notPlanned.Add(new NetworkRepairNotPlanned(finding.Code, finding.AffectedInterface, blocker));
 			return;
 		}
 
@@ -423,9 +423,9 @@ public sealed class NetworkRepairPlanner : INetworkRepairPlanner
 			notPlanned.Add(new NetworkRepairNotPlanned(finding.Code, finding.AffectedInterface, NetworkRepairNotPlannedReason.UserActionRequired));
 			return;
 		}
-		if (ProxyEnvironmentBlocker(report) is { } degraded)
+		if (ProxyEnvironmentBlocker(report) is { } blocker)
 		{
-			notPlanned.Add(new NetworkRepairNotPlanned(finding.Code, finding.AffectedInterface, degraded));
+			notPlanned.Add(new NetworkRepairNotPlanned(finding.Code, finding.AffectedInterface, blocker));
 			return;
 		}
 		// Only an absolute http or https PAC URL is turned off. A file URL or any other scheme is
@@ -478,16 +478,16 @@ public sealed class NetworkRepairPlanner : INetworkRepairPlanner
 			notPlanned.Add(new NetworkRepairNotPlanned(finding.Code, finding.AffectedInterface, NetworkRepairNotPlannedReason.UserActionRequired));
 			return;
 		}
-		if (ProxyEnvironmentBlocker(report) is { } degraded)
+		if (ProxyEnvironmentBlocker(report) is { } blocker)
 		{
-			notPlanned.Add(new NetworkRepairNotPlanned(finding.Code, finding.AffectedInterface, degraded));
+			notPlanned.Add(new NetworkRepairNotPlanned(finding.Code, finding.AffectedInterface, blocker));
 			return;
 		}
 		// This is the same single-endpoint and first-probe match as the WinInet step. Here the
 		// parsed endpoint is compared directly.
 		if (!DirectHttpsWorks(report) || !NetworkProxyAddress.TrySingleEndpoint(winHttp.Server, out var endpoint)
 			|| !string.Equals(endpointProbes[0].Target, endpoint, StringComparison.OrdinalIgnoreCase)
-			// A setting that carries a credential is not set by this phase.
+			// A setting that carries a credential is never changed automatically.
 			|| (winHttp.Bypass?.Contains('@') ?? false))
 		{
 			notPlanned.Add(new NetworkRepairNotPlanned(finding.Code, finding.AffectedInterface, NetworkRepairNotPlannedReason.ConditionsNotMet));
@@ -530,41 +530,41 @@ public sealed class NetworkRepairPlanner : INetworkRepairPlanner
 			return;
 		}
 		handled.Add(finding);
-		void Not(NetworkRepairNotPlannedReason reason) => notPlanned.Add(new NetworkRepairNotPlanned(finding.Code, finding.AffectedInterface, reason));
+		void NotPlanned(NetworkRepairNotPlannedReason reason) => notPlanned.Add(new NetworkRepairNotPlanned(finding.Code, finding.AffectedInterface, reason));
 
 		var adapter = ResolveAdapter(report, finding);
 		if (adapter is null)
 		{
-			Not(NetworkRepairNotPlannedReason.ConditionsNotMet);
+			NotPlanned(NetworkRepairNotPlannedReason.ConditionsNotMet);
 			return;
 		}
 		var classification = adapter.Classification;
 		// A null classification is treated as possibly virtual, not as low confidence.
 		if (classification is null || classification.IsTunnelOrVpnCandidate || classification.IsVirtual)
 		{
-			Not(NetworkRepairNotPlannedReason.VirtualOrTunnelInterface);
+			NotPlanned(NetworkRepairNotPlannedReason.VirtualOrTunnelInterface);
 			return;
 		}
 		// This is stricter than DHCP and DNS, which accept Medium. Enabling an adapter takes High
 		// confidence.
 		if (!classification.IsPhysical || classification.Confidence != NetworkConfidence.High)
 		{
-			Not(NetworkRepairNotPlannedReason.LowClassificationConfidence);
+			NotPlanned(NetworkRepairNotPlannedReason.LowClassificationConfidence);
 			return;
 		}
 		// An adapter that is already up is not enabled. Device error codes other than none, 0 or
 		// 22 mean a driver or hardware problem that enabling will not solve.
-		if (adapter.Kind != AdapterKind.Ethernet || !IsEthernetRepairable(adapter) || adapter.IsUp || adapter.DeviceErrorCode is not (null or 0 or 22))
+		if (adapter.Kind != AdapterKind.Ethernet || !IsSwitchedOff(adapter) || adapter.IsUp || adapter.DeviceErrorCode is not (null or 0 or 22))
 		{
-			Not(NetworkRepairNotPlannedReason.ConditionsNotMet);
+			NotPlanned(NetworkRepairNotPlannedReason.ConditionsNotMet);
 			return;
 		}
 
 		// Enabling one adapter is the repair only when there is exactly one to
 		// enable. Which of several the person meant is their call.
-		if (report.Snapshot.Adapters.Count(a => IsEthernetRepairable(a) && IsOrdinaryPhysical(a) && !IsBluetooth(a)) != 1 || IsBluetooth(adapter))
+		if (report.Snapshot.Adapters.Count(a => IsSwitchedOff(a) && IsOrdinaryPhysical(a) && !IsBluetooth(a)) != 1 || IsBluetooth(adapter))
 		{
-			Not(NetworkRepairNotPlannedReason.AmbiguousTarget);
+			NotPlanned(NetworkRepairNotPlannedReason.AmbiguousTarget);
 			return;
 		}
 
@@ -577,12 +577,12 @@ public sealed class NetworkRepairPlanner : INetworkRepairPlanner
 		if (dnsPolicy.DomainJoined == true || vpn
 			|| report.Has("NET_VPN_ACTIVE") || report.Has("NET_VPN_ROUTE_ACTIVE"))
 		{
-			Not(NetworkRepairNotPlannedReason.CorporateOrPolicyAdapter);
+			NotPlanned(NetworkRepairNotPlannedReason.CorporateOrPolicyAdapter);
 			return;
 		}
 		if (dnsPolicy.ReadFailed || dnsPolicy.DomainJoined is null)
 		{
-			Not(NetworkRepairNotPlannedReason.ConditionsNotMet);
+			NotPlanned(NetworkRepairNotPlannedReason.ConditionsNotMet);
 			return;
 		}
 
@@ -810,15 +810,15 @@ public sealed class NetworkRepairPlanner : INetworkRepairPlanner
 			return;
 		}
 		handled.Add(finding);
-		void Not(NetworkRepairNotPlannedReason reason) => notPlanned.Add(new NetworkRepairNotPlanned(finding.Code, finding.AffectedInterface, reason));
+		void NotPlanned(NetworkRepairNotPlannedReason reason) => notPlanned.Add(new NetworkRepairNotPlanned(finding.Code, finding.AffectedInterface, reason));
 
-		// This phase repairs DNS *server configuration* only. A captive portal,
+		// This step repairs DNS *server configuration* only. A captive portal,
 		// a dead upstream, a missing route or broken proxy is somebody else's
 		// problem, and changing the server then changes nothing.
 		if (finding.Severity != NetworkSeverity.Problem || finding.Confidence != NetworkConfidence.High
 			|| report.Findings.Any(f => !f.IsSymptom && f.Severity != NetworkSeverity.Info && DnsServerCauseBlockers.Contains(f.Code)))
 		{
-			Not(NetworkRepairNotPlannedReason.ExternalCause);
+			NotPlanned(NetworkRepairNotPlannedReason.ExternalCause);
 			return;
 		}
 
@@ -827,19 +827,19 @@ public sealed class NetworkRepairPlanner : INetworkRepairPlanner
 		// names it.
 		if (carrier is null || carrier.Name != finding.AffectedInterface)
 		{
-			Not(NetworkRepairNotPlannedReason.ConditionsNotMet);
+			NotPlanned(NetworkRepairNotPlannedReason.ConditionsNotMet);
 			return;
 		}
 		var classification = carrier.Classification;
 		if (classification is null || classification.IsTunnelOrVpnCandidate || classification.IsVirtual)
 		{
-			Not(NetworkRepairNotPlannedReason.VirtualOrTunnelInterface);
+			NotPlanned(NetworkRepairNotPlannedReason.VirtualOrTunnelInterface);
 			return;
 		}
 		if (!classification.IsPhysical || classification.Confidence == NetworkConfidence.Low
 			|| carrier.Kind is not (AdapterKind.Ethernet or AdapterKind.Wireless))
 		{
-			Not(NetworkRepairNotPlannedReason.LowClassificationConfidence);
+			NotPlanned(NetworkRepairNotPlannedReason.LowClassificationConfidence);
 			return;
 		}
 
@@ -853,7 +853,7 @@ public sealed class NetworkRepairPlanner : INetworkRepairPlanner
 			|| report.Has("NET_VPN_ACTIVE") || report.Has("NET_VPN_ROUTE_ACTIVE")
 			|| report.Has("NET_SPLIT_DNS_POSSIBLE"))
 		{
-			Not(NetworkRepairNotPlannedReason.CorporateOrPolicyDns);
+			NotPlanned(NetworkRepairNotPlannedReason.CorporateOrPolicyDns);
 			return;
 		}
 
@@ -861,7 +861,7 @@ public sealed class NetworkRepairPlanner : INetworkRepairPlanner
 		// thing that is about to exist.
 		if (carrier.DhcpV4.Enabled == false || carrier.IPv4Addresses.Any(a => a.Origin == IpAddressOrigin.Manual))
 		{
-			Not(NetworkRepairNotPlannedReason.ManualConfiguration);
+			NotPlanned(NetworkRepairNotPlannedReason.ManualConfiguration);
 			return;
 		}
 		// The adapter also needs a gateway and a routable IPv4 address. Otherwise DHCP-supplied
@@ -869,7 +869,7 @@ public sealed class NetworkRepairPlanner : INetworkRepairPlanner
 		if (carrier.DhcpV4.Enabled != true || !carrier.IsUp || carrier.AdminStatus == AdapterAdminState.Disabled
 			|| carrier.Gateways.Count == 0 || !carrier.IPv4Addresses.Any(a => !a.IsLinkLocal))
 		{
-			Not(NetworkRepairNotPlannedReason.ConditionsNotMet);
+			NotPlanned(NetworkRepairNotPlannedReason.ConditionsNotMet);
 			return;
 		}
 
@@ -889,7 +889,7 @@ public sealed class NetworkRepairPlanner : INetworkRepairPlanner
 			|| !manualServers.All(s => System.Net.IPAddress.TryParse(s, out var a) && a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
 			|| report.Snapshot.FindService("Dnscache") is { Exists: true, Status: not ServiceRunState.Running })
 		{
-			Not(NetworkRepairNotPlannedReason.ConditionsNotMet);
+			NotPlanned(NetworkRepairNotPlannedReason.ConditionsNotMet);
 			return;
 		}
 
@@ -1102,7 +1102,7 @@ public sealed class NetworkRepairPlanner : INetworkRepairPlanner
 
 	// An adapter counts as switched off when it is administratively disabled
 	// or its device is disabled (device error 22).
-	internal static bool IsEthernetRepairable(NetworkAdapterSnapshot a)
+	internal static bool IsSwitchedOff(NetworkAdapterSnapshot a)
 		=> a.AdminStatus == AdapterAdminState.Disabled || a.DeviceErrorCode == 22;
 
 	private static void ExplainTheRest(NetworkDiagnosticReport report, List<NetworkRepairNotPlanned> notPlanned, HashSet<NetworkFinding> handled)
@@ -1112,10 +1112,10 @@ public sealed class NetworkRepairPlanner : INetworkRepairPlanner
 		{
 			// Informational findings are only explained when they are proxy
 			// notes on a network that is not healthy.
-			var informational = finding.Code is "NET_PROXY_ENABLED" or "NET_PAC_CONFIGURED" or "NET_WINHTTP_PROXY_CONFIGURED";
+			var isProxyNote = finding.Code is "NET_PROXY_ENABLED" or "NET_PAC_CONFIGURED" or "NET_WINHTTP_PROXY_CONFIGURED";
 			// Info findings are dropped unless they are proxy, PAC or WinHTTP notes on a network
 			// that is not healthy.
-			if (finding.Severity == NetworkSeverity.Info && (!informational || healthy))
+			if (finding.Severity == NetworkSeverity.Info && (!isProxyNote || healthy))
 			{
 				continue;
 			}

@@ -50,10 +50,10 @@ public static class NetworkRepairVerifier
         }
         // A correctly re-enabled or restarted adapter takes a few seconds to come up and receive a
         // lease; missing address and route findings are its normal transient state, not new problems.
-        string? action_code = action?.ActionCode;
+        string? actionCode = action?.ActionCode;
         // These two actions also excuse APIPA and no-address findings, because the adapter may be
         // between enable and lease when re-diagnosed.
-        if (action_code == "REPAIR_ADAPTER_ENABLE" || action_code == "DEEP_ADAPTER_RESTART")
+        if (actionCode == "REPAIR_ADAPTER_ENABLE" || actionCode == "DEEP_ADAPTER_RESTART")
         {
             excluded.Add("NET_NO_DEFAULT_ROUTE");
             excluded.Add("NET_IPV4_APIPA");
@@ -219,12 +219,12 @@ public static class NetworkRepairVerifier
                     NetworkRepairIdentity.NormalizeGuid(a.InterfaceGuid) == NetworkRepairIdentity.NormalizeGuid(action.TargetInterfaceGuid));
                 // True when the adapter is found and its DNS origin is no longer Manual; a missing
                 // adapter counts as still manual.
-                bool manualNow = adapter is not null && adapter.Dns.Origin != DnsOrigin.Manual;
+                bool dnsNowAutomatic = adapter is not null && adapter.Dns.Origin != DnsOrigin.Manual;
                 bool dnsOk = SystemDnsSucceeds(after);
-                if (manualNow) notes.Add("dns-now-automatic");
+                if (dnsNowAutomatic) notes.Add("dns-now-automatic");
                 if (dnsOk) notes.Add("system-dns-resolves");
-                if (manualNow && !targetAfter && dnsOk) return Contract.Met;
-                notes.Add(!manualNow ? "success-contract-not-met:dns-still-manual"
+                if (dnsNowAutomatic && !targetAfter && dnsOk) return Contract.Met;
+                notes.Add(!dnsNowAutomatic ? "success-contract-not-met:dns-still-manual"
                      : !dnsOk ? "success-contract-not-met:system-dns-does-not-resolve"
                      : "success-contract-not-met:dns-finding-remains");
                 return Contract.NotMet;
@@ -298,8 +298,8 @@ public static class NetworkRepairVerifier
                 bool direct = after.Snapshot.Proxy.WinHttp.Mode == WinHttpProxyMode.Direct;
                 // Only probes that actually ran are considered, so an unrun WinHTTP probe cannot
                 // prove the request works.
-                var httpOnly = after.Probes.Where(p => p.Kind == ProbeKind.HttpsViaWinHttp && p.WasRun).ToList();
-                bool httpWorks = httpOnly.Count > 0 && httpOnly.Any(p => p.Succeeded);
+                var winHttpProbes = after.Probes.Where(p => p.Kind == ProbeKind.HttpsViaWinHttp && p.WasRun).ToList();
+                bool httpWorks = winHttpProbes.Count > 0 && winHttpProbes.Any(p => p.Succeeded);
                 if (direct) notes.Add("winhttp-now-direct");
                 if (httpWorks) notes.Add("winhttp-request-works");
                 if (direct && !targetAfter && httpWorks) return Contract.Met;

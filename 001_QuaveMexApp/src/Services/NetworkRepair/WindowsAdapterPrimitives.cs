@@ -34,7 +34,7 @@ public sealed class WindowsAdapterPrimitives : INetworkAdapterPrimitives
             {
                 // Never built into the WMI query string: a guid that is not a strict GUID cannot be
                 // the selector, and interpolating it would invite query injection.
-                return new PrimitiveResult(false, -6, "identity:bad-guid");
+                return new PrimitiveResult(false, PrimitiveResult.IdentityAmbiguous, "identity:bad-guid");
             }
 
             using var searcher = new ManagementObjectSearcher("root\\cimv2",
@@ -60,7 +60,7 @@ public sealed class WindowsAdapterPrimitives : INetworkAdapterPrimitives
                 IdentityCheckResult identity = NetworkRepairIdentity.Check(target, adapters, false);
                 if (identity != IdentityCheckResult.Match)
                 {
-                    return new PrimitiveResult(false, identity == IdentityCheckResult.Ambiguous ? -6 : -5,
+                    return new PrimitiveResult(false, identity == IdentityCheckResult.Ambiguous ? PrimitiveResult.IdentityAmbiguous : PrimitiveResult.IdentityMismatch,
                         "identity:" + identity);
                 }
 
@@ -79,7 +79,7 @@ public sealed class WindowsAdapterPrimitives : INetworkAdapterPrimitives
                     // (-1) or healthy adapter is left alone.
                     if (errorCode != DeviceDisabled)
                     {
-                        return new PrimitiveResult(false, -5, "adapter:not-disabled-now:error-code:" + errorCode);
+                        return new PrimitiveResult(false, PrimitiveResult.IdentityMismatch, "adapter:not-disabled-now:error-code:" + errorCode);
                     }
                 }
                 else
@@ -89,7 +89,7 @@ public sealed class WindowsAdapterPrimitives : INetworkAdapterPrimitives
                     // NetEnabled does not count as false.
                     if (!(errorCode == 0 && netEnabled == false))
                     {
-                        return new PrimitiveResult(false, -5, "adapter:not-enabled-now:error-code:" + errorCode);
+                        return new PrimitiveResult(false, PrimitiveResult.IdentityMismatch, "adapter:not-enabled-now:error-code:" + errorCode);
                     }
                 }
 
@@ -99,7 +99,7 @@ public sealed class WindowsAdapterPrimitives : INetworkAdapterPrimitives
                 int code = result is null ? -1 : Convert.ToInt32(result["ReturnValue"]);
                 return code == 0
                     ? new PrimitiveResult(true, 0, "cim-return:0")
-                    : new PrimitiveResult(false, code == 5 ? 5 : code, "cim-return:" + code);
+                    : new PrimitiveResult(false, code, "cim-return:" + code);
             }
             finally
             {
@@ -108,13 +108,13 @@ public sealed class WindowsAdapterPrimitives : INetworkAdapterPrimitives
         }
         catch (UnauthorizedAccessException)
         {
-            return new PrimitiveResult(false, 5, "cim:access-denied");
+            return new PrimitiveResult(false, PrimitiveResult.AccessDenied, "cim:access-denied");
         }
         catch (ManagementException ex)
         {
             // Access denied from WMI maps to 5 like UnauthorizedAccessException; other WMI errors
             // map to -4.
-            return new PrimitiveResult(false, ex.ErrorCode == ManagementStatus.AccessDenied ? 5 : -4,
+            return new PrimitiveResult(false, ex.ErrorCode == ManagementStatus.AccessDenied ? PrimitiveResult.AccessDenied : -4,
                 "cim:" + ex.ErrorCode);
         }
     }
