@@ -247,7 +247,7 @@ namespace QuaveMex.App
                 Owner = this
             };
             window.ConfigureBefore(
-                MeasureSnapshotHelper.GetReportTxtPath(_catalog),
+                MeasureSnapshotHelper.GetBeforeTxtPath(_catalog),
                 MeasureSnapshotHelper.GetMeasureLogsDir(_catalog),
                 lines,
                 MeasureSnapshotHelper.HasAfterSnapshot(_catalog),

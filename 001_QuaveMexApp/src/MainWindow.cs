@@ -407,7 +407,7 @@ public partial class MainWindow : Window
             PrepareCompare = () => MeasureSnapshotHelper.SetAsideAfterSnapshot(_catalog),
             ReportPath = () => spec.IsCompare
                 ? MeasureSnapshotHelper.GetCompareTxtPath(_catalog)
-                : MeasureSnapshotHelper.GetReportTxtPath(_catalog),
+                : MeasureSnapshotHelper.GetBeforeTxtPath(_catalog),
             FilesFolder = () => MeasureSnapshotHelper.GetMeasureLogsDir(_catalog),
         };
         _measureOperation = new MeasureFlow(this, _runner, spec, host, moduleId: "measure");

@@ -291,17 +291,17 @@ internal static class LocalizationService
     private static Regex BuildPatternRegex(string source)
     {
         var pattern = new StringBuilder("^");
-        var placeHolders = 0;
+        var literalStart = 0;
         foreach (Match match in PlaceholderRegex.Matches(source))
         {
             // Each {n} becomes a lazy named group "gn", and the literal text between placeholders
             // is escaped. For example "Диск {0}: {1}" turns into ^Диск\ (?<g0>.+?):\ (?<g1>.+?)$.
-            pattern.Append(Regex.Escape(source[placeHolders..match.Index])).Append("(?<g")
+            pattern.Append(Regex.Escape(source[literalStart..match.Index])).Append("(?<g")
                 .Append(match.Groups[1].Value).Append(">.+?)");
-            placeHolders = match.Index + match.Length;
+            literalStart = match.Index + match.Length;
         }
 
-        pattern.Append(Regex.Escape(source[placeHolders..])).Append('$');
+        pattern.Append(Regex.Escape(source[literalStart..])).Append('$');
         return new Regex(pattern.ToString(), RegexOptions.Singleline | RegexOptions.CultureInvariant);
     }
 

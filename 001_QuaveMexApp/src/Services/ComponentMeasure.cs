@@ -64,7 +64,7 @@ namespace QuaveMex.App.Services
         /// </summary>
         public int Count(MeasureVerdict v) => Rows.Count(r => r.Verdict == v);
 
-        /// <summary>Informational metrics (Direktion "keine") are never counted either way.</summary>
+        /// <summary>Informational metrics (LowerIsBetter false) are never counted either way.</summary>
         public int Judged => Rows.Count(r => r.Verdict != MeasureVerdict.NotComparable && r.Def.LowerIsBetter);
         public int BetterCount => Count(MeasureVerdict.Better);
         public int WorseCount => Count(MeasureVerdict.Worse);

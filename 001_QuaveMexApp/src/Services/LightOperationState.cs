@@ -5,7 +5,7 @@ using System.Linq;
 namespace QuaveMex.App.Services;
 
 /// <summary>
-/// Aggregates the repair engine's ##IBFC: event stream for the light (single-operation, no-iteration)
+/// Aggregates the repair engine's [LORVOLIO_EVT] event lines for the light (single-operation, no-iteration)
 /// shell. Stage begin/end markers, per-item result events and the summary line are captured here.
 /// Whether the per-item counts can be trusted is decided only after the exit code arrives (see Complete).
 /// </summary>
@@ -23,7 +23,7 @@ internal sealed class LightOperationState
         foreach (string id in _stageIds) _states[id] = LightStageState.Waiting;
     }
     public bool EventsSeen { get; private set; }
-    /// <summary>All items captured from the engine's ##IBFC: result events, except restricted settings.</summary>
+    /// <summary>All items captured from the engine's [LORVOLIO_EVT] result events, except restricted settings.</summary>
     public IReadOnlyList<LightProcessedItem> Items => _items;
     /// <summary>
     /// Unknown ids read as Waiting instead of throwing.
@@ -112,10 +112,10 @@ internal sealed class LightOperationState
             int notDone = outcome.Problems + (isRestore ? 0 : outcome.Unconfirmed);
             // Restore never yields Limited. In the other modes any restricted setting outranks
             // committed changes once nothing is left undone.
-            bool savedTruthfulNothing = !isRestore && outcome.RestrictedCount > 0;
+            bool limitedByRestrictions = !isRestore && outcome.RestrictedCount > 0;
             // Nothing undone: Limited wins over Success, and Success over NothingChanged. Something undone
             // reads Partial only when at least one change committed, otherwise Unknown.
-            kind = notDone == 0 ? savedTruthfulNothing ? LightOutcomeKind.Limited : committed > 0 ? LightOutcomeKind.Success : LightOutcomeKind.NothingChanged
+            kind = notDone == 0 ? limitedByRestrictions ? LightOutcomeKind.Limited : committed > 0 ? LightOutcomeKind.Success : LightOutcomeKind.NothingChanged
                 : committed > 0 ? LightOutcomeKind.Partial : LightOutcomeKind.Unknown;
         }
         return outcome with { Kind = kind };

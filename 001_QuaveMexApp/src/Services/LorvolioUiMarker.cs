@@ -82,27 +82,27 @@ internal static class LorvolioUiMarkerParser
 
         if (line.StartsWith("[LORVOLIO_PROGRESS]", StringComparison.Ordinal))
         {
-            var raw2 = line["[LORVOLIO_PROGRESS]".Length..].Trim();
-            if (!int.TryParse(raw2, out var percent))
+            var percentText = line["[LORVOLIO_PROGRESS]".Length..].Trim();
+            if (!int.TryParse(percentText, out var percent))
                 return false;
 
             // The raw text is kept in Body, while Percent is clamped, e.g. "150" gives 100 and
             // "-5" gives 0. Non-integers such as "42.5" are rejected.
-            marker = new LorvolioUiMarker(LorvolioMarkerKind.Progress, "", raw2, Math.Clamp(percent, 0, 100));
+            marker = new LorvolioUiMarker(LorvolioMarkerKind.Progress, "", percentText, Math.Clamp(percent, 0, 100));
             return true;
         }
 
         if (line.StartsWith("[LORVOLIO_LONG_STAGE]", StringComparison.Ordinal))
         {
             var flag = line["[LORVOLIO_LONG_STAGE]".Length..].Trim();
-            var long_ =
+            var isLongStage =
                 flag.Equals("true", StringComparison.OrdinalIgnoreCase)
                 || flag.Equals("1", StringComparison.OrdinalIgnoreCase)
                 || flag.Equals("да", StringComparison.OrdinalIgnoreCase);
 
             // Any other flag value, including empty, means the long stage has ended. It is not
             // rejected.
-            marker = new LorvolioUiMarker(LorvolioMarkerKind.LongStage, "", flag, -1, long_);
+            marker = new LorvolioUiMarker(LorvolioMarkerKind.LongStage, "", flag, -1, isLongStage);
             return true;
         }
 

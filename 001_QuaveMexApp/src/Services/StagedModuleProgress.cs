@@ -490,11 +490,11 @@ internal sealed class StagedModuleProgress : IProgress<string>
 
         // Only steps up to the active one, and never the "done" step, can be completed by
         // triggers.
-        for (var o = 0; o <= Math.Min(_activeStepIndex, _doneStepIndex - 1); o++)
+        for (var i = 0; i <= Math.Min(_activeStepIndex, _doneStepIndex - 1); i++)
         {
-            if (MatchesTriggers(lower, _profile.Steps[o].CompleteTriggers))
+            if (MatchesTriggers(lower, _profile.Steps[i].CompleteTriggers))
             {
-                MarkStepCompleted(o);
+                MarkStepCompleted(i);
             }
         }
     }

@@ -655,14 +655,13 @@ public sealed class StressTestExecutionService : IDisposable
         double accumulator = 0;
         // The work buffer is 16 hardware vectors long. With 4 doubles per Vector<double> that is
         // 64 values, walked in steps of 4.
-        var vectorWidth = Vector<double>.Count * 16;
-        var values = new double[vectorWidth];
-        var multipliers = new double[vectorWidth];
+        var bufferLength = Vector<double>.Count * 16;
+        var values = new double[bufferLength];
+        var multipliers = new double[bufferLength];
         var noise = new double[Vector<double>.Count];
-        var ones = Enumerable.Repeat(1.0, Vector<double>.Count).ToArray();
-        var vectorOnes = new Vector<double>(ones);
+        var vectorOnes = Vector<double>.One;
 
-        for (var i = 0; i < vectorWidth; i++)
+        for (var i = 0; i < bufferLength; i++)
         {
             // The starting values and multipliers repeat every 11 and 17 entries, which spreads
             // the per-lane inputs without any allocation inside the loop.
@@ -692,7 +691,7 @@ public sealed class StressTestExecutionService : IDisposable
                         noise[i] = noiseValue;
                     }
                     var vectorNoise = new Vector<double>(noise);
-                    for (var i = 0; i < vectorWidth; i += Vector<double>.Count)
+                    for (var i = 0; i < bufferLength; i += Vector<double>.Count)
                     {
                         var vectorValues = new Vector<double>(values, i);
                         var vectorMultipliers = new Vector<double>(multipliers, i);
@@ -778,8 +777,8 @@ public sealed class StressTestExecutionService : IDisposable
         var ramTarget = freeMemoryGb > 0
             ? Math.Clamp(freeMemoryGb * profile.RamTargetFraction, profile.RamMinGb, profile.RamMaxGb)
             : 0;
-        var safeBytes = Math.Max(0, freeMemoryGb - profile.RamReserveGb);
-        var safeTarget = Math.Min(ramTarget, safeBytes);
+        var safeLimitGb = Math.Max(0, freeMemoryGb - profile.RamReserveGb);
+        var safeTarget = Math.Min(ramTarget, safeLimitGb);
         _ramPlannedLoadGb = ramTarget;
         // A 0.01 GB tolerance stops rounding noise from being reported as a safety reduction.
         _ramLoadReducedBySafety = safeTarget + 0.01 < ramTarget;
@@ -1090,11 +1089,9 @@ public sealed class StressTestExecutionService : IDisposable
             foreach (var pair in _driveTemperatureByName.OrderBy(pair => _driveDisplayNames.TryGetValue(pair.Key, out var name) ? name : pair.Key))
             {
                 var displayName = _driveDisplayNames.TryGetValue(pair.Key, out var name) ? name : pair.Key;
-                // These bands are fixed at 80/70/60 instead of using the constants, so they have
-                // to be kept in line with them by hand.
-                var assessment = pair.Value.Max is >= 80
+                var assessment = pair.Value.Max is >= DriveCriticalTemperatureC
                     ? "критическая температура"
-                    : pair.Value.Max is >= 70
+                    : pair.Value.Max is >= DriveWarningTemperatureC
                         ? "высокая температура"
                         : pair.Value.Max is >= 60
                             ? "повышенная температура"
@@ -1144,7 +1141,7 @@ public sealed class StressTestExecutionService : IDisposable
         {
             recommendations.Add("Тест был остановлен из-за высокой температуры CPU. Рекомендуется проверить охлаждение процессора.");
         }
-        else if (_cpuTemperature.Max is > 95)
+        else if (_cpuTemperature.Max is > CpuWarningTemperatureC)
         {
             recommendations.Add("CPU достиг высокой температуры. Рекомендуется проверить охлаждение.");
         }
@@ -1161,19 +1158,17 @@ public sealed class StressTestExecutionService : IDisposable
             recommendations.Add("Температуры CPU в норме.");
         }
 
-        // The 70/80 drive bands here and in the report match DriveWarningTemperatureC and
-        // DriveCriticalTemperatureC. Change them together.
-        if (_driveTemperatureByName.Values.Any(acc => acc.Max is >= 70 and < 80))
+        if (_driveTemperatureByName.Values.Any(acc => acc.Max is >= DriveWarningTemperatureC and < DriveCriticalTemperatureC))
         {
             recommendations.Add("Температура накопителя повышена. Проверьте обдув корпуса.");
         }
 
-        if (_driveTemperatureByName.Values.Any(acc => acc.Max is >= 80))
+        if (_driveTemperatureByName.Values.Any(acc => acc.Max is >= DriveCriticalTemperatureC))
         {
             recommendations.Add("Накопитель достиг критической температуры. Проверьте охлаждение накопителей.");
         }
 
-        if (_gpuTemperature.Max is > 90)
+        if (_gpuTemperature.Max is > GpuWarningTemperatureC)
         {
             recommendations.Add("GPU достиг высокой температуры. Проверьте охлаждение видеокарты.");
         }
@@ -1246,8 +1241,8 @@ public sealed class StressTestExecutionService : IDisposable
         var driveMax = _driveTemperatureByName.Values.Select(v => v.Max).Where(v => v.HasValue).Select(v => v!.Value).DefaultIfEmpty().Max();
         var driveWarning = driveMax switch
         {
-            >= 80 => "Температура накопителей была высокой. Проверьте охлаждение накопителей.",
-            >= 70 => "Температура накопителей повышенная. Желательно проверить обдув корпуса.",
+            >= DriveCriticalTemperatureC => "Температура накопителей была высокой. Проверьте охлаждение накопителей.",
+            >= DriveWarningTemperatureC => "Температура накопителей повышенная. Желательно проверить обдув корпуса.",
             _ => string.Empty
         };
 

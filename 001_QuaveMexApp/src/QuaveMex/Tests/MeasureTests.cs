@@ -48,7 +48,7 @@ public sealed class MeasureTests : IDisposable
         Assert.Equal(catalog.GetAction("measure", "compare").Action.Script, before.Script);
         Assert.Equal(MeasureSpecs.Compare().StageIds.ToHashSet(), Regex.Matches(script, @"Stage '(\w+)'").Select(m => m.Groups[1].Value).ToHashSet());
         Assert.All(new[] { MeasureSnapshotHelper.GetBeforeJsonPath(catalog), MeasureSnapshotHelper.GetAfterJsonPath(catalog), MeasureSnapshotHelper.GetCompareJsonPath(catalog),
-                           MeasureSnapshotHelper.GetReportTxtPath(catalog), MeasureSnapshotHelper.GetCompareTxtPath(catalog) },
+                           MeasureSnapshotHelper.GetBeforeTxtPath(catalog), MeasureSnapshotHelper.GetCompareTxtPath(catalog) },
             path => Assert.Contains("'" + Path.GetFileName(path) + "'", script));
 
         // Before: the stages advance as the events come, and the saved snapshot is the result.
