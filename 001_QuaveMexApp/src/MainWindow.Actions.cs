@@ -60,7 +60,7 @@ namespace QuaveMex.App
                 progress.Report(LocalizationService.Get("R12_Ui_301"));
 
                 string hardwareReportPath = await _hardwareDiagnostics.RunAsync("hardware", progress).ConfigureAwait(true);
-                string hardwareReportText = TryReadUtf8Text(hardwareReportPath);
+                string hardwareReportText = ReadUtf8Text(hardwareReportPath);
                 // ConfigureAwait(true) keeps each continuation on the WPF dispatcher thread. The
                 // code after these awaits touches FooterLeft and progressWindow directly, and
                 // those must be accessed on the UI thread.

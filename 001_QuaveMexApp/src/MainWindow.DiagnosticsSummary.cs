@@ -247,13 +247,7 @@ public partial class MainWindow
 
     {
 
-        var supplemental = new QuickDiagnosticsSupplementalData();
-
-        using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(15));
-
-
-
-        return supplemental;
+        return new QuickDiagnosticsSupplementalData();
 
     }
 
@@ -325,7 +319,7 @@ public partial class MainWindow
 
 
 
-    private static string TryReadUtf8Text(string path) => ReportTextEncoding.ReadText(path);
+    private static string ReadUtf8Text(string path) => ReportTextEncoding.ReadText(path);
 
 
 
@@ -493,11 +487,11 @@ public partial class MainWindow
 
         {
 
-            var s = drives.Summary;
+            var driveSummary = drives.Summary;
 
             var tightSpace = text.Contains("мало места", StringComparison.OrdinalIgnoreCase);
 
-            storageDisplay = s.Verdict switch
+            storageDisplay = driveSummary.Verdict switch
 
             {
 
@@ -505,7 +499,7 @@ public partial class MainWindow
 
                 DriveVerdict.Problem => L("Drv_Quick_Storage_Problems"),
 
-                DriveVerdict.Notice when s.Notice == 0 && s.WithoutData > 0
+                DriveVerdict.Notice when driveSummary.Notice == 0 && driveSummary.WithoutData > 0
 
                     => L("DrvSec_Incomplete"),
 
@@ -621,7 +615,7 @@ public partial class MainWindow
 
 
 
-        return criticalLines.Count <= 0 ? 0 : criticalLines.Count;
+        return criticalLines.Count;
 
     }
 
@@ -662,11 +656,7 @@ public partial class MainWindow
 
 
         // Any end state other than Completed or Stopped counts as a stress problem.
-        var stressProblem = stressResult.State is StressTestRunState.Completed or StressTestRunState.Stopped
-
-            ? false
-
-            : true;
+        var stressProblem = !(stressResult.State is StressTestRunState.Completed or StressTestRunState.Stopped);
 
 
 
@@ -678,9 +668,9 @@ public partial class MainWindow
 
 
 
-        var hasSmartCritical = smartRecommendationResult.All.Count > 0;
+        var hasSmartRecommendations = smartRecommendationResult.All.Count > 0;
 
-        var hasRecommendations = hardwareRecommendations.Count > 0 || hasSmartCritical;
+        var hasRecommendations = hardwareRecommendations.Count > 0 || hasSmartRecommendations;
 
 
 
@@ -702,7 +692,6 @@ public partial class MainWindow
 
 
 
-        var stressConclusion = stressAssessment.ConclusionText;
 
 
 
@@ -725,7 +714,7 @@ public partial class MainWindow
 
                     ? LocalizationService.Get("R12_Ui_382")
 
-                    : hasSmartCritical
+                    : hasSmartRecommendations
 
                         ? LocalizationService.Get("R12_Ui_383")
 
@@ -765,7 +754,7 @@ public partial class MainWindow
 
                 : stressResult.ActualDurationText,
 
-            StressConclusionText = stressConclusion,
+            StressConclusionText = stressAssessment.ConclusionText,
 
             CpuMaxTemperatureText = string.IsNullOrWhiteSpace(stressResult.CpuMaxTemperatureText) ? LocalizationService.Get("Ui_No_Data") : stressResult.CpuMaxTemperatureText,
 

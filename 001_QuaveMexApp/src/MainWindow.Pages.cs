@@ -8,7 +8,6 @@ using QuaveMex.App.Services;
 using QuaveMex.App.Views;
 using MediaImaging = System.Windows.Media.Imaging;
 using Point = System.Windows.Point;
-using Rgb = System.Windows.Media.Color;
 using WpfControls = System.Windows.Controls;
 using WpfApp = System.Windows.Application;
 using WpfDataObject = System.Windows.DataObject;

@@ -127,7 +127,7 @@ public partial class MainWindow : Window
         progress.Report(LocalizationService.Get("R12_Ui_301"));
 
         var reportPath = await _hardwareDiagnostics.RunAsync("hardware", progress, cancellationToken);
-        var reportText = TryReadUtf8Text(reportPath);
+        var reportText = ReadUtf8Text(reportPath);
 
         // The snapshot is kept in a field because QuickAnalyzeAsync later reads it when building
         // recommendations.
@@ -192,15 +192,15 @@ public partial class MainWindow : Window
     {
         progress.Report(LocalizationService.Get("R12_Ui_308"));
 
-        var quick14 = await TryGatherQuickDiagnosticsSupplementalDataAsync(progress);
-        var recBuild = BuildSmartRecommendations(pc.ReportText, pc.Summary, stress, quick14, _quickDriveSnapshot);
-        var stressTxt = string.Empty;
+        var supplemental = await TryGatherQuickDiagnosticsSupplementalDataAsync(progress);
+        var recommendations = BuildSmartRecommendations(pc.ReportText, pc.Summary, stress, supplemental, _quickDriveSnapshot);
+        var technicalReportPath = string.Empty;
         // Remarks are flagged if the hardware report, the stress result, or any generated
         // recommendation has something to say.
         var hasRemarks = HasHardwareRemarks(pc.ReportText)
                          || HasStressRemarks(stress)
-                         || recBuild.All.Count > 0;
-        var composite = BuildDiagnosticsCompositeResult(pc.Summary, stress, stressTxt, hasRemarks, recBuild);
+                         || recommendations.All.Count > 0;
+        var composite = BuildDiagnosticsCompositeResult(pc.Summary, stress, technicalReportPath, hasRemarks, recommendations);
 
         progress.Report(LocalizationService.Get("R12_Ui_309"));
         return composite;

@@ -46,7 +46,7 @@ public static class ProVisualApplier
 		if (card.Child is Grid existing && HasProChrome(existing))
 			return;
 
-		UIElement? originalContent = card.Child as UIElement;
+		UIElement? originalContent = card.Child;
 		Grid wrapper = new();
 		// The original child must be detached from the border before it can be added to the
 		// wrapper grid, or WPF rejects it as already parented.

@@ -274,8 +274,7 @@ $physical = @(Get-CimInstance Win32_DiskDrive)
 
         if (_remarks.Count == 0)
         {
-            var ok = CreateInfoBlock("Критичных замечаний не найдено.", "#F7FBF7", "#CDE9D0", "#237A3B");
-            AttentionPanel.Children.Add(ok);
+            AttentionPanel.Children.Add(CreateInfoBlock("Критичных замечаний не найдено.", "#F7FBF7", "#CDE9D0", "#237A3B"));
             return;
         }
 
@@ -627,9 +626,9 @@ $physical = @(Get-CimInstance Win32_DiskDrive)
         var severity = GetHardwareSeverity();
         var drivesSummary = GetDrivesSummary();
         var hardwareText = MapHardwareSummaryLabel(severity);
-        // At severity 1 or below, the label notes that the CPU temperature sensor gave no value
+        // At Normal severity or below, the label notes that the CPU temperature sensor gave no value
         // rather than claiming everything is fully fine.
-        if (severity <= 1 && !_snapshot.CpuTemperature.IsAvailable)
+        if (severity <= DiagnosticSeverity.Normal && !_snapshot.CpuTemperature.IsAvailable)
         {
             hardwareText = "в порядке, температура процессора не измерена";
         }
@@ -669,14 +668,14 @@ $physical = @(Get-CimInstance Win32_DiskDrive)
 
         var diskSeverity = GetDiskSeverity();
         var hardwareSeverity = GetHardwareSeverity();
-        // Severity 3 or above on either side means attention, and 2 means remarks; the worse of
+        // Critical severity on either side means attention, and Warning means remarks; the worse of
         // disk and hardware wins.
-        if (diskSeverity >= 3 || hardwareSeverity >= 3)
+        if (diskSeverity >= DiagnosticSeverity.Critical || hardwareSeverity >= DiagnosticSeverity.Critical)
         {
             return "Требует внимания";
         }
 
-        if (diskSeverity >= 2 || hardwareSeverity >= 2)
+        if (diskSeverity >= DiagnosticSeverity.Warning || hardwareSeverity >= DiagnosticSeverity.Warning)
         {
             return "Есть замечания";
         }

@@ -27,10 +27,6 @@ public partial class HardwareVisualReportWindow : Window
     private const string PcStateSsdIcon = "pack://siteoforigin:,,,/Assets/PCState/ssd.png";
     private const string PcStateNvmeIcon = "pack://siteoforigin:,,,/Assets/PCState/nvme.png";
     /// <summary>
-    /// 25 GiB, i.e. 25 × 1024³ = 26,843,545,600 bytes.
-    /// </summary>
-    private const double SystemDiskWarningBytes = 25d * 1024 * 1024 * 1024;
-    /// <summary>
     /// The first Windows disk query gets the quick limit; an empty answer is retried with the full one.
     /// </summary>
     private static readonly TimeSpan PhysicalDisksQuickTimeout = TimeSpan.FromSeconds(8);

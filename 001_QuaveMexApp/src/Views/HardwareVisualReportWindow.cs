@@ -21,7 +21,7 @@ public partial class HardwareVisualReportWindow : Window
         // the most recent set of cards.
         _uiHiddenSmartDisks.Clear();
         _excludedUserDisks.Clear();
-        var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var cardKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var matchedSmartKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         // Disks without a model are dropped. Entries with the same normalized model and serial are
@@ -37,7 +37,7 @@ public partial class HardwareVisualReportWindow : Window
         {
             try
             {
-                if (!TryBuildWindowsDiskCard(inventoryDisk, names, matchedSmartKeys, disks, cardIndex))
+                if (!TryBuildWindowsDiskCard(inventoryDisk, cardKeys, matchedSmartKeys, disks, cardIndex))
                 {
                     continue;
                 }
@@ -88,7 +88,7 @@ public partial class HardwareVisualReportWindow : Window
         {
             try
             {
-                if (!TryBuildUnmatchedSmartDiskCard(smartDisk, names, disks, cardIndex))
+                if (!TryBuildUnmatchedSmartDiskCard(smartDisk, cardKeys, disks, cardIndex))
                 {
                     continue;
                 }
@@ -113,16 +113,16 @@ public partial class HardwareVisualReportWindow : Window
 
     private bool TryBuildWindowsDiskCard(
         PhysicalDiskSnapshot inventoryDisk,
-        HashSet<string> names,
+        HashSet<string> cardKeys,
         HashSet<string> matchedSmartKeys,
         List<DiskUiInfo> result,
         int index)
     {
         var key = NormalizeKey(inventoryDisk.Model + "|" + inventoryDisk.Serial);
-        // The names set is shared with the unmatched pass. A Windows card added here blocks a
+        // The cardKeys set is shared with the unmatched pass. A Windows card added here blocks a
         // later smartctl-only card only if its key happens to match, because that pass builds keys
         // from title, serial and device.
-        if (!names.Add(key))
+        if (!cardKeys.Add(key))
         {
             return false;
         }
@@ -192,7 +192,7 @@ public partial class HardwareVisualReportWindow : Window
 
     private bool TryBuildUnmatchedSmartDiskCard(
         SmartDiskUiInfo smartDisk,
-        HashSet<string> names,
+        HashSet<string> cardKeys,
         List<DiskUiInfo> result,
         int index)
     {
@@ -238,7 +238,7 @@ public partial class HardwareVisualReportWindow : Window
         // smartctl entries with an empty serial still get separate cards when their device paths
         // differ.
         var key = NormalizeKey(title + "|" + smartDisk.Serial + "|" + smartDisk.Device);
-        if (!names.Add(key))
+        if (!cardKeys.Add(key))
         {
             return false;
         }

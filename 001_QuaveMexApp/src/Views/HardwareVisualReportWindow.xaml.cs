@@ -76,7 +76,7 @@ public partial class HardwareVisualReportWindow : Window
                 continue;
 
             // Системный диск с менее чем 25 ГБ — предупреждение
-            if (IsSystemDisk(drive) && drive.FreeBytes > 0d && drive.FreeBytes < SystemDiskWarningBytes && drive.FreePercent >= 8d)
+            if (IsSystemDisk(drive) && drive.FreeBytes > 0d && drive.FreeBytes < SystemDiskLowBytes && drive.FreePercent >= 8d)
                 AddRemark($"На системном диске C осталось только {FormatBytes(drive.FreeBytes)} свободного места. Желательно освободить место заранее.");
             else if (free.Severity >= DiagnosticSeverity.Critical)
                 AddRemark($"На диске {drive.Letter} критично мало свободного места: {drive.FreePercent:0.#}%.", critical: true);
@@ -563,15 +563,15 @@ public partial class HardwareVisualReportWindow : Window
             Foreground = BrushFrom(bulletColor),
             Margin = new Thickness(0, 0, 10, 0)
         });
-        var text2 = new TextBlock
+        var textBlock = new TextBlock
         {
             Text = L(text),
             TextWrapping = TextWrapping.Wrap,
             Foreground = BrushFrom("#151515")
         };
         // Places the text in the star column so it wraps beside the auto-sized bullet.
-        Grid.SetColumn(text2, 1);
-        grid.Children.Add(text2);
+        Grid.SetColumn(textBlock, 1);
+        grid.Children.Add(textBlock);
 
         return grid;
     }

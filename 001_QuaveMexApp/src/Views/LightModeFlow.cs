@@ -339,8 +339,8 @@ internal sealed class LightModeFlow
         var stages = new List<UIElement> { OperationParts.CardTitle(L("Op15_Run_Stages")) };
         foreach (var stage in _spec.Stages)
         {
-            var (visual, stateKey) = RunningStageVisual(stage.Id);
-            stages.Add(OperationParts.StageRow(visual, L(stage.TitleKey), stateKey));
+            var (visual, stateText) = RunningStageVisual(stage.Id);
+            stages.Add(OperationParts.StageRow(visual, L(stage.TitleKey), stateText));
             if (visual == StageVisual.Active)
             {
                 stages.Add(OperationParts.Muted12(L(stage.WhatKey), margin: new Thickness(26, 0, 0, 4)));
@@ -382,7 +382,7 @@ internal sealed class LightModeFlow
         });
     }
 
-    private (StageVisual Visual, string StateKey) RunningStageVisual(string id)
+    private (StageVisual Visual, string StateText) RunningStageVisual(string id)
     {
         if (_skipped.Contains(id)) return (StageVisual.Skipped, L("Lm_State_Skipped"));
         return _state.StageState(id) switch

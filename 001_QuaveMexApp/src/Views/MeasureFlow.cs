@@ -438,12 +438,12 @@ internal sealed class MeasureFlow
         var stack = new StackPanel();
         foreach (var section in MeasureMetrics.Sections)
         {
-            var section_rows = MeasureMetrics.All.Where(m => m.Section == section).ToArray();
+            var sectionDefs = MeasureMetrics.All.Where(m => m.Section == section).ToArray();
             var rows = new List<UIElement>();
-            for (var i = 0; i < section_rows.Length; i++)
+            for (var i = 0; i < sectionDefs.Length; i++)
             {
-                var def = section_rows[i];
-                var last = i == section_rows.Length - 1;
+                var def = sectionDefs[i];
+                var last = i == sectionDefs.Length - 1;
                 if (s.Value(def) is { } value)
                 {
                     rows.Add(OperationParts.ItemRow(OpTone.Ok, MeasureFormat.MetricName(def), SourceLine(def, s), MeasureFormat.Value(def, value), null, last));
@@ -455,10 +455,10 @@ internal sealed class MeasureFlow
                 }
             }
 
-            var missing = section_rows.Any(d => s.Value(d) is null);
+            var missing = sectionDefs.Any(d => s.Value(d) is null);
             stack.Children.Add(OperationParts.Group(
                 "section-" + section, L("Ms_Sec_" + section), null, rows,
-                string.Join(" · ", section_rows.Take(3).Select(MeasureFormat.MetricName)),
+                string.Join(" · ", sectionDefs.Take(3).Select(MeasureFormat.MetricName)),
                 missing ? OpTone.Warn : OpTone.Neutral));
         }
 

@@ -46,7 +46,7 @@ internal static class OperationParts
     public static (Brush Surface, Brush Text, Brush Line, Brush Bar) Palette(OpTone tone)
     {
         // Any tone not listed, including Neutral, falls through to the grey set.
-        var (surface, text, line, bar) = tone switch
+        return tone switch
         {
             OpTone.Ok => (B("#EAF6EC"), B("#237A3B"), B("#CDE9D0"), B("#2E9455")),
             OpTone.Warn => (B("#FFF3E8"), B("#B54708"), B("#F6CFA8"), B("#E0761B")),
@@ -54,7 +54,6 @@ internal static class OperationParts
             OpTone.Info => (B("#EEF2F6"), B("#4A5A6A"), B("#D5DDE6"), B("#8AA0B4")),
             _ => (B("#F1F2F4"), B("#4B5563"), B("#E1E4E8"), B("#B8BEC7")),
         };
-        return (surface, text, line, bar);
     }
 
     public static TextBlock Label(
@@ -458,8 +457,8 @@ internal static class OperationParts
         // needs. Any visual not listed gets the hollow pending look.
         var (glyph, glyphBrush, titleBrush, stateBrush, weight) = visual switch
         {
-            StageVisual.Done => ("✓", (Brush)Palette(OpTone.Ok).Text, (SolidColorBrush)Text, (Brush)Muted, FontWeights.Normal),
-            StageVisual.Active => ("●", Palette(OpTone.Warn).Text, (SolidColorBrush)Text, Palette(OpTone.Warn).Text, FontWeights.SemiBold),
+            StageVisual.Done => ("✓", (Brush)Palette(OpTone.Ok).Text, Text, (Brush)Muted, FontWeights.Normal),
+            StageVisual.Active => ("●", Palette(OpTone.Warn).Text, Text, Palette(OpTone.Warn).Text, FontWeights.SemiBold),
             StageVisual.Skipped => ("–", B("#8E96A3"), Muted, (Brush)Muted, FontWeights.Normal),
             _ => ("○", B("#8E96A3"), B("#5F6672"), (Brush)Muted, FontWeights.Normal),
         };

@@ -83,7 +83,7 @@ public sealed class DriveCardsPanel : Panel
             : Math.Min(availableWidth, SingleCardMaxWidth);
         CurrentColumns = columns;
         CurrentCardWidth = cardWidth;
-        var totalHeight2 = 0d;
+        var cardRowsHeight = 0d;
         // Cards fill rows left to right; three cards in two columns make two rows, the last
         // holding one card.
         for (var row = 0; row * columns < cards.Count; row++)
@@ -96,11 +96,11 @@ public sealed class DriveCardsPanel : Panel
                 rowHeight = Math.Max(rowHeight, card.DesiredSize.Height);
             }
             // The gap goes only between rows, so the first row adds none.
-            totalHeight2 += rowHeight + (row > 0 ? Gap : 0);
+            cardRowsHeight += rowHeight + (row > 0 ? Gap : 0);
         }
         // Two columns claim the whole available width, while one column claims only the card
         // width.
-        return new Size(columns == 2 ? availableWidth : cardWidth, totalHeight2);
+        return new Size(columns == 2 ? availableWidth : cardWidth, cardRowsHeight);
     }
 
     protected override Size ArrangeOverride(Size finalSize)
@@ -123,7 +123,7 @@ public sealed class DriveCardsPanel : Panel
         var cardWidth = columns == 2
             ? Math.Floor((finalSize.Width - Gap) / 2d)
             : Math.Min(finalSize.Width, SingleCardMaxWidth);
-        var y2 = 0d;
+        var rowTop = 0d;
         for (var row = 0; row * columns < cards.Count; row++)
         {
             var rowHeight = 0d;
@@ -139,9 +139,9 @@ public sealed class DriveCardsPanel : Panel
             {
                 var card = cards[row * columns + column];
                 // Every card in a row is given the row's tallest height so the cards line up.
-                card.Arrange(new Rect(column * (cardWidth + Gap), y2, cardWidth, rowHeight));
+                card.Arrange(new Rect(column * (cardWidth + Gap), rowTop, cardWidth, rowHeight));
             }
-            y2 += rowHeight + Gap;
+            rowTop += rowHeight + Gap;
         }
         return finalSize;
     }

@@ -531,10 +531,10 @@ internal sealed class DriveDetailsWindow : Window
 
         // A list where no row has an Id is treated as NVMe data. An empty list would also count,
         // but this method runs only when there are attributes.
-        var noBytesTable = _model.Attributes.All(a => string.IsNullOrEmpty(a.Id));
+        var isNvmeList = _model.Attributes.All(a => string.IsNullOrEmpty(a.Id));
         var header = new TextBlock
         {
-            Text = T(noBytesTable ? "Полные данные NVMe" : "Полные данные SMART"),
+            Text = T(isNvmeList ? "Полные данные NVMe" : "Полные данные SMART"),
             FontSize = 15,
             FontWeight = FontWeights.SemiBold,
             Foreground = DriveCardPalette.Text,
@@ -558,13 +558,13 @@ internal sealed class DriveDetailsWindow : Window
         toggle.Template = BuildFlatButtonTemplate();
         AutomationProperties.SetAutomationId(toggle, "DriveDetailsFullDataToggle");
         // The accessible name matches the visible header text.
-        AutomationProperties.SetName(toggle, T(noBytesTable ? "Полные данные NVMe" : "Полные данные SMART"));
+        AutomationProperties.SetName(toggle, T(isNvmeList ? "Полные данные NVMe" : "Полные данные SMART"));
         // Each click flips the state through SetFullDataExpanded, so the chevron and the flag stay
         // in sync.
         toggle.Click += (_, _) => SetFullDataExpanded(!IsFullDataExpanded);
 
         _fullDataBody.Margin = new Thickness(0, 10, 0, 4);
-        _fullDataBody.Child = noBytesTable ? BuildNvmeTable() : BuildAtaTable();
+        _fullDataBody.Child = isNvmeList ? BuildNvmeTable() : BuildAtaTable();
         // The body starts collapsed, which matches the default false of IsFullDataExpanded.
         _fullDataBody.Visibility = Visibility.Collapsed;
         AutomationProperties.SetAutomationId(_fullDataBody, "DriveDetailsFullData");
