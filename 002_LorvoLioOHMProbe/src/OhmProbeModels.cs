@@ -397,7 +397,7 @@ namespace LorvoLio.OHMProbe
         public string UpdateException { get; set; } = string.Empty;
         public bool SuperIoFound { get; set; }
         public List<string> PublicProperties { get; set; } = new List<string>();
-        public List<string> PrivateFields { get; set; } = new List<string>();
+        public List<string> InstanceFields { get; set; } = new List<string>();
         public List<string> InterestingFieldHits { get; set; } = new List<string>();
     }
 }

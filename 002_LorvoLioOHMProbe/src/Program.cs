@@ -681,7 +681,7 @@ namespace LorvoLio.OHMProbe
                     }
 
                     sb.AppendLine("Приватные поля Mainboard:");
-                    foreach (string fieldLine in snapshot.PrivateFields)
+                    foreach (string fieldLine in snapshot.InstanceFields)
                     {
                         sb.AppendLine("  " + fieldLine);
                     }
@@ -737,8 +737,8 @@ namespace LorvoLio.OHMProbe
         /// </summary>
         private static void TraverseHardware(object hardware, OhmProbeResult result, OhmProbeDebugInfo debugInfo, string parentPath)
         {
-            string hardwareName = ReadRefString(hardware, "Name");
-            string hardwareType = ReadRefString(hardware, "HardwareType");
+            string hardwareName = ReadPropertyString(hardware, "Name");
+            string hardwareType = ReadPropertyString(hardware, "HardwareType");
             string currentPath = parentPath + " -> [" + hardwareType + "] " + hardwareName;
             Exception updateException = null;
             try
@@ -787,8 +787,8 @@ namespace LorvoLio.OHMProbe
                     HardwarePath = currentPath,
                     HardwareType = hardwareType,
                     HardwareName = hardwareName,
-                    SensorType = ReadRefString(sensor, "SensorType"),
-                    Name = ReadRefString(sensor, "Name"),
+                    SensorType = ReadPropertyString(sensor, "SensorType"),
+                    Name = ReadPropertyString(sensor, "Name"),
                     Value = ReadNullableDouble(GetProperty(sensor, "Value"))
                 });
             }
@@ -843,15 +843,10 @@ namespace LorvoLio.OHMProbe
             FieldInfo[] fields = hardware.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
             foreach (FieldInfo field in fields)
             {
-                object rawValue = null;
-                string value = SafeReadMemberValue(() =>
-                {
-                    rawValue = field.GetValue(hardware);
-                    return rawValue;
-                });
+                string value = SafeReadMemberValue(() => field.GetValue(hardware));
 
                 string line = field.Name + " : " + field.FieldType.FullName + " = " + value;
-                snapshot.PrivateFields.Add(line);
+                snapshot.InstanceFields.Add(line);
                 if (ContainsInterestingToken(field.Name) || ContainsInterestingToken(field.FieldType.FullName) || ContainsInterestingToken(value))
                 {
                     snapshot.InterestingFieldHits.Add("field " + line);
@@ -955,7 +950,7 @@ namespace LorvoLio.OHMProbe
             }
         }
 
-        private static string ReadRefString(object target, string propertyName)
+        private static string ReadPropertyString(object target, string propertyName)
         {
             object value = GetProperty(target, propertyName);
             return value == null ? string.Empty : value.ToString();
