@@ -97,7 +97,7 @@ function Test-InstallerBusy {
     return $false
 }
 
-function New-Event($Category, [string]$Kind) {
+function New-CleanEvent($Category, [string]$Kind) {
     [ordered]@{ t = 'clean'; c = $Category.Id; k = $Kind; ex = 0; fb = 0; ab = 0; fc = 0; ac = 0; m = 0; rc = '' }
 }
 
@@ -110,7 +110,7 @@ function Set-Before($Record, $Measured) {
 
 # Temp folders: only files older than AgeDays go; newer ones are kept, locked ones stay.
 function Clear-Aged($Category, [bool]$InstallerBusy) {
-    $record = New-Event $Category 'aged'
+    $record = New-CleanEvent $Category 'aged'
     $record.rc = 'not-found'
     if (-not [System.IO.Directory]::Exists($Category.Path)) { return $record }
     $record.ex = 1
@@ -142,7 +142,7 @@ function Clear-Aged($Category, [bool]$InstallerBusy) {
 
 # Caches: every file of the category goes, except those in use.
 function Clear-Files($Category) {
-    $record = New-Event $Category 'files'
+    $record = New-CleanEvent $Category 'files'
     $places = @($Category.Places | Where-Object { [System.IO.Directory]::Exists($_.Dir) })
     if ($places.Count -eq 0) { return $record }
     $record.ex = 1
@@ -158,7 +158,7 @@ function Clear-Files($Category) {
 }
 
 function Clear-Recycle($Category) {
-    $record = New-Event $Category 'recycle'
+    $record = New-CleanEvent $Category 'recycle'
     $record.ex = 1
     $places = @(Get-RecyclePlaces)
     $before = Measure-Places $places
