@@ -13,14 +13,16 @@ public sealed class HardwareReportTests
 {
     private const double Gib = 1024d * 1024 * 1024;
 
-    /// <summary>MainWindow.DiagnosticsSummary ExtractCriticalIssuesCount: every line holding one of these, unless the report says none.</summary>
+    /// <summary>MainWindow.DiagnosticsSummary ExtractCriticalIssuesCount: every line holding one of these, unless the report says none
+    /// or the line states that nothing was found.</summary>
     private static readonly string[] CriticalMarkers = ["критич", "smart-проблем", "не активирована", "не выполнена", "требует внимания", "риск"];
 
     private static string[] Lines(string text) => text.Split(["\r\n", "\n"], StringSplitOptions.None);
 
     private static int CriticalCount(string text) => text.Contains("Критичных замечаний не найдено.")
         ? 0
-        : Lines(text).Count(line => CriticalMarkers.Any(m => line.Contains(m, StringComparison.OrdinalIgnoreCase)));
+        : Lines(text).Count(line => !QuickDiagnosticsRecommendationBuilder.IsNegatedFinding(line)
+            && CriticalMarkers.Any(m => line.Contains(m, StringComparison.OrdinalIgnoreCase)));
 
     /// <summary>MainWindow.DiagnosticsSummary ExtractHardwareRecommendationLines: the lines of the «Рекомендации» section without their bullet.</summary>
     private static List<string> Recommendations(string text)
