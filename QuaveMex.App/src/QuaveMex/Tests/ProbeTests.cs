@@ -23,7 +23,7 @@ public sealed class ProbeTests : IDisposable
     }
 
     internal static string BuiltProbe() =>
-        Directory.GetFiles(Path.Combine(RepoRoot(), "002_LorvoLioOHMProbe", "bin"), "LorvoLio.OHMProbe.exe", SearchOption.AllDirectories)
+        Directory.GetFiles(Path.Combine(RepoRoot(), "LorvoLio.OHMProbe", "bin"), "LorvoLio.OHMProbe.exe", SearchOption.AllDirectories)
             .OrderByDescending(File.GetLastWriteTimeUtc).First();
 
     internal static readonly string SensorsFile = string.Join('\n',
