@@ -635,13 +635,13 @@ internal sealed class QuickDiagnosticsFlow
     private FrameworkElement TemperatureGroup(DiagnosticsCompositeResult result)
     {
         var noData = L("Ui_No_Data");
-        OpTone T(string v) => string.Equals(v, noData, StringComparison.OrdinalIgnoreCase) ? OpTone.Info : OpTone.Neutral;
+        OpTone TemperatureTone(string v) => string.Equals(v, noData, StringComparison.OrdinalIgnoreCase) ? OpTone.Info : OpTone.Neutral;
 
         var rows = new List<UIElement>
         {
-            Row(T(result.CpuMaxTemperatureText), "CPU max", result.CpuMaxTemperatureText),
-            Row(T(result.GpuMaxTemperatureText), "GPU max", result.GpuMaxTemperatureText),
-            Row(T(result.DriveMaxTemperatureText), L("R12_Ui_395").TrimEnd(' ', ':'), result.DriveMaxTemperatureText, last: true)
+            Row(TemperatureTone(result.CpuMaxTemperatureText), "CPU max", result.CpuMaxTemperatureText),
+            Row(TemperatureTone(result.GpuMaxTemperatureText), "GPU max", result.GpuMaxTemperatureText),
+            Row(TemperatureTone(result.DriveMaxTemperatureText), L("R12_Ui_395").TrimEnd(' ', ':'), result.DriveMaxTemperatureText, last: true)
         };
         return OperationParts.Group("temp", L("R12_Ui_386"), L("Qd_Temp_Note"), rows, "CPU · GPU · " + L("Ui_Drives"));
     }
