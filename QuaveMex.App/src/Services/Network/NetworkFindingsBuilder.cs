@@ -402,7 +402,7 @@ public static class NetworkFindingsBuilder
             return;
         }
 
-        // DNS is then a weaker symptom, so its severity drops to Warning.
+        // When nothing is reachable, DNS is a weaker symptom, so its severity drops to Warning.
         var nothingReachable = internet == InternetAvailability.Unavailable && !tcpOk;
 
         var serverAnyOk = serverProbes.Any(p => p.Succeeded);

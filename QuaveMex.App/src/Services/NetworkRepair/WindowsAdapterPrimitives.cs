@@ -55,8 +55,8 @@ public sealed class WindowsAdapterPrimitives : INetworkAdapterPrimitives
                     null,
                     item["MACAddress"] as string,
                     item["Description"] as string)).ToList();
-                // Any result but Ok aborts before the adapter is touched; Ambiguous maps to -6,
-                // other failures to -5.
+                // Any result but Ok aborts before the adapter is touched; Ambiguous maps to
+                // IdentityAmbiguous, other failures to IdentityMismatch.
                 IdentityCheckResult identity = NetworkRepairIdentity.Check(target, adapters, false);
                 if (identity != IdentityCheckResult.Match)
                 {
@@ -94,8 +94,8 @@ public sealed class WindowsAdapterPrimitives : INetworkAdapterPrimitives
                 }
 
                 using var result = enable ? adapter.InvokeMethod("Enable", null, null) : adapter.InvokeMethod("Disable", null, null);
-                // A missing result is reported as -1; return value 5 is kept as 5, matching the
-                // access-denied code used below.
+                // A missing result is reported as -1; any other return value is passed on, so 5 is
+                // the AccessDenied code used below.
                 int code = result is null ? -1 : Convert.ToInt32(result["ReturnValue"]);
                 return code == 0
                     ? new PrimitiveResult(true, 0, "cim-return:0")
@@ -112,8 +112,8 @@ public sealed class WindowsAdapterPrimitives : INetworkAdapterPrimitives
         }
         catch (ManagementException ex)
         {
-            // Access denied from WMI maps to 5 like UnauthorizedAccessException; other WMI errors
-            // map to -4.
+            // Access denied from WMI maps to AccessDenied like UnauthorizedAccessException; other
+            // WMI errors map to -4.
             return new PrimitiveResult(false, ex.ErrorCode == ManagementStatus.AccessDenied ? PrimitiveResult.AccessDenied : -4,
                 "cim:" + ex.ErrorCode);
         }
